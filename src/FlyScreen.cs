@@ -2,6 +2,7 @@ using System;
 using Microsoft.DirectX;
 using Microsoft.DirectX.DirectInput;
 using Microsoft.DirectX.Direct3D;
+using Device = Microsoft.DirectX.Direct3D.Device;
 
 namespace RollinCoaster
 {

@@ -3,8 +3,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
-using Microsoft.DirectX.Direct3DX;
-using Microsoft.DirectX.DirectInput;
 using Microsoft.DirectX.AudioVideoPlayback;
 
 namespace RollinCoaster

@@ -2,7 +2,6 @@ using System;
 using Microsoft.DirectX;
 using Microsoft.DirectX.DirectSound;
 using Microsoft.DirectX.Direct3D;
-using DXSKELETON;
 using System.IO;
 using System.Windows.Forms;
 
@@ -166,6 +165,8 @@ namespace RollinCoaster {
         public static bool isSmoke = true;
         // whether to draw lava flames
         public static bool isLavaFlame = true;
+        // points on each gear curve of BallGear; at least one more than the longest curve, for the (100, 0) filler
+        public static int maxNumGearDataPoints = 6;
 
         /// <summary>
         /// The values are stored as Int32 in the setup file, so their numbers must stay stable.

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using Microsoft.DirectX.DirectInput;
+using Device = Microsoft.DirectX.Direct3D.Device;
 
 namespace RollinCoaster
 {

@@ -2,6 +2,7 @@ using System;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using Microsoft.DirectX.DirectInput;
+using Device = Microsoft.DirectX.Direct3D.Device;
 namespace RollinCoaster{
 	public static class Intro {
 		public static bool isIntroMode = false;

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using Microsoft.DirectX.DirectInput;
 using DSound = Microsoft.DirectX.DirectSound;
 using D = Microsoft.DirectX;
-using Coaster;
+using static RollinCoaster.Coaster;
 
 namespace RollinCoaster
 {
@@ -184,7 +184,7 @@ namespace RollinCoaster
 
     // checks which coaster surface the ball is on
     // also check if ball has hit a railing
-    public void CheckCoaster(Coaster.Coaster coaster, Counter counter)
+    public void CheckCoaster(Coaster coaster, Counter counter)
     {
       // Nearest positive railing distance seen; it is not written back to ride.
       float minRailingDist = float.MaxValue;
@@ -316,7 +316,7 @@ namespace RollinCoaster
 
 
     // places the ball at the position of the last known segment that started the coaster ride
-    public void PlaceBallAtLastSegment(Coaster.Coaster coaster, Camera camera, Counter counter)
+    public void PlaceBallAtLastSegment(Coaster coaster, Camera camera, Counter counter)
     {
       // Respawn at the last starting point, with a little more spin than at the coaster start.
       PlaceBallAtSegment(coaster.segments[ride.lastStartingPointVisitied], camera, 0.4f);
@@ -327,7 +327,7 @@ namespace RollinCoaster
 
 
     // places the ball at the position of the start of the coaster ride 
-    public void PlaceBallAtCoasterStart(Coaster.Coaster coaster, Camera camera, Counter counter)
+    public void PlaceBallAtCoasterStart(Coaster coaster, Camera camera, Counter counter)
     {
 
       PlaceBallAtSegment(coaster.segments[0], camera, 0.1f);
@@ -341,7 +341,7 @@ namespace RollinCoaster
 
 
     // makes sure the ball placed on the coaster track does not stick into it
-    public void PlaceBallAtSurface(Coaster.Coaster coaster, Counter counter)
+    public void PlaceBallAtSurface(Coaster coaster, Counter counter)
     {
       // CheckCoaster must run first so ride has fresh segment data for FindSegment.
       CheckCoaster(coaster, counter);
