@@ -380,6 +380,9 @@ namespace RollinCoaster {
             catch (Exception e) 
             {
                 MessageBox.Show("Unable to read setup. Default setup will be used.\n" + e.Message);
+                joystick.DefaultJoystickSetup();
+                mouse.DefaultMouseSetup();
+                KeyboardHandler.DefaultKeySetup();
                 return;
             }
 
