@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.DirectX.DirectInput;
 using RollinCoaster;
+using Xunit;
 
 /// <summary>
 /// Runs the game's own Main, as a player starts it, on the test thread, while a script plays it
@@ -24,7 +25,8 @@ class GameRun
 
     public readonly List<string> messageBoxes = new List<string>();
     public GameEngine engine;
-    IntPtr handle;
+    volatile bool isEnded;
+
 
     /// <summary>
     /// Starts the game with the arguments and runs the script; returns when the game has ended.
@@ -42,38 +44,40 @@ class GameRun
                 script(run);
             }
             catch (Exception e) { scriptError = e; }
-            finally { if (run.handle != IntPtr.Zero) run.Post(0x10, 0, 0); }    // WM_CLOSE
+            finally { run.Close(); }
         });
         System.Windows.Forms.Timer guard = new System.Windows.Forms.Timer { Interval = 100 };
         guard.Tick += (s, e) => run.CloseMessageBoxes();
         guard.Start();
         player.Start();
+        Exception gameError = null;
         try
         {
             typeof(GameEngine).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { args });
         }
-        finally
-        {
-            guard.Stop();
-            if (!player.Join(TimeSpan.FromSeconds(30))) player.Abort();
-        }
+        catch (TargetInvocationException e) { gameError = e.InnerException; }
+        run.isEnded = true;
+        guard.Stop();
+        if (!player.Join(TimeSpan.FromSeconds(30))) player.Abort();
+        if (gameError != null) throw new Exception("The game failed; message boxes: " + string.Join(" | ", run.messageBoxes), gameError);
+        if (player.IsAlive) throw new TimeoutException("The script did not finish after the game ended");
         if (scriptError != null) throw new Exception("Script failed; message boxes: " + string.Join(" | ", run.messageBoxes), scriptError);
         return run;
     }
 
-    // A game started in this process again begins its session anew, as a new process would.
+    // A game started in this process again begins anew, as a new process would: every static
+    // field of the game is cleared and set again by its type's initializer.
     static void ResetSession(bool isSetupKept)
     {
-        GameSetup.executablePath = Application.StartupPath;
+        foreach (Type type in typeof(GameEngine).Assembly.GetTypes())
+        {
+            if (type.ContainsGenericParameters) continue;
+            foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                if (!field.IsLiteral && !field.IsInitOnly) field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+            type.TypeInitializer?.Invoke(null, null);
+        }
         Directory.CreateDirectory(DataPath);
         if (!isSetupKept) WriteSetup(false);
-        GameMenu.isExit = false;
-        GameSetup.timesPlayedThisSession = 0;
-        GameSetup.isNoLoadWindowed = false;
-        GameSetup.isNoLoadScreenSize = false;
-        GameSetup.DEBUG = false;
-        GameSetup.isWindowed = true;
-        KeyboardHandler.keys = null;
         StandInGameControl.State = new JoystickState(0, 0, 0, 0, new byte[StandInGameControl.NumberButtons]);
     }
 
@@ -103,11 +107,14 @@ class GameRun
 
     bool FindEngine()
     {
-        if (Application.OpenForms.Count == 0) return false;
-        engine = Application.OpenForms[0] as GameEngine;
-        if (engine == null || !engine.IsHandleCreated) return false;
-        handle = engine.Handle;
-        return true;
+        foreach (Form form in Application.OpenForms.Cast())
+        {
+            GameEngine candidate = form as GameEngine;
+            if (candidate == null || candidate.IsDisposed || !candidate.IsHandleCreated) continue;
+            engine = candidate;
+            return true;
+        }
+        return false;
     }
 
     void CloseMessageBoxes()
@@ -121,11 +128,22 @@ class GameRun
         }
     }
 
+    /// <summary>
+    /// Closes the game window, as its close button does, unless the game has ended already.
+    /// </summary>
+    public void Close()
+    {
+        if (isEnded) return;
+        try { engine?.BeginInvoke((Action)engine.Close); }
+        catch (InvalidOperationException) { }
+    }
+
     public void WaitUntil(Func<bool> condition, double seconds, string what)
     {
         DateTime end = DateTime.Now.AddSeconds(seconds);
         while (!condition())
         {
+            if (isEnded) throw new InvalidOperationException("The game ended while waiting for " + what);
             if (DateTime.Now > end) throw new TimeoutException("Waited " + seconds + " s for " + what);
             Thread.Sleep(20);
         }
@@ -142,7 +160,7 @@ class GameRun
         float last = counter.timeSecs;
         int seen = 0;
         DateTime end = DateTime.Now.AddSeconds(60);
-        while (seen < count)
+        while (seen < count && !isEnded)
         {
             if (DateTime.Now > end) throw new TimeoutException("Waited for " + count + " frames");
             Thread.Sleep(1);
@@ -152,7 +170,8 @@ class GameRun
 
     void Post(int message, long wParam, long lParam)
     {
-        postMessage.Invoke(null, new object[] { handle, Enum.ToObject(msgType, message), (IntPtr)wParam, (IntPtr)lParam });
+        if (isEnded) return;
+        postMessage.Invoke(null, new object[] { engine.Handle, Enum.ToObject(msgType, message), (IntPtr)wParam, (IntPtr)lParam });
     }
 
     static readonly Dictionary<Key, Keys> virtualKeys = new Dictionary<Key, Keys>
@@ -188,6 +207,52 @@ class GameRun
     public void Type(string text)
     {
         foreach (char c in text) Tap(c == ' ' ? Key.Space : (Key)Enum.Parse(typeof(Key), char.IsDigit(c) ? "D" + c : c.ToString().ToUpper()));
+    }
+
+    /// <summary>
+    /// Skips the intro with a key, as a player does once the grading is over.
+    /// </summary>
+    public void SkipIntro()
+    {
+        Frames(3);
+        Tap(Key.Space);
+        WaitMenu(GameMenu.MenuType.PlayerSelect);
+        WaitUntil(() => !Field<bool>("isIntro"), 20, "the end of the intro");
+    }
+
+    public void WaitMenu(GameMenu.MenuType menu)
+    {
+        WaitUntil(() => GameMenu.currentMenu == menu, 30, "the menu " + menu);
+        Frames(2);
+    }
+
+    /// <summary>
+    /// Moves the menu cursor to the entry with the arrow keys and selects it with Return.
+    /// </summary>
+    public void Choose(int entry)
+    {
+        for (int i = 0; i < 40 && GameMenu.currentEntry != entry; i++)
+            Tap(GameMenu.currentEntry < entry ? Key.DownArrow : Key.UpArrow);
+        Assert.Equal(entry, GameMenu.currentEntry);
+        Tap(Key.Return);
+    }
+
+    /// <summary>
+    /// A profile as the game writes it, on the first level.
+    /// </summary>
+    public static void WriteProfile(string name, int totalGold)
+    {
+        PlayerData player = new PlayerData();
+        player.name = name;
+        player.totalGold = totalGold;
+        player.CheckCurrent(Level.LoadLevelsFromFile("leveldata_visland.lvl"));
+        player.SaveToFile(Path.Combine(DataPath, name + ".plr"));
+    }
+
+    public static void DeleteProfiles()
+    {
+        Directory.CreateDirectory(DataPath);
+        foreach (string file in Directory.GetFiles(DataPath, "*.plr")) File.Delete(file);
     }
 
     public void MouseMove(int x, int y) { Post(0x200, 0, y << 16 | x); }

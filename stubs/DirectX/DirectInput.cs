@@ -285,7 +285,10 @@ namespace Microsoft.DirectX.DirectInput
             window.MouseWheel += OnMouseWheel;
             form = window as Form;
             if (form != null) form.Deactivate += OnDeactivate;
+            window.Disposed += OnDisposed;
         }
+
+        void OnDisposed(object sender, EventArgs e) { Detach(); }
 
         public void Detach()
         {
@@ -295,6 +298,7 @@ namespace Microsoft.DirectX.DirectInput
             window.MouseUp -= OnMouseUp;
             window.MouseWheel -= OnMouseWheel;
             if (form != null) form.Deactivate -= OnDeactivate;
+            window.Disposed -= OnDisposed;
         }
 
         public MouseState TakeMouseState()
