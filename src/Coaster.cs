@@ -2623,6 +2623,7 @@ namespace RollinCoaster
 				int iClosest = 0;
 				int	jClosest = 0;
 				float distMin = float.MaxValue;
+				IntersectInformation cpiClosest = cpi;
 
 				// locate closest node in coaster.
 				for (int i = 0; i < nX - 1; i++)
@@ -2642,6 +2643,7 @@ namespace RollinCoaster
 
 							iClosest = i;
 							jClosest = j;
+							cpiClosest = cpi;
 
 							ride.triangleNum = 0;
 							isFlipped = true;
@@ -2661,6 +2663,7 @@ namespace RollinCoaster
 
 								iClosest = i;
 								jClosest = j;
+								cpiClosest = cpi;
 
 								ride.triangleNum = 1;
 								isFlipped = false;
@@ -2669,6 +2672,8 @@ namespace RollinCoaster
 					}
 				}
 
+				// U and V come from the closest hit, not from the last triangle tested.
+				cpi = cpiClosest;
 				int[] iix = new int[3];
 				int[] iiz = new int[3];
 

@@ -138,6 +138,11 @@ class GameRun
         catch (InvalidOperationException) { }
     }
 
+    /// <summary>
+    /// Runs the action on the game's thread, between two frames.
+    /// </summary>
+    public void OnGameThread(Action action) { engine.Invoke(action); }
+
     public void WaitUntil(Func<bool> condition, double seconds, string what)
     {
         DateTime end = DateTime.Now.AddSeconds(seconds);
@@ -238,13 +243,15 @@ class GameRun
     }
 
     /// <summary>
-    /// A profile as the game writes it, on the first level.
+    /// A profile as the game writes it, on the given level or else on the first one.
     /// </summary>
-    public static void WriteProfile(string name, int totalGold)
+    public static void WriteProfile(string name, int totalGold, int currentLevel = 0, params int[] levelsCompleted)
     {
         PlayerData player = new PlayerData();
         player.name = name;
         player.totalGold = totalGold;
+        player.currentLevelIndex = currentLevel;
+        player.levelsCompleted = levelsCompleted;
         player.CheckCurrent(Level.LoadLevelsFromFile("leveldata_visland.lvl"));
         player.SaveToFile(Path.Combine(DataPath, name + ".plr"));
     }

@@ -1,0 +1,145 @@
+using System.IO;
+using Microsoft.DirectX.DirectInput;
+using RollinCoaster;
+using Xunit;
+
+// J7, J8, J10-J12: starting, riding, pausing and ending a level.
+public class PlayTests
+{
+    // From the start to the first frames of the player's current level, past its start info and countdown.
+    static void StartLevel(GameRun game)
+    {
+        game.SkipIntro();
+        game.Choose(0);
+        game.WaitMenu(GameMenu.MenuType.Main);
+        game.Choose(0);
+        game.WaitUntil(() => game.Field<bool>("isLevelMode") && !game.Field<bool>("isMenuMode"), 60, "the level");
+        Counter counter = game.Field<Counter>("counter");
+        game.WaitUntil(() => counter.isStartInfo && GameRun.Field<TextObject>(counter, "textPressToContinue").textString == "Press any key or button to start", 30, "the start info");
+        game.Tap(Key.Space);
+        game.WaitUntil(() => !game.Field<Counter>("counter").isStartInfo && !game.Field<Counter>("counter").isStartCountdown, 20, "the countdown to end");
+    }
+
+    [Fact]
+    public void LevelStartsAndTheBallRollsAlongTheTrack()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("rider", 0);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            StartLevel(game);
+            PlayerBall ball = game.Field<PlayerBall>("ball");
+            int start = ball.ride.segmentNum;
+            game.KeyDown(Key.UpArrow);
+            game.WaitUntil(() => ball.ride.segmentNum >= start + 3, 60, "the ball to roll three segments");
+            game.KeyUp(Key.UpArrow);
+        });
+        Assert.Contains(1001, new PlayerData(Path.Combine(GameRun.DataPath, "rider.plr")).levelsTried);
+    }
+
+    // Puts the ball a few segments before the finish, as leaving the editor there does.
+    static void PlaceBallNearTheFinish(GameRun game)
+    {
+        game.OnGameThread(() =>
+        {
+            Coaster coaster = game.Field<Coaster>("coaster");
+            game.Field<PlayerBall>("ball").PlaceBallAtSegment(coaster.segments[coaster.nSegments - 3], game.Field<Camera>("camera"), 0);
+        });
+    }
+
+    // Presses a key on each result page until the after-level menu shows.
+    static void ToTheAfterLevelMenu(GameRun game)
+    {
+        for (int page = 0; page < 2; page++)
+        {
+            game.WaitUntil(() => FlyScreen.currentTitle == FlyScreen.Title.Done && FlyScreen.removeTextCounter < 0.001f, 60, "the end of page " + page);
+            game.Tap(Key.Space);
+        }
+        game.WaitMenu(GameMenu.MenuType.AfterLevelInGame);
+    }
+
+    [Fact]
+    public void FinishingALevelAddsCredsOnceAndContinueSavesTheProfile()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("winner", 0);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            StartLevel(game);
+            PlaceBallNearTheFinish(game);
+            game.KeyDown(Key.UpArrow);
+            game.WaitUntil(() => game.Field<bool>("isVictory"), 60, "the victory");
+            game.KeyUp(Key.UpArrow);
+            ToTheAfterLevelMenu(game);
+            PlayerData player = game.Field<PlayerData>("player");
+            int creds = player.totalGold;
+            Assert.True(creds >= 1);
+            game.Choose(0);             // continue
+            game.WaitUntil(() => game.Field<Level>("currentLevel").indexNum == 1002 && game.Field<bool>("isLevelMode"), 60, "the next level");
+            Assert.Equal(creds, player.totalGold);
+        });
+        PlayerData saved = new PlayerData(Path.Combine(GameRun.DataPath, "winner.plr"));
+        Assert.Contains(1001, saved.levelsCompleted);
+        Assert.True(saved.totalGold >= 1);
+        Assert.Contains(1002, saved.levelsTried);
+    }
+
+    [Fact]
+    public void FinishingWithoutTheStarsLosesAndOnlyRestartOrMenuRemain()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("loser", 3, 2001, 1001, 1002, 53970);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            StartLevel(game);
+            Assert.Equal(2001, game.Field<Level>("currentLevel").indexNum);
+            PlaceBallNearTheFinish(game);
+            game.KeyDown(Key.UpArrow);
+            game.WaitUntil(() => game.Field<bool>("isLostLevel"), 60, "the loss");
+            game.KeyUp(Key.UpArrow);
+            ToTheAfterLevelMenu(game);
+            Assert.True(GameMenu.isBlocked[0]);
+            game.Choose(3);             // return to menu
+            game.WaitMenu(GameMenu.MenuType.Main);
+        });
+        PlayerData saved = new PlayerData(Path.Combine(GameRun.DataPath, "loser.plr"));
+        Assert.Equal(3, saved.totalGold);
+        Assert.DoesNotContain(2001, saved.levelsCompleted);
+    }
+
+    [Fact]
+    public void EscapeOpensThePauseMenuAndReturnToLevelGoesOn()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("pause", 0);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            StartLevel(game);
+            game.Tap(Key.Escape);
+            game.WaitMenu(GameMenu.MenuType.InGame);
+            Assert.True(game.Field<bool>("isMenuMode"));
+            game.Choose(0);             // return to level
+            game.WaitUntil(() => !game.Field<bool>("isMenuMode"), 10, "the level again");
+            game.Tap(Key.Escape);
+            game.WaitMenu(GameMenu.MenuType.InGame);
+            game.Choose(2);             // return to menu
+            game.WaitUntil(() => game.Field<bool>("isMenuMode") && !game.Field<bool>("isLevelMode"), 30, "the menu scene");
+            game.WaitMenu(GameMenu.MenuType.Main);
+        });
+    }
+
+    [Fact]
+    public void ExitGameInThePauseMenuEndsTheGame()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("quit", 0);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            StartLevel(game);
+            game.Tap(Key.Escape);
+            game.WaitMenu(GameMenu.MenuType.InGame);
+            game.Choose(3);
+            game.WaitUntil(() => GameMenu.isExit, 10, "the game to end");
+        });
+    }
+}
