@@ -70,6 +70,9 @@ public class PlayTests
             game.KeyDown(Key.UpArrow);
             game.WaitUntil(() => game.Field<bool>("isVictory"), 60, "the victory");
             game.KeyUp(Key.UpArrow);
+            // a first ride sets the records: the new values are shown, not the missing old ones
+            Assert.StartsWith("New record highest RPM: ", FlyScreen.textRecordRPMmax.textString);
+            Assert.DoesNotContain("---", FlyScreen.textRecordRPMmax.textString);
             ToTheAfterLevelMenu(game);
             PlayerData player = game.Field<PlayerData>("player");
             int creds = player.totalGold;
