@@ -194,7 +194,7 @@ namespace Microsoft.DirectX.Direct3D
             this.renderWindow = renderWindow;
             PresentationParameters = presentationParameters[0];
             SetBackBufferToWindow();
-            renderWindow.Resize += OnWindowResize;
+            renderWindow.SizeChanged += OnWindowResize;
         }
 
         public event EventHandler DeviceReset;
@@ -243,7 +243,7 @@ namespace Microsoft.DirectX.Direct3D
         public void Dispose()
         {
             Disposed = true;
-            renderWindow.Resize -= OnWindowResize;
+            renderWindow.SizeChanged -= OnWindowResize;
         }
     }
 
