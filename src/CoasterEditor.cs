@@ -423,7 +423,7 @@ namespace RollinCoaster
 					DialogResult result = openFileDialog1.ShowDialog();
 					if ( result == DialogResult.OK && openFileDialog1.FileName != null && openFileDialog1.FileName != "" )
 					{
-						string[] stringArray = openFileDialog1.FileName.Split( '\\' );
+						string[] stringArray = openFileDialog1.FileName.Split( '\\', '/' );
 						string filename = stringArray[ stringArray.Length - 1 ];
 						// Only the file name is stored, under the "coaster/" prefix, so the
 						// texture must live in the coaster texture folder.
@@ -452,7 +452,7 @@ namespace RollinCoaster
 					DialogResult result = openFileDialog1.ShowDialog();
 					if ( result == DialogResult.OK && openFileDialog1.FileName != null && openFileDialog1.FileName != "" )
 					{
-						string[] stringArray = openFileDialog1.FileName.Split( '\\' );
+						string[] stringArray = openFileDialog1.FileName.Split( '\\', '/' );
 						string filename = stringArray[ stringArray.Length - 1 ];
 						coaster.segments[ currentSegment ].textureFilenames[1] = "coaster/" + filename;
 						coaster.segments[ currentSegment ].LoadTexture( device, true );
@@ -479,7 +479,7 @@ namespace RollinCoaster
 					DialogResult result = openFileDialog1.ShowDialog();
 					if ( result == DialogResult.OK && openFileDialog1.FileName != null && openFileDialog1.FileName != "" )
 					{
-						string[] stringArray = openFileDialog1.FileName.Split( '\\' );
+						string[] stringArray = openFileDialog1.FileName.Split( '\\', '/' );
 						string filename = stringArray[ stringArray.Length - 1 ];
 						coaster.segments[ currentSegment ].textureFilenames[2] = "coaster/" + filename;
 						coaster.segments[ currentSegment ].LoadTexture( device, true );
@@ -509,7 +509,7 @@ namespace RollinCoaster
 						DialogResult result = openFileDialog1.ShowDialog();
 						if ( result == DialogResult.OK && openFileDialog1.FileName != null && openFileDialog1.FileName != "" )
 						{
-							string[] stringArray = openFileDialog1.FileName.Split( '\\' );
+							string[] stringArray = openFileDialog1.FileName.Split( '\\', '/' );
 							string filename = stringArray[ stringArray.Length - 1 ];
 							coaster.railingsT[ currentSegment, 0 ].textureFilename = "coaster/" + filename;
 							coaster.railingsT[ currentSegment, 0 ].LoadTexture( device, true );
@@ -540,7 +540,7 @@ namespace RollinCoaster
 						DialogResult result = openFileDialog1.ShowDialog();
 						if ( result == DialogResult.OK && openFileDialog1.FileName != null && openFileDialog1.FileName != "" )
 						{
-							string[] stringArray = openFileDialog1.FileName.Split( '\\' );
+							string[] stringArray = openFileDialog1.FileName.Split( '\\', '/' );
 							string filename = stringArray[ stringArray.Length - 1 ];
 							coaster.railingsT[ currentSegment, 1 ].textureFilename = "coaster/" + filename;
 							coaster.railingsT[ currentSegment, 1 ].LoadTexture( device, true );

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -100,7 +101,12 @@ class GameRun
 
     public static T Field<T>(object owner, string name)
     {
-        return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(owner);
+        for (Type type = owner.GetType(); type != null; type = type.BaseType)
+        {
+            FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+            if (field != null) return (T)field.GetValue(owner);
+        }
+        throw new MissingFieldException(owner.GetType().Name, name);
     }
 
     public T Field<T>(string name) { return Field<T>(engine, name); }
@@ -121,7 +127,7 @@ class GameRun
     {
         foreach (Form form in new List<Form>(Application.OpenForms.Cast()))
         {
-            if (form is GameEngine) continue;
+            if (!form.GetType().Name.Contains("MessageBox")) continue;
             FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
             messageBoxes.Add(text != null ? (string)text.GetValue(form) : form.Text);
             form.Close();
@@ -262,6 +268,24 @@ class GameRun
         foreach (string file in Directory.GetFiles(DataPath, "*.plr")) File.Delete(file);
     }
 
+    /// <summary>
+    /// Waits for the game's open or save dialog, types the file name into it and presses its
+    /// Open or Save button.
+    /// </summary>
+    public void AnswerFileDialog(string path)
+    {
+        Form dialog = null;
+        WaitUntil(() => (dialog = Application.OpenForms.Cast().FirstOrDefault(f => f.GetType().Name == "DialogForm")) != null, 10, "a file dialog");
+        Thread.Sleep(200);
+        dialog.Invoke((Action)(() =>
+        {
+            // Mono's dialog form knows its FileDialog, which holds the name box and the button.
+            object fileDialog = Field<object>(dialog, "owner");
+            Field<ComboBox>(fileDialog, "fileNameComboBox").Text = path;
+            Field<Button>(fileDialog, "openSaveButton").PerformClick();
+        }));
+    }
+
     public void MouseMove(int x, int y) { Post(0x200, 0, y << 16 | x); }
     public void MouseDown(int x, int y) { Post(0x201, 1, y << 16 | x); }
     public void MouseUp(int x, int y) { Post(0x202, 0, y << 16 | x); }
@@ -272,5 +296,11 @@ static class FormCollectionExtensions
     public static IEnumerable<Form> Cast(this FormCollection forms)
     {
         foreach (Form form in forms) yield return form;
+    }
+
+    public static Form FirstOrDefault(this IEnumerable<Form> forms, Func<Form, bool> match)
+    {
+        foreach (Form form in forms) if (match(form)) return form;
+        return null;
     }
 }

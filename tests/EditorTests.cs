@@ -1,0 +1,132 @@
+using System.IO;
+using Microsoft.DirectX.DirectInput;
+using RollinCoaster;
+using Xunit;
+
+// J17: the coaster editor inside a running level.
+public class EditorTests
+{
+    static void ToggleEditor(GameRun game)
+    {
+        game.KeyDown(Key.RightShift);
+        game.Tap(Key.E);
+        game.KeyUp(Key.RightShift);
+        game.Frames(2);
+    }
+
+    static GameRun Play(System.Action<GameRun> script)
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("builder", 0);
+        return GameRun.Play(new[] { "windowed" }, script);
+    }
+
+    static void OpenEditor(GameRun game)
+    {
+        game.SkipIntro();
+        game.Choose(0);
+        game.WaitMenu(GameMenu.MenuType.Main);
+        game.Choose(0);
+        game.WaitUntil(() => game.Field<bool>("isLevelMode") && game.Field<Counter>("counter").isStartInfo, 60, "the level");
+        ToggleEditor(game);
+        Assert.True(game.Field<bool>("isEditorMode"));
+    }
+
+    [Fact]
+    public void EditorOpensInALevelSwitchesModesAndViewsAndLeavesTheBallOnTheSegment()
+    {
+        Play(game =>
+        {
+            OpenEditor(game);
+            CoasterEditor editor = game.Field<CoasterEditor>("editor");
+            Assert.Equal(CoasterEditor.EditorMode.Placement, editor.editorMode);
+            game.Tap(Key.D1);
+            Assert.Equal(CoasterEditor.EditorMode.Select, editor.editorMode);
+            game.Tap(Key.D9);
+            Assert.Equal(CoasterEditor.EditorMode.TextureEdit, editor.editorMode);
+            game.Tap(Key.F2);
+            Assert.Equal(CoasterEditor.ViewMode.top, editor.viewMode);
+            game.Tap(Key.F3);
+            Assert.Equal(CoasterEditor.ViewMode.free, editor.viewMode);
+            game.Tap(Key.F1);
+            Assert.Equal(CoasterEditor.ViewMode.along, editor.viewMode);
+
+            game.Tap(Key.D1);
+            game.Tap(Key.End);
+            Coaster coaster = game.Field<Coaster>("coaster");
+            Assert.Equal(coaster.nSegments - 1, editor.currentSegment);
+            ToggleEditor(game);
+            Assert.False(game.Field<bool>("isEditorMode"));
+            Assert.Equal(coaster.nSegments - 2, game.Field<PlayerBall>("ball").ride.segmentNum);
+        });
+    }
+
+    [Fact]
+    public void SegmentsAreAddedAndRemovedAndRailingsSwitched()
+    {
+        Play(game =>
+        {
+            OpenEditor(game);
+            CoasterEditor editor = game.Field<CoasterEditor>("editor");
+            int segments = game.Field<Coaster>("coaster").nSegments;
+            game.Tap(Key.End);
+            game.Tap(Key.Return);
+            Assert.Equal(segments + 1, game.Field<Coaster>("coaster").nSegments);
+            game.Tap(Key.Delete);
+            Assert.Equal(segments, game.Field<Coaster>("coaster").nSegments);
+
+            game.Tap(Key.Home);
+            Coaster coaster = game.Field<Coaster>("coaster");
+            bool left = coaster.railingsT[0, 1] != null, right = coaster.railingsT[0, 0] != null;
+            game.Tap(Key.NumPad2);
+            game.Tap(Key.NumPad1);
+            Assert.Equal(!left, coaster.railingsT[0, 1] != null);
+            Assert.Equal(!right, coaster.railingsT[0, 0] != null);
+        });
+    }
+
+    [Fact]
+    public void GeneratedCoasterIsSavedAndLoadedBackThroughTheFileDialogs()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "generated.coaster");
+        File.Delete(path);
+        Play(game =>
+        {
+            OpenEditor(game);
+            game.Tap(Key.D6);
+            Coaster before = game.Field<Coaster>("coaster");
+            game.Tap(Key.F7);
+            game.WaitUntil(() => game.Field<Coaster>("coaster") != before, 30, "the generated coaster");
+            game.KeyDown(Key.F5);
+            game.AnswerFileDialog(path);
+            game.WaitUntil(() => File.Exists(path), 10, "the saved file");
+            game.KeyUp(Key.F5);
+            game.Frames(2);
+            Coaster generated = game.Field<Coaster>("coaster");
+
+            game.KeyDown(Key.F6);
+            game.AnswerFileDialog(path);
+            game.WaitUntil(() => game.Field<Coaster>("coaster") != generated, 30, "the loaded coaster");
+            game.KeyUp(Key.F6);
+            Coaster loaded = game.Field<Coaster>("coaster");
+            Assert.Equal(generated.nSegments, loaded.nSegments);
+            for (int i = 0; i < loaded.nSegments; i++) Assert.Equal(generated.segments[i].pos, loaded.segments[i].pos);
+        });
+        File.Delete(path);
+    }
+
+    [Fact]
+    public void TextureDialogStoresTheChosenFileUnderCoaster()
+    {
+        Play(game =>
+        {
+            OpenEditor(game);
+            game.Tap(Key.D9);
+            CoasterEditor editor = game.Field<CoasterEditor>("editor");
+            game.KeyDown(Key.T);
+            game.AnswerFileDialog(Path.Combine(GameSetup.executablePath, "textures", "coaster", "metall2.jpg"));
+            game.WaitUntil(() => game.Field<Coaster>("coaster").segments[editor.currentSegment].textureFilenames[0] == "coaster/metall2.jpg", 10, "the texture name");
+            game.KeyUp(Key.T);
+        });
+    }
+}
