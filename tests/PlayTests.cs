@@ -145,4 +145,75 @@ public class PlayTests
             game.WaitUntil(() => GameMenu.isExit, 10, "the game to end");
         });
     }
+
+    [Fact]
+    public void CoursesAndLevelsAreBrowsedWithCredGatingAndTheChosenLevelStarts()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("traveller", 3, 1001, 1001, 1002, 53970);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            game.SkipIntro();
+            game.Choose(0);
+            game.WaitMenu(GameMenu.MenuType.Main);
+            game.Choose(2);
+            game.WaitMenu(GameMenu.MenuType.CoarseSelect);
+            Assert.Equal(new[] { "Laguna", "Highlands", "Crater" }, GameMenu.coarseNames);
+            Assert.Equal(new[] { false, false, true }, new[] { GameMenu.isBlocked[0], GameMenu.isBlocked[1], GameMenu.isBlocked[2] });
+            game.Choose(1);
+            game.WaitMenu(GameMenu.MenuType.LevelSelect);
+            Assert.Equal(new[] { 2001, 25200 }, new[] { GameMenu.availableLevels[0].indexNum, GameMenu.availableLevels[1].indexNum });
+            Assert.False(GameMenu.isBlocked[0]);
+            Assert.True(GameMenu.isBlocked[1]);
+            game.Tap(Key.DownArrow);    // past the blocked level to Back, and up again
+            game.Tap(Key.UpArrow);
+            game.WaitUntil(() => System.Array.Exists(GameMenu.txt, t => t.textString == "Creds needed to start: 3"), 10, "the hover text");
+            Assert.Equal(2001, game.Field<Level>("currentLevel").indexNum);
+            game.Choose(0);
+            game.WaitUntil(() => game.Field<bool>("isLevelMode") && !game.Field<bool>("isMenuMode"), 60, "the level");
+            Assert.Equal(2001, game.Field<Level>("currentLevel").indexNum);
+        });
+    }
+
+    [Fact]
+    public void ControllerAcceleratesBoostUsesEnergyAndTheBrakeStops()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("driver", 0);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            StartLevel(game);
+            PlayerBall ball = game.Field<PlayerBall>("ball");
+            byte[] buttons = new byte[StandInGameControl.NumberButtons];
+            buttons[3] = 0x80;          // the controller's accelerate button
+            StandInGameControl.State = new JoystickState(0, 0, 0, 0, buttons);
+            game.WaitUntil(() => ball.move.speed.Length() > 20, 30, "the controller to accelerate the ball");
+            StandInGameControl.State = new JoystickState(0, 0, 0, 0, new byte[StandInGameControl.NumberButtons]);
+
+            float energy = ball.rollinProp.energy;
+            game.KeyDown(Key.X);        // speed boost drains energy
+            game.Frames(20);
+            game.KeyUp(Key.X);
+            Assert.True(ball.rollinProp.energy < energy);
+
+            game.KeyDown(Key.Space);    // brake
+            game.WaitUntil(() => ball.move.speed.Length() < 5, 30, "the brake to stop the ball");
+            game.KeyUp(Key.Space);
+        });
+    }
+
+    [Fact]
+    public void EruptionLevelRaisesTheLavaAsTheRideGoesOn()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("escape", 6, 87804, 1001, 1002, 53970, 2001, 25200, 3001);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            StartLevel(game);
+            Assert.Equal(87804, game.Field<Level>("currentLevel").indexNum);
+            LavaMap lava = game.Field<LavaMap>("lava");
+            float start = lava.wantedLavaFraction;
+            game.WaitUntil(() => lava.wantedLavaFraction > start + 0.01f, 10, "the lava to rise");
+        });
+    }
 }
