@@ -216,4 +216,45 @@ public class PlayTests
             game.WaitUntil(() => lava.wantedLavaFraction > start + 0.01f, 10, "the lava to rise");
         });
     }
+
+    [Fact]
+    public void RacingBallShiftsGearsJumpsAndALostBallRespawnsOnTheTrack()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("racer", 12);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            game.SkipIntro();
+            game.Choose(0);
+            game.WaitMenu(GameMenu.MenuType.Main);
+            game.Choose(1);
+            game.WaitMenu(GameMenu.MenuType.BallSelect);
+            game.Choose(2);             // Racing, two gears
+            game.WaitMenu(GameMenu.MenuType.Main);
+            game.Choose(0);
+            game.WaitUntil(() => game.Field<bool>("isLevelMode") && !game.Field<bool>("isMenuMode"), 60, "the level");
+            Counter counter = game.Field<Counter>("counter");
+            game.WaitUntil(() => counter.isStartInfo && GameRun.Field<TextObject>(counter, "textPressToContinue").textString == "Press any key or button to start", 30, "the start info");
+            game.Tap(Key.Space);
+            game.WaitUntil(() => !counter.isStartInfo && !counter.isStartCountdown, 20, "the countdown to end");
+
+            PlayerBall ball = game.Field<PlayerBall>("ball");
+            game.Tap(Key.S);
+            Assert.Equal(1, ball.move.gear);
+            game.Tap(Key.S);
+            Assert.Equal(1, ball.move.gear);
+            game.Tap(Key.A);
+            Assert.Equal(0, ball.move.gear);
+            game.WaitUntil(() => ball.ride.isOnSurface, 10, "the ball on the track");
+            float ground = ball.move.position.Y;
+            game.KeyDown(Key.Z);
+            game.WaitUntil(() => ball.move.position.Y > ground + 1, 5, "the jump");
+            game.KeyUp(Key.Z);
+
+            // off the track, down on the ground: the ball is lost and comes back at a checkpoint
+            game.OnGameThread(() => ball.move.position = ball.move.position + new Microsoft.DirectX.Vector3(400, 0, 0));
+            game.WaitUntil(() => counter.isLosingBall, 20, "the ball to be lost");
+            game.WaitUntil(() => !counter.isLosingBall && ball.ride.isOnSurface, 30, "the respawn");
+        });
+    }
 }
