@@ -62,7 +62,7 @@ public class EditorTests
     }
 
     [Fact]
-    public void SegmentsAreAddedAndRemovedAndRailingsSwitched()
+    public void SegmentsAreAddedAndRemovedRailingsSwitchedAndTheCoasterSmoothed()
     {
         Play(game =>
         {
@@ -82,6 +82,12 @@ public class EditorTests
             game.Tap(Key.NumPad1);
             Assert.Equal(!left, coaster.railingsT[0, 1] != null);
             Assert.Equal(!right, coaster.railingsT[0, 0] != null);
+
+            object buffer = coaster.segments[0].vertexBuffer;
+            game.Tap(Key.D7);           // smooth mode: F7 recalculates the segments and their buffers
+            game.Tap(Key.F7);
+            Assert.Equal(CoasterEditor.EditorMode.SmoothCoaster, editor.editorMode);
+            Assert.NotSame(buffer, coaster.segments[0].vertexBuffer);
         });
     }
 
