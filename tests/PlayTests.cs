@@ -257,4 +257,44 @@ public class PlayTests
             game.WaitUntil(() => !counter.isLosingBall && ball.ride.isOnSurface, 30, "the respawn");
         });
     }
+
+    [Fact]
+    public void BallReachingAPickUpTakesItAndShowsItsMessage()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("collector", 0);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            StartLevel(game);
+            PowerUp[] powerUps = game.Field<PowerUp[]>("powerUps");
+            PowerUp target = System.Array.Find(powerUps, p => p.isAlive);
+            Counter counter = game.Field<Counter>("counter");
+            int messages = counter.pickUpArrayPointer;
+            PlayerBall ball = game.Field<PlayerBall>("ball");
+            game.OnGameThread(() =>
+            {
+                ball.move.lastPosition = target.position + new Microsoft.DirectX.Vector3(0, 0, -1);
+                ball.move.position = target.position;
+            });
+            game.WaitUntil(() => !target.isAlive, 10, "the pick-up");
+            Assert.NotEqual(messages, counter.pickUpArrayPointer);
+        });
+    }
+
+    [Fact]
+    public void CountdownLevelClockRunsDownFromItsStart()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("clock", 1, 1002, 1001);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            StartLevel(game);
+            Level level = game.Field<Level>("currentLevel");
+            Assert.True(level.isCountDown);
+            PlayerBall ball = game.Field<PlayerBall>("ball");
+            float time = ball.rollinProp.levelTime;
+            Assert.True(time <= level.timerStart && time > level.timerStart - 30);
+            game.WaitUntil(() => ball.rollinProp.levelTime < time - 0.5f, 10, "the clock to run down");
+        });
+    }
 }
