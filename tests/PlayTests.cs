@@ -297,4 +297,20 @@ public class PlayTests
             game.WaitUntil(() => ball.rollinProp.levelTime < time - 0.5f, 10, "the clock to run down");
         });
     }
+
+    [Fact]
+    public void LavaJumpLevelRaisesTheLavaAfterThirtySeconds()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("jumper", 4, 25200, 1001, 1002, 53970, 2001);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            StartLevel(game);
+            Assert.Equal(25200, game.Field<Level>("currentLevel").indexNum);
+            LavaMap lava = game.Field<LavaMap>("lava");
+            float start = lava.wantedLavaFraction;
+            game.WaitUntil(() => lava.lavaRaiseEventNr == 1, 60, "the first lava jump");
+            Assert.True(lava.wantedLavaFraction >= start + 0.1f);
+        });
+    }
 }
