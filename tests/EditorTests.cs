@@ -42,8 +42,19 @@ public class EditorTests
             Assert.Equal(CoasterEditor.EditorMode.Placement, editor.editorMode);
             game.Tap(Key.D1);
             Assert.Equal(CoasterEditor.EditorMode.Select, editor.editorMode);
-            game.Tap(Key.D9);
-            Assert.Equal(CoasterEditor.EditorMode.TextureEdit, editor.editorMode);
+            Key[] modeKeys = { Key.D1, Key.D2, Key.D3, Key.D4, Key.D5, Key.D6, Key.D7, Key.D8, Key.D9 };
+            for (int mode = 8; mode >= 0; mode--)
+            {
+                game.Tap(modeKeys[mode]);
+                Assert.Equal((CoasterEditor.EditorMode)mode, editor.editorMode);
+            }
+            game.Tap(Key.D5);           // move mode: the mouse shifts the whole coaster
+            Microsoft.DirectX.Vector3 start = game.Field<Coaster>("coaster").segments[0].pos;
+            game.MouseMove(100, 100);
+            game.Frames(2);
+            game.MouseMove(160, 100);
+            game.Frames(3);
+            Assert.NotEqual(start, game.Field<Coaster>("coaster").segments[0].pos);
             game.Tap(Key.F2);
             Assert.Equal(CoasterEditor.ViewMode.top, editor.viewMode);
             game.Tap(Key.F3);
