@@ -176,7 +176,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void ControllerAcceleratesBoostUsesEnergyAndTheBrakeStops()
+    public void ControllerAcceleratesBoostSlowMotionMouseAndTheBrakeWork()
     {
         GameRun.DeleteProfiles();
         GameRun.WriteProfile("driver", 0);
@@ -195,6 +195,17 @@ public class PlayTests
             game.Frames(20);
             game.KeyUp(Key.X);
             Assert.True(ball.rollinProp.energy < energy);
+
+            game.KeyDown(Key.C);        // slow motion
+            game.WaitUntil(() => game.Field<Counter>("counter").isTimeSlowDown, 10, "the slow motion");
+            game.KeyUp(Key.C);
+
+            MouseKeyboardHandler mouse = game.Field<MouseKeyboardHandler>("mouse");
+            int x = mouse.x;
+            game.MouseMove(100, 100);   // steering reads the mouse's sideways motion
+            game.Frames(2);
+            game.MouseMove(180, 100);
+            game.WaitUntil(() => mouse.x != x, 10, "the mouse motion");
 
             game.KeyDown(Key.Space);    // brake
             game.WaitUntil(() => ball.move.speed.Length() < 5, 30, "the brake to stop the ball");
