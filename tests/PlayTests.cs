@@ -196,6 +196,12 @@ public class PlayTests
             game.KeyUp(Key.X);
             Assert.True(ball.rollinProp.energy < energy);
 
+            Microsoft.DirectX.Vector3 spin = ball.move.angularVel;
+            game.KeyDown(Key.RightArrow);   // steering turns the ball's spin
+            game.Frames(10);
+            game.KeyUp(Key.RightArrow);
+            Assert.NotEqual(spin, ball.move.angularVel);
+
             game.KeyDown(Key.C);        // slow motion
             game.WaitUntil(() => game.Field<Counter>("counter").isTimeSlowDown, 10, "the slow motion");
             game.KeyUp(Key.C);
@@ -289,6 +295,7 @@ public class PlayTests
             });
             game.WaitUntil(() => !target.isAlive, 10, "the pick-up");
             Assert.NotEqual(messages, counter.pickUpArrayPointer);
+
         });
     }
 
