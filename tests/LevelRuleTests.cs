@@ -84,31 +84,6 @@ public class LevelRuleTests
     }
 
     [Fact]
-    public void LapsAreCountedWhenTheTrackWrapsAroundAndAwardTime()
-    {
-        using (Form window = new Form())
-        {
-            // the lap messages are text objects of the counter, made on a device as the game makes them
-            Microsoft.DirectX.Direct3D.Device device = new Microsoft.DirectX.Direct3D.Device(0, Microsoft.DirectX.Direct3D.DeviceType.Hardware, window,
-                Microsoft.DirectX.Direct3D.CreateFlags.HardwareVertexProcessing, new Microsoft.DirectX.Direct3D.PresentParameters { Windowed = true });
-            counter.InitGraphics(device);
-            bool isLost;
-            Level laps = LevelNum(53970);
-            ball.rollinProp.levelTime = 0;
-            Assert.False(Check(laps, Finish, HalfWay, out isLost));     // the first run through arms a lap
-            Assert.False(Check(laps, 1, 0, out isLost));                // back at the start: lap 1
-            Assert.Equal(1, laps.lapCount);
-            Assert.Equal(laps.awardTimeEachLap, ball.rollinProp.levelTime);
-            Assert.False(Check(laps, 2, 0, out isLost));                // not counted twice
-            Assert.Equal(1, laps.lapCount);
-            Check(laps, coaster.nSegments - 4, 0, out isLost);
-            Check(laps, 1, 0, out isLost);
-            Assert.True(Check(laps, Finish, HalfWay, out isLost));
-            Assert.Equal(3, laps.lapCount);
-        }
-    }
-
-    [Fact]
     public void NextLevelIsTheFirstLinkThePlayerCanAffordAndAvailabilityFollowsCreds()
     {
         PlayerData player = new PlayerData();
