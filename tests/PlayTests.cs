@@ -9,15 +9,25 @@ public class PlayTests
     // From the start to the first frames of the player's current level, past its start info and countdown.
     static void StartLevel(GameRun game)
     {
+        ToMainMenu(game);
+        PlayFromMainMenu(game);
+    }
+
+    static void ToMainMenu(GameRun game)
+    {
         game.SkipIntro();
         game.Choose(0);
         game.WaitMenu(GameMenu.MenuType.Main);
+    }
+
+    static void PlayFromMainMenu(GameRun game)
+    {
         game.Choose(0);
         game.WaitUntil(() => game.Field<bool>("isLevelMode") && !game.Field<bool>("isMenuMode"), 60, "the level");
         Counter counter = game.Field<Counter>("counter");
         game.WaitUntil(() => counter.isStartInfo && GameRun.Field<TextObject>(counter, "textPressToContinue").textString == "Press any key or button to start", 30, "the start info");
         game.Tap(Key.Space);
-        game.WaitUntil(() => !game.Field<Counter>("counter").isStartInfo && !game.Field<Counter>("counter").isStartCountdown, 20, "the countdown to end");
+        game.WaitUntil(() => !counter.isStartInfo && !counter.isStartCountdown, 20, "the countdown to end");
     }
 
     [Fact]
@@ -153,9 +163,7 @@ public class PlayTests
         GameRun.WriteProfile("traveller", 3, 1001, 1001, 1002, 53970);
         GameRun.Play(new[] { "windowed" }, game =>
         {
-            game.SkipIntro();
-            game.Choose(0);
-            game.WaitMenu(GameMenu.MenuType.Main);
+            ToMainMenu(game);
             game.Choose(2);
             game.WaitMenu(GameMenu.MenuType.CoarseSelect);
             Assert.Equal(new[] { "Laguna", "Highlands", "Crater" }, GameMenu.coarseNames);
@@ -241,19 +249,13 @@ public class PlayTests
         GameRun.WriteProfile("racer", 12);
         GameRun.Play(new[] { "windowed" }, game =>
         {
-            game.SkipIntro();
-            game.Choose(0);
-            game.WaitMenu(GameMenu.MenuType.Main);
+            ToMainMenu(game);
             game.Choose(1);
             game.WaitMenu(GameMenu.MenuType.BallSelect);
             game.Choose(2);             // Racing, two gears
             game.WaitMenu(GameMenu.MenuType.Main);
-            game.Choose(0);
-            game.WaitUntil(() => game.Field<bool>("isLevelMode") && !game.Field<bool>("isMenuMode"), 60, "the level");
+            PlayFromMainMenu(game);
             Counter counter = game.Field<Counter>("counter");
-            game.WaitUntil(() => counter.isStartInfo && GameRun.Field<TextObject>(counter, "textPressToContinue").textString == "Press any key or button to start", 30, "the start info");
-            game.Tap(Key.Space);
-            game.WaitUntil(() => !counter.isStartInfo && !counter.isStartCountdown, 20, "the countdown to end");
 
             PlayerBall ball = game.Field<PlayerBall>("ball");
             game.Tap(Key.S);
