@@ -50,11 +50,12 @@ public class PlayTests
     // Puts the ball a few segments before the finish, as leaving the editor there does.
     static void PlaceBallNearTheFinish(GameRun game)
     {
-        game.OnGameThread(() =>
-        {
-            Coaster coaster = game.Field<Coaster>("coaster");
-            game.Field<PlayerBall>("ball").PlaceBallAtSegment(coaster.segments[coaster.nSegments - 3], game.Field<Camera>("camera"), 0);
-        });
+        PlaceBallAtSegment(game, game.Field<Coaster>("coaster").nSegments - 3);
+    }
+
+    static void PlaceBallAtSegment(GameRun game, int segment)
+    {
+        game.OnGameThread(() => game.Field<PlayerBall>("ball").PlaceBallAtSegment(game.Field<Coaster>("coaster").segments[segment], game.Field<Camera>("camera"), 0));
     }
 
     // Presses a key on each result page until the after-level menu shows.
@@ -331,6 +332,91 @@ public class PlayTests
             float start = lava.wantedLavaFraction;
             game.WaitUntil(() => lava.lavaRaiseEventNr == 1, 60, "the first lava jump");
             Assert.True(lava.wantedLavaFraction >= start + 0.1f);
+        });
+    }
+
+    [Fact]
+    public void BallFallingOffTheTrackIntoTheSeaSplashesAndRollsInWater()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("swimmer", 1, 1002, 1001);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            StartLevel(game);
+            Coaster coaster = game.Field<Coaster>("coaster");
+            GroundMap ground = game.Field<GroundMap>("groundMap");
+            PlayerBall ball = game.Field<PlayerBall>("ball");
+            // this level's track ends skimming the sea: push the ball off its side there
+            int overSea = System.Array.FindIndex(coaster.segments, s => s.pos.Y < GameSetup.waterHeight + 20 && ground.Height(s.pos.X + 400, s.pos.Z) < GameSetup.waterHeight);
+            Assert.True(overSea > 0);
+            PlaceBallAtSegment(game, overSea);
+            game.OnGameThread(() => ball.move.position = ball.move.position + new Microsoft.DirectX.Vector3(400, 0, 0));
+            game.WaitUntil(() => ball.move.isInWater, 20, "the ball in the water");
+            game.WaitUntil(() => SoundHandler.IsPlaying(SoundHandler.SoundType.rollingInWater) || SoundHandler.IsPlaying(SoundHandler.SoundType.underwaterAmbient), 10, "the water sounds");
+        });
+    }
+
+    [Fact]
+    public void LapsLevelCountsEachRoundGivesTimeRunsTheClockOnAndWinsAfterTheLastLap()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("lapper", 2, 53970, 1001, 1002);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            StartLevel(game);
+            Level level = game.Field<Level>("currentLevel");
+            Assert.Equal(3, level.laps);
+            Coaster coaster = game.Field<Coaster>("coaster");
+            PlayerBall ball = game.Field<PlayerBall>("ball");
+            Counter counter = game.Field<Counter>("counter");
+            for (int lap = 1; lap <= 2; lap++)
+            {
+                // the ring's last segments lead on to its first: crossing there counts a lap
+                PlaceBallNearTheFinish(game);
+                float time = ball.rollinProp.levelTime;
+                int messages = counter.pickUpArrayPointer;
+                game.KeyDown(Key.UpArrow);
+                game.WaitUntil(() => level.lapCount == lap, 30, "lap " + lap);
+                game.KeyUp(Key.UpArrow);
+                Assert.False(game.Field<bool>("isVictory"));
+                Assert.True(ball.rollinProp.levelTime >= time + level.awardTimeEachLap);
+                Assert.NotEqual(messages, counter.pickUpArrayPointer);
+            }
+            // this level's day clock runs on by an hour a lap, past the one hour other levels get
+            game.WaitUntil(() => game.Field<float>("levelTimeHour") > level.timeHour + level.timeMinute / 60f + 2, 5, "the clock past two hours");
+            PlaceBallNearTheFinish(game);
+            game.KeyDown(Key.UpArrow);
+            game.WaitUntil(() => game.Field<bool>("isVictory"), 30, "the victory");
+            game.KeyUp(Key.UpArrow);
+            Assert.Equal(3, level.lapCount);
+        });
+    }
+
+    [Fact]
+    public void LavaPowerUpsWarmerAndColderRaiseAndLowerTheLava()
+    {
+        GameRun.DeleteProfiles();
+        GameRun.WriteProfile("stoker", 4, 25200, 1001, 1002, 53970, 2001);
+        GameRun.Play(new[] { "windowed" }, game =>
+        {
+            StartLevel(game);
+            PowerUp[] powerUps = game.Field<PowerUp[]>("powerUps");
+            LavaMap lava = game.Field<LavaMap>("lava");
+            PlayerBall ball = game.Field<PlayerBall>("ball");
+            foreach (string name in new[] { "WARMER", "COLDER" })
+            {
+                PowerUp target = System.Array.Find(powerUps, p => p.isAlive && p.name == name);
+                Assert.NotNull(target);
+                float fraction = lava.lavaFraction;
+                game.OnGameThread(() =>
+                {
+                    ball.move.lastPosition = target.position + new Microsoft.DirectX.Vector3(0, 0, -1);
+                    ball.move.position = target.position;
+                });
+                game.WaitUntil(() => !target.isAlive, 10, name);
+                if (name == "WARMER") Assert.True(lava.wantedLavaFraction > fraction);
+                else Assert.True(lava.wantedLavaFraction < fraction);
+            }
         });
     }
 }
