@@ -24,8 +24,13 @@ public class PlayTests
     {
         game.Choose(0);
         game.WaitUntil(() => game.Field<bool>("isLevelMode") && !game.Field<bool>("isMenuMode"), 60, "the level");
+        PlayFromStartInfo(game);
+    }
+
+    static void PlayFromStartInfo(GameRun game)
+    {
         Counter counter = game.Field<Counter>("counter");
-        game.WaitUntil(() => counter.isStartInfo && GameRun.Field<TextObject>(counter, "textPressToContinue").textString == "Press any key or button to start", 30, "the start info");
+        game.WaitUntil(() => counter.isStartInfo && GameRun.Field<bool>(counter, "isInfoStartTextsDisplayed") && GameRun.Field<TextObject>(counter, "textPressToContinue").textString == "Press any key or button to start", 30, "the start info");
         game.Tap(Key.Space);
         game.WaitUntil(() => !counter.isStartInfo && !counter.isStartCountdown, 20, "the countdown to end");
     }
@@ -43,6 +48,10 @@ public class PlayTests
             game.KeyDown(Key.UpArrow);
             game.WaitUntil(() => ball.ride.segmentNum >= start + 3, 60, "the ball to roll three segments");
             game.KeyUp(Key.UpArrow);
+            // the HUD shows the spin and the energy
+            Counter counter = game.Field<Counter>("counter");
+            game.WaitUntil(() => GameRun.Field<TextObject>(counter, "textRpm1").textString != "0", 5, "the RPM on the HUD");
+            Assert.Equal(ball.rollinProp.energy.ToString("N0"), GameRun.Field<TextObject>(counter, "textEnergy1").textString);
         });
         Assert.Contains(1001, new PlayerData(Path.Combine(GameRun.DataPath, "rider.plr")).levelsTried);
     }
@@ -61,11 +70,12 @@ public class PlayTests
     // Presses a key on each result page until the after-level menu shows.
     static void ToTheAfterLevelMenu(GameRun game)
     {
-        for (int page = 0; page < 2; page++)
+        foreach (FlyScreen.ScreenType page in new[] { FlyScreen.ScreenType.Score, FlyScreen.ScreenType.RecordTime })
         {
-            game.WaitUntil(() => FlyScreen.currentTitle == FlyScreen.Title.Done && FlyScreen.removeTextCounter < 0.001f, 60, "the end of page " + page);
+            game.WaitUntil(() => FlyScreen.screenType == page && FlyScreen.currentTitle == FlyScreen.Title.Done && FlyScreen.removeTextCounter < 0.001f, 60, "the end of the " + page + " page");
             game.Tap(Key.Space);
         }
+        game.WaitUntil(() => GameMenu.isAfterLevelMenu, 60, "the after-level menu");
         game.WaitMenu(GameMenu.MenuType.AfterLevelInGame);
     }
 
@@ -99,10 +109,10 @@ public class PlayTests
     }
 
     [Fact]
-    public void FinishingWithoutTheStarsLosesAndOnlyRestartOrMenuRemain()
+    public void FinishingWithoutTheStarsLosesAndTheAfterLevelMenuChangesBallRestartsAndReturns()
     {
         GameRun.DeleteProfiles();
-        GameRun.WriteProfile("loser", 3, 2001, 1001, 1002, 53970);
+        GameRun.WriteProfile("loser", 7, 2001, 1001, 1002, 53970);
         GameRun.Play(new[] { "windowed" }, game =>
         {
             StartLevel(game);
@@ -113,16 +123,29 @@ public class PlayTests
             game.KeyUp(Key.UpArrow);
             ToTheAfterLevelMenu(game);
             Assert.True(GameMenu.isBlocked[0]);
+            game.Choose(2);             // select ball, and back to this menu
+            game.WaitMenu(GameMenu.MenuType.BallSelect);
+            game.Choose(1);
+            game.WaitMenu(GameMenu.MenuType.AfterLevelInGame);
+            Assert.Equal(1, game.Field<PlayerBall>("ball").ballType);
+            game.Choose(1);             // restart: the level again, then lost again
+            game.WaitUntil(() => !game.Field<bool>("isLostLevel") && !game.Field<bool>("isMenuMode"), 60, "the restart");
+            PlayFromStartInfo(game);
+            PlaceBallNearTheFinish(game);
+            game.KeyDown(Key.UpArrow);
+            game.WaitUntil(() => game.Field<bool>("isLostLevel"), 60, "the loss");
+            game.KeyUp(Key.UpArrow);
+            ToTheAfterLevelMenu(game);
             game.Choose(3);             // return to menu
             game.WaitMenu(GameMenu.MenuType.Main);
         });
         PlayerData saved = new PlayerData(Path.Combine(GameRun.DataPath, "loser.plr"));
-        Assert.Equal(3, saved.totalGold);
+        Assert.Equal(7, saved.totalGold);
         Assert.DoesNotContain(2001, saved.levelsCompleted);
     }
 
     [Fact]
-    public void EscapeOpensThePauseMenuAndReturnToLevelGoesOn()
+    public void EscapeOpensThePauseMenuWithLevelOptionsAndMenu()
     {
         GameRun.DeleteProfiles();
         GameRun.WriteProfile("pause", 0);
@@ -135,6 +158,10 @@ public class PlayTests
             game.Choose(0);             // return to level
             game.WaitUntil(() => !game.Field<bool>("isMenuMode"), 10, "the level again");
             game.Tap(Key.Escape);
+            game.WaitMenu(GameMenu.MenuType.InGame);
+            game.Choose(1);             // options, and back to the pause menu
+            game.WaitMenu(GameMenu.MenuType.Setup);
+            game.Choose(4);
             game.WaitMenu(GameMenu.MenuType.InGame);
             game.Choose(2);             // return to menu
             game.WaitUntil(() => game.Field<bool>("isMenuMode") && !game.Field<bool>("isLevelMode"), 30, "the menu scene");
@@ -279,30 +306,6 @@ public class PlayTests
     }
 
     [Fact]
-    public void BallReachingAPickUpTakesItAndShowsItsMessage()
-    {
-        GameRun.DeleteProfiles();
-        GameRun.WriteProfile("collector", 0);
-        GameRun.Play(new[] { "windowed" }, game =>
-        {
-            StartLevel(game);
-            PowerUp[] powerUps = game.Field<PowerUp[]>("powerUps");
-            PowerUp target = System.Array.Find(powerUps, p => p.isAlive);
-            Counter counter = game.Field<Counter>("counter");
-            int messages = counter.pickUpArrayPointer;
-            PlayerBall ball = game.Field<PlayerBall>("ball");
-            game.OnGameThread(() =>
-            {
-                ball.move.lastPosition = target.position + new Microsoft.DirectX.Vector3(0, 0, -1);
-                ball.move.position = target.position;
-            });
-            game.WaitUntil(() => !target.isAlive, 10, "the pick-up");
-            Assert.NotEqual(messages, counter.pickUpArrayPointer);
-
-        });
-    }
-
-    [Fact]
     public void CountdownLevelClockRunsDownFromItsStart()
     {
         GameRun.DeleteProfiles();
@@ -381,6 +384,7 @@ public class PlayTests
                 Assert.False(game.Field<bool>("isVictory"));
                 Assert.True(ball.rollinProp.levelTime >= time + level.awardTimeEachLap);
                 Assert.NotEqual(messages, counter.pickUpArrayPointer);
+                game.WaitUntil(() => GameRun.Field<TextObject>(counter, "textLaps1").textString == (lap + 1).ToString(), 5, "the lap on the HUD");
             }
             // this level's day clock runs on by an hour a lap, past the one hour other levels get
             game.WaitUntil(() => game.Field<float>("levelTimeHour") > level.timeHour + level.timeMinute / 60f + 2, 5, "the clock past two hours");
@@ -393,7 +397,7 @@ public class PlayTests
     }
 
     [Fact]
-    public void LavaPowerUpsWarmerAndColderRaiseAndLowerTheLava()
+    public void BallReachingAPickUpTakesItShowsItsMessageAndWarmerAndColderMoveTheLava()
     {
         GameRun.DeleteProfiles();
         GameRun.WriteProfile("stoker", 4, 25200, 1001, 1002, 53970, 2001);
@@ -403,17 +407,21 @@ public class PlayTests
             PowerUp[] powerUps = game.Field<PowerUp[]>("powerUps");
             LavaMap lava = game.Field<LavaMap>("lava");
             PlayerBall ball = game.Field<PlayerBall>("ball");
+            Counter counter = game.Field<Counter>("counter");
             foreach (string name in new[] { "WARMER", "COLDER" })
             {
+                // this level draws only the lava power-ups
                 PowerUp target = System.Array.Find(powerUps, p => p.isAlive && p.name == name);
                 Assert.NotNull(target);
                 float fraction = lava.lavaFraction;
+                int messages = counter.pickUpArrayPointer;
                 game.OnGameThread(() =>
                 {
                     ball.move.lastPosition = target.position + new Microsoft.DirectX.Vector3(0, 0, -1);
                     ball.move.position = target.position;
                 });
                 game.WaitUntil(() => !target.isAlive, 10, name);
+                Assert.NotEqual(messages, counter.pickUpArrayPointer);
                 if (name == "WARMER") Assert.True(lava.wantedLavaFraction > fraction);
                 else Assert.True(lava.wantedLavaFraction < fraction);
             }
