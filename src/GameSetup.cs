@@ -380,6 +380,7 @@ namespace RollinCoaster {
             catch (Exception e) 
             {
                 MessageBox.Show("Unable to read setup. Default setup will be used.\n" + e.Message);
+                isLoadSetup = false;
                 joystick.DefaultJoystickSetup();
                 mouse.DefaultMouseSetup();
                 KeyboardHandler.DefaultKeySetup();

@@ -252,6 +252,10 @@ public class PlayTests
             game.KeyDown(Key.Space);    // brake
             game.WaitUntil(() => ball.move.speed.Length() < 5, 30, "the brake to stop the ball");
             game.KeyUp(Key.Space);
+
+            game.MouseDown(180, 100);   // the mouse's first button accelerates
+            game.WaitUntil(() => ball.move.speed.Length() > 20, 30, "the mouse button to accelerate the ball");
+            game.MouseUp(180, 100);
         });
     }
 

@@ -26,6 +26,10 @@ public class StartTests
 
         Assert.Equal(new[] { "Unable to read setup. Default setup will be used.\nCould not find file \"" + GameSetup.setupFilename + "\"" }, run.messageBoxes);
         Assert.False(GameSetup.isAutoDetectPerformance);
+        // the default mouse buttons are written: accelerate, speed boost and brake
+        MouseKeyboardHandler mouse = new MouseKeyboardHandler();
+        GameSetup.LoadSetup(GameSetup.setupFilename, new JoystickHandler(), mouse);
+        Assert.Equal(new[] { MouseKeyboardHandler.Action.Accelerate, MouseKeyboardHandler.Action.SpeedBoost, MouseKeyboardHandler.Action.Break }, mouse.buttonActionMap);
     }
 
     [Fact]
