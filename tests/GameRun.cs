@@ -94,7 +94,7 @@ class GameRun
         JoystickHandler joystick = new JoystickHandler();
         MouseKeyboardHandler mouse = new MouseKeyboardHandler();
         joystick.DefaultJoystickSetup();
-        mouse.nButtons = 3;     // as the game's mouse has once created
+        mouse.nButtons = 3;     // the button count the game's mouse has once created
         mouse.DefaultMouseSetup();
         KeyboardHandler.DefaultKeySetup();
         GameSetup.SaveSetup(GameSetup.setupFilename, joystick, mouse);

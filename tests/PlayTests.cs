@@ -45,15 +45,21 @@ public class PlayTests
             StartLevel(game);
             PlayerBall ball = game.Field<PlayerBall>("ball");
             int start = ball.ride.segmentNum;
-            game.KeyDown(Key.UpArrow);
-            game.WaitUntil(() => ball.ride.segmentNum >= start + 3, 60, "the ball to roll three segments");
-            game.KeyUp(Key.UpArrow);
+            RollUntil(game, () => ball.ride.segmentNum >= start + 3, 60, "the ball to roll three segments");
             // the HUD shows the spin and the energy
             Counter counter = game.Field<Counter>("counter");
             game.WaitUntil(() => GameRun.Field<TextObject>(counter, "textRpm1").textString != "0", 5, "the RPM on the HUD");
             Assert.Equal(ball.rollinProp.energy.ToString("N0"), GameRun.Field<TextObject>(counter, "textEnergy1").textString);
         });
         Assert.Contains(1001, new PlayerData(Path.Combine(GameRun.DataPath, "rider.plr")).levelsTried);
+    }
+
+    // Holds the forward key until the condition holds.
+    static void RollUntil(GameRun game, System.Func<bool> condition, double seconds, string what)
+    {
+        game.KeyDown(Key.UpArrow);
+        game.WaitUntil(condition, seconds, what);
+        game.KeyUp(Key.UpArrow);
     }
 
     // Puts the ball a few segments before the finish, as leaving the editor there does.
@@ -88,9 +94,7 @@ public class PlayTests
         {
             StartLevel(game);
             PlaceBallNearTheFinish(game);
-            game.KeyDown(Key.UpArrow);
-            game.WaitUntil(() => game.Field<bool>("isVictory"), 60, "the victory");
-            game.KeyUp(Key.UpArrow);
+            RollUntil(game, () => game.Field<bool>("isVictory"), 60, "the victory");
             // a first ride sets the records: the new values are shown, not the missing old ones
             Assert.StartsWith("New record highest RPM: ", FlyScreen.textRecordRPMmax.textString);
             Assert.DoesNotContain("---", FlyScreen.textRecordRPMmax.textString);
@@ -118,9 +122,7 @@ public class PlayTests
             StartLevel(game);
             Assert.Equal(2001, game.Field<Level>("currentLevel").indexNum);
             PlaceBallNearTheFinish(game);
-            game.KeyDown(Key.UpArrow);
-            game.WaitUntil(() => game.Field<bool>("isLostLevel"), 60, "the loss");
-            game.KeyUp(Key.UpArrow);
+            RollUntil(game, () => game.Field<bool>("isLostLevel"), 60, "the loss");
             ToTheAfterLevelMenu(game);
             Assert.True(GameMenu.isBlocked[0]);
             game.Choose(2);             // select ball, and back to this menu
@@ -132,9 +134,7 @@ public class PlayTests
             game.WaitUntil(() => !game.Field<bool>("isLostLevel") && !game.Field<bool>("isMenuMode"), 60, "the restart");
             PlayFromStartInfo(game);
             PlaceBallNearTheFinish(game);
-            game.KeyDown(Key.UpArrow);
-            game.WaitUntil(() => game.Field<bool>("isLostLevel"), 60, "the loss");
-            game.KeyUp(Key.UpArrow);
+            RollUntil(game, () => game.Field<bool>("isLostLevel"), 60, "the loss");
             ToTheAfterLevelMenu(game);
             game.Choose(3);             // return to menu
             game.WaitMenu(GameMenu.MenuType.Main);
@@ -382,9 +382,7 @@ public class PlayTests
                 PlaceBallNearTheFinish(game);
                 float time = ball.rollinProp.levelTime;
                 int messages = counter.pickUpArrayPointer;
-                game.KeyDown(Key.UpArrow);
-                game.WaitUntil(() => level.lapCount == lap, 30, "lap " + lap);
-                game.KeyUp(Key.UpArrow);
+                RollUntil(game, () => level.lapCount == lap, 30, "lap " + lap);
                 Assert.False(game.Field<bool>("isVictory"));
                 Assert.True(ball.rollinProp.levelTime >= time + level.awardTimeEachLap);
                 Assert.NotEqual(messages, counter.pickUpArrayPointer);
@@ -393,9 +391,7 @@ public class PlayTests
             // this level's day clock runs on by an hour a lap, past the one hour other levels get
             game.WaitUntil(() => game.Field<float>("levelTimeHour") > level.timeHour + level.timeMinute / 60f + 2, 5, "the clock past two hours");
             PlaceBallNearTheFinish(game);
-            game.KeyDown(Key.UpArrow);
-            game.WaitUntil(() => game.Field<bool>("isVictory"), 30, "the victory");
-            game.KeyUp(Key.UpArrow);
+            RollUntil(game, () => game.Field<bool>("isVictory"), 30, "the victory");
             Assert.Equal(3, level.lapCount);
         });
     }
