@@ -124,10 +124,16 @@ public class EditorTests
             game.KeyDown(Key.F6);
             game.AnswerFileDialog(path);
             game.WaitUntil(() => game.Field<Coaster>("coaster") != generated, 30, "the loaded coaster");
-            game.KeyUp(Key.F6);
+            // F6 was let go while the dialog had the input, so the game window got no release.
             Coaster loaded = game.Field<Coaster>("coaster");
             Assert.Equal(generated.nSegments, loaded.nSegments);
             for (int i = 0; i < loaded.nSegments; i++) Assert.Equal(generated.segments[i].pos, loaded.segments[i].pos);
+
+            game.Frames(2);         // pressed again, F6 opens the dialog again
+            game.KeyDown(Key.F6);
+            game.AnswerFileDialog(path);
+            game.WaitUntil(() => game.Field<Coaster>("coaster") != loaded, 30, "the coaster loaded again");
+            game.KeyUp(Key.F6);
         });
         File.Delete(path);
     }

@@ -268,7 +268,6 @@ namespace Microsoft.DirectX.DirectInput
         };
 
         readonly Control window;
-        readonly Form form;
         public readonly bool[] Pressed = new bool[256];
         readonly byte[] buttons = new byte[3];
         Point lastPosition;
@@ -283,8 +282,7 @@ namespace Microsoft.DirectX.DirectInput
             window.MouseDown += OnMouseDown;
             window.MouseUp += OnMouseUp;
             window.MouseWheel += OnMouseWheel;
-            form = window as Form;
-            if (form != null) form.Deactivate += OnDeactivate;
+            window.LostFocus += OnLostFocus;
             window.Disposed += OnDisposed;
         }
 
@@ -297,7 +295,7 @@ namespace Microsoft.DirectX.DirectInput
             window.MouseDown -= OnMouseDown;
             window.MouseUp -= OnMouseUp;
             window.MouseWheel -= OnMouseWheel;
-            if (form != null) form.Deactivate -= OnDeactivate;
+            window.LostFocus -= OnLostFocus;
             window.Disposed -= OnDisposed;
         }
 
@@ -308,8 +306,9 @@ namespace Microsoft.DirectX.DirectInput
             return state;
         }
 
-        // Foreground access: a window that loses the focus holds no keys.
-        void OnDeactivate(object sender, EventArgs e) { Array.Clear(Pressed, 0, Pressed.Length); Array.Clear(buttons, 0, buttons.Length); }
+        // Foreground access: a window that loses the focus (to another program or to a dialog of its
+        // own, which Mono opens without deactivating the window) holds no keys.
+        void OnLostFocus(object sender, EventArgs e) { Array.Clear(Pressed, 0, Pressed.Length); Array.Clear(buttons, 0, buttons.Length); }
 
         void OnMouseMove(object sender, MouseEventArgs e)
         {
