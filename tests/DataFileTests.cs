@@ -67,6 +67,29 @@ public class DataFileTests
     }
 
     [Fact]
+    public void EveryLevelsTrackKeepsItsPartsThatAreNotNeighboursApart()
+    {
+        float ball = 2 * new PlayerBall().rollinProp.radius;
+        foreach (Level level in Level.LoadLevelsFromFile("leveldata_visland.lvl"))
+        {
+            Coaster coaster = new Coaster();
+            Assert.True(coaster.LoadFromFile(Path.Combine(CoasterFolder, level.coasterFilename)));
+            int n = coaster.nSegments - 1;      // the last point only ends the track
+            bool isRing = (coaster.segments[0].pos - coaster.segments[n].pos).Length() < 1;
+            for (int i = 0; i < n; i++)
+                for (int j = i + 4; j < n; j++)
+                {
+                    if (isRing && i + n - j < 4) continue;  // neighbours across the seam of a ring
+                    float allowed = System.Math.Max(coaster.segments[i].B, coaster.segments[j].B) + ball, closest = float.MaxValue;
+                    foreach (Vector3 a in coaster.segments[i].vertPos)
+                        foreach (Vector3 b in coaster.segments[j].vertPos)
+                            closest = System.Math.Min(closest, (a - b).Length());
+                    Assert.True(closest >= allowed, level.coasterFilename + ": segments " + i + " and " + j + " come " + closest + " apart");
+                }
+        }
+    }
+
+    [Fact]
     public void ProfileRoundTripKeepsProgressAndRecords()
     {
         PlayerData player = new PlayerData();
