@@ -256,16 +256,15 @@ namespace RollinCoaster
 			}
 
 			int nn = nSegments - 2;
-			pa = segments[nn].vertPos[0, 0];
+			pa = segments[nn].vertPos[0, segments[nn].nZ - 1];
 			wpos.X = (level.worldPos.X - l0.worldPos.X)/255 * GameSetup.worldXSize * GameSetup.worldMapSizeFactor;
 			wpos.Z = (level.worldPos.Z - l0.worldPos.Z)/255 * GameSetup.worldZSize * GameSetup.worldMapSizeFactor;
 			wpos.Y = 0;
 
 			n = segments[nn].vertNorm[segments[nn].nSurf / 2, 0];
 			tex.X = 0.0f;
-			// Unlike FillVertexBuffer, the closing pair reuses the start column of segment nn and
-			// V = nn/10. The final pair therefore repeats the previous one.
-			tex.Y = nn / 10.0f;
+			// As in FillVertexBuffer, the closing pair is the far end (nZ-1) of segment nn.
+			tex.Y = (nn + 1) / 10.0f;
 			vertices[k].position = pa+wpos;
 			vertices[k].normal = n;
 			vertices[k].tex0 = tex;
@@ -273,13 +272,13 @@ namespace RollinCoaster
 			k++;
 			AABB.CheckForMaxMin(pa+wpos);
 
-			pa = segments[nn].vertPos[segments[nn].nSurf, 0];
+			pa = segments[nn].vertPos[segments[nn].nSurf, segments[nn].nZ - 1];
 			wpos.X = (level.worldPos.X - l0.worldPos.X)/255 * GameSetup.worldXSize * GameSetup.worldMapSizeFactor;
 			wpos.Z = (level.worldPos.Z - l0.worldPos.Z)/255 * GameSetup.worldZSize * GameSetup.worldMapSizeFactor;
 			wpos.Y = 0;
 			n = segments[nn].vertNorm[segments[nn].nSurf / 2, 0];
 			tex.X = 1.0f;
-			tex.Y = nn / 10.0f;
+			tex.Y = (nn + 1) / 10.0f;
 
 			vertices[k].position = pa+wpos;
 			vertices[k].normal = n;
@@ -374,9 +373,7 @@ namespace RollinCoaster
 				segments[i].Dispose();
 			}
 
-			// This loop bound is the railing mode, not the segment count. Only that many rows of
-			// railingsT are disposed.
-			for (int i = 0; i < nRailings; i++)
+			for (int i = 0; i < nSegments - 1; i++)
 			{
 				if (railingsT[i, 0] != null) railingsT[i, 0].Dispose();
 				if (railingsT[i, 1] != null) railingsT[i, 1].Dispose();
@@ -1378,6 +1375,8 @@ namespace RollinCoaster
 			catch (EndOfStreamException e)
 			{
 				MessageBox.Show("Unable to read file: " + e.Message);
+				r.Close();
+				fin.Close();
 				return false;
 			}
 
@@ -2346,10 +2345,9 @@ namespace RollinCoaster
                 dhangle[0] = (hangle[1] - hangle[0]) / ((len[0] + len[1]) / 2);
                 dhangle[1] = (hangle[2] - hangle[1]) / ((len[1] + len[2]) / 2);
 
-                // The extra subdivisions grow with the change in slope between the previous and
-                // current spans. The same dhangle[0] term appears twice, so dhangle[1] never
-                // contributes.
-                nZ = baseNZ + (int)((Math.Abs(dhangle[0]) * 1000 + Math.Abs(dhangle[0]) * 1000) / 4 * RandomCoasterData.smoothFactor);
+                // The extra subdivisions grow with the change in slope toward the previous and
+                // the next spans.
+                nZ = baseNZ + (int)((Math.Abs(dhangle[0]) * 1000 + Math.Abs(dhangle[1]) * 1000) / 4 * RandomCoasterData.smoothFactor);
 
                 // Both yaws are wrapped into [-PI, PI]. Then, when the two straddle the PI seam,
                 // one is lifted by 2*PI so the difference measures the short way round. For

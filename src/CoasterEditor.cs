@@ -206,6 +206,7 @@ namespace RollinCoaster
 					// Keep the current file name so that F5 after generating a random coaster
 					// still suggests the same file.
 					string tempString = coaster.filename;
+					coaster.DisposeAllVertexBuffer();
 					coaster = tempCoaster;
 					coaster.filename = tempString;
 				}
@@ -233,6 +234,7 @@ namespace RollinCoaster
 			Coaster loadCoaster = CheckForLoadCoaster( state, device );
 			if ( loadCoaster != null )
 			{
+				coaster.DisposeAllVertexBuffer();
 				coaster = loadCoaster;
 			}
 
@@ -338,7 +340,8 @@ namespace RollinCoaster
 				else texRailingFilenames[1] = "coaster/railingyellowblack2.png";
 			}
 
-			if ( state[ Key.V ] & state[ Key.LeftControl ] )
+			// Nothing is pasted before a segment was copied.
+			if ( state[ Key.V ] & state[ Key.LeftControl ] & texRailingFilenames[ 0 ] != null )
 			{
 				if ( state[ Key.LeftShift ] )// paste on all segments
 				{
@@ -971,13 +974,16 @@ namespace RollinCoaster
 		/// <summary>
 		/// A coaster never drops below 3 segments; AddSegment reads back to index nSegments-3. The
 		/// railing array keeps nSegments-1 rows because the last segment carries no railing. The
-		/// removed segment's buffers are not disposed here.
+		/// removed segment's buffers and those of the removed railing row are released.
 		/// </summary>
 		public void DeleteSegment( Coaster coaster )
 		{
 			if ( coaster.nSegments <= 3 ) return;
 
 			coaster.nSegments--;
+			coaster.segments[ coaster.nSegments ].DisposeAllVertexBuffers();
+			if ( coaster.railingsT[ coaster.nSegments - 1, 0 ] != null ) coaster.railingsT[ coaster.nSegments - 1, 0 ].DisposeVertexBuffer();
+			if ( coaster.railingsT[ coaster.nSegments - 1, 1 ] != null ) coaster.railingsT[ coaster.nSegments - 1, 1 ].DisposeVertexBuffer();
 			Coaster.CoasterSegment[] newSegments = new Coaster.CoasterSegment[ coaster.nSegments ];
 			for ( int i = 0; i < coaster.nSegments; i++ )
 			{
@@ -1026,9 +1032,8 @@ namespace RollinCoaster
 			seg = coaster.segments[ currentSegment ];
 
 			if ( mouse.buttons[0] ) buttonPressed = true;
-			// The right button edits the previous segment instead, which needs currentSegment >=
-			// 1.
-			if ( mouse.buttons[1] ) // cursor buttons right
+			// The right button edits the previous segment instead; the first segment has none.
+			if ( mouse.buttons[1] && currentSegment > 0 ) // cursor buttons right
 			{
 				buttonPressed = true;
 				seg = coaster.segments[ currentSegment - 1 ];
@@ -1473,7 +1478,7 @@ namespace RollinCoaster
 
 						Vector3 tempVec = coaster.segments[ i ].pos - coaster.segments[ 0 ].pos;
 						float worldRad = FMath.AtanFull( tempVec.X, tempVec.Z ) + rot;
-						float dist = ( coaster.segments[ i ].pos - coaster.segments[ 0 ].pos ).Length();
+						float dist = new Vector3( tempVec.X, 0, tempVec.Z ).Length();
 						Vector3 moveHor = dist * new Vector3( FMath.Cos( worldRad ), 0, FMath.Sin( worldRad ) );
 						float oldY = coaster.segments[ i ].pos.Y;
 						coaster.segments[ i ].pos = moveHor + coaster.segments[ 0 ].pos;
@@ -1723,23 +1728,29 @@ namespace RollinCoaster
 					newRailings[ i, j ] = coaster.railingsT[ i, j ];
 				}
 			}
-			// Row nSegments-3 must hold a non-null right railing here, because its texture and
-			// effect are read.
-			newRailings[ coaster.nSegments - 2, 0 ] = new Coaster.CoasterRailing( coaster.segments[ coaster.nSegments - 2 ], 0 );
-			newRailings[ coaster.nSegments - 2, 0 ].texture = newRailings[ coaster.nSegments - 3, 0 ].texture;
-			newRailings[ coaster.nSegments - 2, 0 ].textureFilename = newRailings[ coaster.nSegments - 3, 0 ].textureFilename;
-			newRailings[ coaster.nSegments - 2, 0 ].effect = newRailings[ coaster.nSegments - 3, 0 ].effect;
-			newRailings[ coaster.nSegments - 2, 0 ].effectFilename = newRailings[ coaster.nSegments - 3, 0 ].effectFilename;
-			newRailings[ coaster.nSegments - 2, 0 ].CreateVertexBuffer( dev );
+			// The new row continues the right railing of row nSegments-3, with its texture and
+			// effect, and has none where that row has none.
+			if ( newRailings[ coaster.nSegments - 3, 0 ] != null )
+			{
+				newRailings[ coaster.nSegments - 2, 0 ] = new Coaster.CoasterRailing( coaster.segments[ coaster.nSegments - 2 ], 0 );
+				newRailings[ coaster.nSegments - 2, 0 ].texture = newRailings[ coaster.nSegments - 3, 0 ].texture;
+				newRailings[ coaster.nSegments - 2, 0 ].textureFilename = newRailings[ coaster.nSegments - 3, 0 ].textureFilename;
+				newRailings[ coaster.nSegments - 2, 0 ].effect = newRailings[ coaster.nSegments - 3, 0 ].effect;
+				newRailings[ coaster.nSegments - 2, 0 ].effectFilename = newRailings[ coaster.nSegments - 3, 0 ].effectFilename;
+				newRailings[ coaster.nSegments - 2, 0 ].CreateVertexBuffer( dev );
+			}
 
 
 			// Same as above for the left railing.
-			newRailings[ coaster.nSegments - 2, 1 ] = new Coaster.CoasterRailing( coaster.segments[ coaster.nSegments - 2 ], 1 );
-			newRailings[ coaster.nSegments - 2, 1 ].texture = newRailings[ coaster.nSegments - 3, 1 ].texture;
-			newRailings[ coaster.nSegments - 2, 1 ].textureFilename = newRailings[ coaster.nSegments - 3, 1 ].textureFilename;
-			newRailings[ coaster.nSegments - 2, 1 ].effect = newRailings[ coaster.nSegments - 3, 1 ].effect;
-			newRailings[ coaster.nSegments - 2, 1 ].effectFilename = newRailings[ coaster.nSegments - 3, 1 ].effectFilename;
-			newRailings[ coaster.nSegments - 2, 1 ].CreateVertexBuffer( dev );
+			if ( newRailings[ coaster.nSegments - 3, 1 ] != null )
+			{
+				newRailings[ coaster.nSegments - 2, 1 ] = new Coaster.CoasterRailing( coaster.segments[ coaster.nSegments - 2 ], 1 );
+				newRailings[ coaster.nSegments - 2, 1 ].texture = newRailings[ coaster.nSegments - 3, 1 ].texture;
+				newRailings[ coaster.nSegments - 2, 1 ].textureFilename = newRailings[ coaster.nSegments - 3, 1 ].textureFilename;
+				newRailings[ coaster.nSegments - 2, 1 ].effect = newRailings[ coaster.nSegments - 3, 1 ].effect;
+				newRailings[ coaster.nSegments - 2, 1 ].effectFilename = newRailings[ coaster.nSegments - 3, 1 ].effectFilename;
+				newRailings[ coaster.nSegments - 2, 1 ].CreateVertexBuffer( dev );
+			}
 
 			coaster.railingsT = newRailings;
 

@@ -64,6 +64,7 @@ public class DataFileTests
             Assert.Equal(shipped.railingsT[i, 0] != null, coaster.railingsT[i, 0] != null);
             Assert.Equal(shipped.railingsT[i, 1] != null, coaster.railingsT[i, 1] != null);
         }
+        coaster.Dispose();          // every railing row, whatever the count stored in the file
     }
 
     [Fact]

@@ -14,10 +14,10 @@ public class EditorTests
         game.Frames(2);
     }
 
-    static GameRun Play(System.Action<GameRun> script)
+    static GameRun Play(System.Action<GameRun> script, int level = 0, params int[] levelsCompleted)
     {
         GameRun.DeleteProfiles();
-        GameRun.WriteProfile("builder", 0);
+        GameRun.WriteProfile("builder", 0, level, levelsCompleted);
         return GameRun.Play(new[] { "windowed" }, script);
     }
 
@@ -55,6 +55,15 @@ public class EditorTests
             game.MouseMove(160, 100);
             game.Frames(3);
             Assert.NotEqual(start, game.Field<Coaster>("coaster").segments[0].pos);
+            Coaster sloped = game.Field<Coaster>("coaster");
+            float[] radius = new float[sloped.nSegments];
+            for (int i = 1; i < radius.Length; i++) radius[i] = Horizontal(sloped.segments[i].pos - sloped.segments[0].pos);
+            game.RightMouseDown(160, 100);      // the right button turns the coaster about segment 0
+            game.Frames(2);
+            game.MouseMove(220, 100);
+            game.Frames(3);
+            game.RightMouseUp(220, 100);
+            for (int i = 1; i < radius.Length; i++) Assert.Equal(radius[i], Horizontal(sloped.segments[i].pos - sloped.segments[0].pos), 1);
             game.Tap(Key.F2);
             Assert.Equal(CoasterEditor.ViewMode.top, editor.viewMode);
             game.Tap(Key.F3);
@@ -69,8 +78,10 @@ public class EditorTests
             ToggleEditor(game);
             Assert.False(game.Field<bool>("isEditorMode"));
             Assert.Equal(coaster.nSegments - 2, game.Field<PlayerBall>("ball").ride.segmentNum);
-        });
+        }, 1002, 1001);             // Laguna 2 runs down a slope, so its segments lie at different heights
     }
+
+    static float Horizontal(Microsoft.DirectX.Vector3 v) { return (float)System.Math.Sqrt(v.X * v.X + v.Z * v.Z); }
 
     [Fact]
     public void SegmentsAreAddedAndRemovedRailingsSwitchedAndTheCoasterSmoothed()
@@ -99,6 +110,32 @@ public class EditorTests
             game.Tap(Key.F7);
             Assert.Equal(CoasterEditor.EditorMode.SmoothCoaster, editor.editorMode);
             Assert.NotSame(buffer, coaster.segments[0].vertexBuffer);
+
+            game.Tap(Key.D1);
+            game.Tap(Key.End);
+            game.Wheel(-120);           // the second-to-last segment loses its railings
+            game.Frames(3);
+            int row = coaster.nSegments - 2;
+            Assert.Equal(row, editor.currentSegment);
+            if (coaster.railingsT[row, 0] != null) game.Tap(Key.NumPad1);
+            if (coaster.railingsT[row, 1] != null) game.Tap(Key.NumPad2);
+            game.Tap(Key.D2);
+            game.Tap(Key.End);
+            game.Tap(Key.Return);       // a segment added after it has none either
+            coaster = game.Field<Coaster>("coaster");
+            Assert.Equal(segments + 1, coaster.nSegments);
+            Assert.Null(coaster.railingsT[row + 1, 0]);
+            Assert.Null(coaster.railingsT[row + 1, 1]);
+
+            game.Tap(Key.D1);           // ice mapping on the first segment: the right button has no segment before it
+            game.Tap(Key.Home);
+            game.Tap(Key.D4);
+            Assert.Equal(0, editor.currentSegment);
+            game.RightMouseDown(100, 100);
+            game.MouseMove(140, 100);
+            game.Frames(3);
+            game.RightMouseUp(140, 100);
+            game.Frames(3);
         });
     }
 
@@ -146,6 +183,14 @@ public class EditorTests
             OpenEditor(game);
             game.Tap(Key.D9);
             CoasterEditor editor = game.Field<CoasterEditor>("editor");
+            Coaster.CoasterSegment segment = game.Field<Coaster>("coaster").segments[editor.currentSegment];
+            string[] names = (string[])segment.textureFilenames.Clone();
+            float scale = segment.textureScaleArgX;
+            game.KeyDown(Key.LeftControl);      // pasting before anything was copied changes nothing
+            game.Tap(Key.V);
+            game.KeyUp(Key.LeftControl);
+            Assert.Equal(names, segment.textureFilenames);
+            Assert.Equal(scale, segment.textureScaleArgX);
             game.KeyDown(Key.T);
             game.AnswerFileDialog(Path.Combine(GameSetup.executablePath, "textures", "coaster", "metall2.jpg"));
             game.WaitUntil(() => game.Field<Coaster>("coaster").segments[editor.currentSegment].textureFilenames[0] == "coaster/metall2.jpg", 10, "the texture name");

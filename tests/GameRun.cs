@@ -290,6 +290,9 @@ class GameRun
     public void MouseMove(int x, int y) { Post(0x200, 0, y << 16 | x); }
     public void MouseDown(int x, int y) { Post(0x201, 1, y << 16 | x); }
     public void MouseUp(int x, int y) { Post(0x202, 0, y << 16 | x); }
+    public void RightMouseDown(int x, int y) { Post(0x204, 2, y << 16 | x); }
+    public void RightMouseUp(int x, int y) { Post(0x205, 0, y << 16 | x); }
+    public void Wheel(int delta) { Post(0x20A, (delta & 0xffff) << 16, 0); }
 }
 
 static class FormCollectionExtensions
