@@ -66,12 +66,14 @@ namespace RollinCoaster
                 }
             }
 
-            int removeI;
-            // RemoveFromArray with 0 is used to drop the unused tail slots, which stay 0 because
-            // only 32-bit modes fill the arrays.
-            adapterDisplayHeight = CommonTasks.RemoveFromArray(iHeight, 0, out removeI);
-            adapterDisplayWidth = CommonTasks.RemoveFromArray(iWidth, 0, out removeI);
-            adapterDisplayHz = CommonTasks.RemoveFromArray(iBPS, 0, out removeI);
+            // The unused tail slots are cut off, so the three arrays hold the adapterDisplayNum
+            // 32-bit modes, a refresh rate of 0 (the adapter's default) included.
+            System.Array.Resize(ref iHeight, DisplayModeManager.adapterDisplayNum);
+            System.Array.Resize(ref iWidth, DisplayModeManager.adapterDisplayNum);
+            System.Array.Resize(ref iBPS, DisplayModeManager.adapterDisplayNum);
+            adapterDisplayHeight = iHeight;
+            adapterDisplayWidth = iWidth;
+            adapterDisplayHz = iBPS;
         }
 
         public static bool CheckFullScreenResolutionIndex(int x, int y, int hz, out int ind)

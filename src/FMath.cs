@@ -93,7 +93,7 @@ namespace RollinCoaster
 			return new Vector3(0.0f, 1.0f, 0.0f);
 		}
 		public static Vector3 Look(){
-			return new Vector3(0.0f, 1.0f, 0.0f);
+			return new Vector3(0.0f, 0.0f, 1.0f);
 		}
 		public static Vector4 Vector2To4(Vector2 vec){
 			return new Vector4(vec.X, vec.Y, 0.0f, 0.0f);

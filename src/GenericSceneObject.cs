@@ -176,10 +176,11 @@ namespace RollinCoaster
             UserVertexFormats.PNTvertex[] temp =
                 (UserVertexFormats.PNTvertex[])vertexBuffer.Lock(0, LockFlags.None);
 
-                // On a mismatch the buffer is left locked and neither buffer is filled.
+                // On a mismatch the buffer is unlocked again and neither buffer is filled.
                 if (temp.Length != vertPos.Length)
                 {
                     System.Windows.Forms.MessageBox.Show("Incorrect vertex count vs vertex buffer size!");
+                    vertexBuffer.Unlock();
                 }
                 else
                 {
@@ -439,12 +440,13 @@ namespace RollinCoaster
         /// </summary>
         public virtual void Dispose()
         {
-            // Vertex and index buffers, the normal maps and the cube texture are not released
-            // here; DisposeVertexBuffer handles the buffers.
+            // Vertex and index buffers are not released here; DisposeVertexBuffer handles them.
             if (effect != null)
             {
                 effect.Dispose();
             }
+            if (normalMapTexture != null) normalMapTexture.Dispose();
+            if (cubeTexture != null) cubeTexture.Dispose();
             if (texture != null)
             {
                 texture.Dispose();

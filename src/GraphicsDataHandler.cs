@@ -21,8 +21,8 @@ namespace RollinCoaster
 
         /// <summary>
         /// Reads comma-separated floats up to the line that starts with "};". The last piece of
-        /// each line is dropped, so every value must end with a comma. At most 10000 values are
-        /// read, and the file must contain the "};" line before it ends.
+        /// each line is dropped, so every value must end with a comma. The buffer starts at 10000
+        /// values and grows when full, and the file must contain the "};" line before it ends.
         /// </summary>
         public float[] readFloatArray(StreamReader sr,
             int numLinesToSkipFirst){
@@ -55,6 +55,7 @@ namespace RollinCoaster
                 for (int j = 0; j < parts.Length-1; j++){
                     string part = parts[j].Trim();
                     double value=Convert.ToDouble(part,nfi);
+                    if (bufferCount == bufferArray.Length) Array.Resize(ref bufferArray, bufferCount * 2);
                     bufferArray[bufferCount++] = (float)value;
                 }//for j
                 str = sr.ReadLine();
@@ -99,6 +100,7 @@ namespace RollinCoaster
 
                 string[] parts = str.Split(splitChars);
                 for (int j = 0; j < parts.Length-1; j++){
+                    if (bufferCount == bufferArray.Length) Array.Resize(ref bufferArray, bufferCount * 2);
                     bufferArray[bufferCount++] = Convert.ToInt32(parts[j]);
                 }//for j
                 str = sr.ReadLine();
@@ -152,14 +154,15 @@ namespace RollinCoaster
 
                 //read material indices--------------------------------------------------------------------
                 int[] materialArray = readIntArray(sr, 2);
+                materialIndices = materialArray;
 
 
-                // The material count is the largest material index, at least 1. Example: indices
-                // {0,2,1} give 2 slots.
+                // The material count is the largest material index plus one, at least 1. Example:
+                // indices {0,2,1} give 3 slots.
                 int materialCount = 0;
                 for (int i = 0; i < materialArray.Length; i++){
-                    if (materialArray[i] > materialCount){
-                        materialCount = materialArray[i];
+                    if (materialArray[i] >= materialCount){
+                        materialCount = materialArray[i] + 1;
                     }
                 }
                 if (materialCount < 1) materialCount = 1;

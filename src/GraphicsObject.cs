@@ -37,7 +37,7 @@ namespace RollinCoaster
         /// <summary>
         /// Reads comma-separated floats until a line starting with "};". The last field of each
         /// line, after the final comma, is dropped, so every value must be followed by a comma. The
-        /// buffer holds at most 10000 values; more values throw IndexOutOfRangeException.
+        /// buffer starts at 10000 values and grows when full.
         /// </summary>
         public float[] readFloatArray(StreamReader sr, int numLinesToSkipFirst)
         {
@@ -65,6 +65,7 @@ namespace RollinCoaster
                 {
                     string value = entries[i].Trim();
                     double val = Convert.ToDouble(value, setDecimalSeparator);
+                    if (k == floats.Length) Array.Resize(ref floats, k * 2);
                     floats[k++] = (float)val;
                 }
                 line = sr.ReadLine();
@@ -78,7 +79,7 @@ namespace RollinCoaster
         }
 
         /// <summary>
-        /// Same line format and 10000-value limit as readFloatArray. Unlike it, entries are not
+        /// Same line format and growing buffer as readFloatArray. Unlike it, entries are not
         /// trimmed here, and parsing uses the current culture.
         /// </summary>
         public int[] readIntArray(StreamReader sr, int numLinesToSkipFirst)
@@ -99,6 +100,7 @@ namespace RollinCoaster
                 string[] entries = line.Split(charsToTrim);
                 for (int i = 0; i < entries.Length - 1; i++)
                 {
+                    if (k == ints.Length) Array.Resize(ref ints, k * 2);
                     ints[k++] = Convert.ToInt32(entries[i]);
                 }
                 line = sr.ReadLine();
@@ -129,13 +131,13 @@ namespace RollinCoaster
                 int maxi = 0;
                 for (int i = 0; i < materialIndices.Length; i++)
                 {
-                    if (materialIndices[i] > maxi)
+                    if (materialIndices[i] >= maxi)
                     {
-                        maxi = materialIndices[i];
+                        maxi = materialIndices[i] + 1;
                     }
                 }
-                // At least one material and texture slot is always allocated, even when every id
-                // is 0 or the list is empty. The largest id becomes the slot count.
+                // At least one material and texture slot is always allocated, even when the list
+                // is empty. The largest id plus one becomes the slot count.
                 if (maxi < 1) maxi = 1;
                 material = new Material[maxi];
                 texture = new Texture[maxi];

@@ -246,7 +246,7 @@ namespace RollinCoaster
             this.effect.SetValue("worldViewProj", worldMatrix * camera.viewProj);
             this.effect.SetValue("world", worldMatrix);
             Matrix worldInverseTranpose = Matrix.Invert(Matrix.TransposeMatrix(worldMatrix));
-            this.effect.SetValue("worldInverseTranspose", worldMatrix);
+            this.effect.SetValue("worldInverseTranspose", worldInverseTranpose);
             this.effect.SetValue("eyePos", FMath.Vector3To4Pos(camera.pos));
 
             this.effect.SetValue("aLight", light.ambient);
@@ -380,10 +380,10 @@ namespace RollinCoaster
                 if (joystick.isActionPressed[5] )
                 { // jump button
                     if ((rollinProp.jumpJets > 0 | rollinProp.isInifiniteJumps ) & rollinProp.isAllowJumps &
-                         ride.isOnSurface)
+                         !joystick.isActionWasPressed[5] & ride.isOnSurface)
                     {
-                        // This marks the jump button as used on the frame a jump fires. The jump
-                        // adds 20 upward speed and spends one jump jet.
+                        // This marks the jump button as used on the frame a jump fires, so a held
+                        // button jumps once. The jump adds 20 upward speed and spends one jump jet.
                         joystick.isActionWasPressed[5] = true;
                         move.speed += FMath.Up() * 20.0f;
                         move.contact.isOnSurface = false;

@@ -110,7 +110,7 @@ namespace RollinCoaster
             effect.SetValue("worldViewProj", world * camera.viewProj);
             effect.SetValue("world", world);
             worldInverseTranspose = Matrix.Invert(Matrix.TransposeMatrix(world));
-            effect.SetValue("worldInverseTranspose", world);
+            effect.SetValue("worldInverseTranspose", worldInverseTranspose);
 
             effect.SetValue("eyePos", FMath.Vector3To4Pos(camera.pos));
 

@@ -91,6 +91,37 @@ public class DataFileTests
     }
 
     [Fact]
+    public void ModelFileIsReadWholeWithASlotForEachMaterial()
+    {
+        // A fan of 4000 vertices: more values in each section than the reader's first buffer holds.
+        int n = 4000;
+        var text = new System.Text.StringBuilder("// model\n\n\n\n\n\n\nfloat vertices[] = {\n");
+        for (int i = 0; i < n; i++) text.Append(i + ",0,0,\n");
+        text.Append("};\n\nfloat normals[] = {\n");
+        for (int i = 0; i < n; i++) text.Append("0,1,0,\n");
+        text.Append("};\n\nfloat texcoords[] = {\n");
+        for (int i = 0; i < n; i++) text.Append("0,0,\n");
+        text.Append("};\n\nint indices[] = {\n");
+        for (int i = 1; i < n - 1; i++) text.Append("0," + i + "," + (i + 1) + ",\n");
+        text.Append("};\n\nint materials[] = {\n");
+        for (int i = 1; i < n - 1; i++) text.Append(i % 3 + ",\n");
+        text.Append("};\n");
+        string path = Path.GetTempFileName();
+        File.WriteAllText(path, text.ToString());
+        GraphicsDataHandler model = new GraphicsDataHandler();
+        model.LoadFromFile(path);
+        File.Delete(path);
+
+        Assert.Equal(n, model.vertexCount);
+        Assert.Equal(new Vector3(n - 1, 0, 0), model.vPosition[n - 1]);
+        Assert.Equal(3 * (n - 2), model.indicesCount);
+        Assert.Equal(n - 2, model.materialIndices.Length);
+        Assert.Equal(2, model.materialIndices[1]);
+        Assert.Equal(3, model.material.Length);     // materials 0, 1 and 2
+        Assert.Equal(3, model.texture.Length);
+    }
+
+    [Fact]
     public void ProfileRoundTripKeepsProgressAndRecords()
     {
         PlayerData player = new PlayerData();

@@ -226,6 +226,15 @@ public class PlayTests
             game.WaitUntil(() => ball.move.speed.Length() > 20, 30, "the controller to accelerate the ball");
             StandInGameControl.State = new JoystickState(0, 0, 0, 0, new byte[StandInGameControl.NumberButtons]);
 
+            int jets = ball.rollinProp.jumpJets;
+            buttons = new byte[StandInGameControl.NumberButtons];
+            buttons[1] = 0x80;          // the jump button, held over the landing: one jump
+            StandInGameControl.State = new JoystickState(0, 0, 0, 0, buttons);
+            float held = game.Field<Counter>("counter").timeSecs;
+            game.WaitUntil(() => game.Field<Counter>("counter").timeSecs > held + 3, 20, "three seconds");
+            StandInGameControl.State = new JoystickState(0, 0, 0, 0, new byte[StandInGameControl.NumberButtons]);
+            Assert.Equal(jets - 1, ball.rollinProp.jumpJets);
+
             float energy = ball.rollinProp.energy;
             game.KeyDown(Key.X);        // speed boost drains energy
             game.Frames(20);
