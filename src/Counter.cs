@@ -294,9 +294,10 @@ namespace RollinCoaster
                             break;
                     }
                     // Replace swaps every occurrence of this code in the line at once, so a
-                    // repeated code is resolved in one pass; the search then continues from
-                    // restLenth in the rewritten line.
+                    // repeated code is resolved in one pass; the search then continues right
+                    // after the inserted text in the rewritten line.
                     pattern0 = pattern0.Replace("¤" + code, rest);
+                    restLenth = index + rest.Length;
                 }
                 helpTextStrings[k]=pattern0;
             }  
@@ -392,6 +393,8 @@ namespace RollinCoaster
                                 System.Drawing.FontStyle.Regular);
             fontBoostersMedium = new Font(device, drawingFont2);
             fontBoostersSmall = new Font(device, drawingFont3);
+            // The Direct3D fonts keep their own copies of the descriptions.
+            drawingFont.Dispose(); drawingFont0.Dispose(); drawingFont1.Dispose(); drawingFont2.Dispose(); drawingFont3.Dispose();
         }
 
         /// <summary>
@@ -501,7 +504,7 @@ namespace RollinCoaster
             // shown as "1:15:37".
             m = FMath.Floor(ball.rollinProp.levelTimeTotal / 60.0f);
             s = FMath.Floor(ball.rollinProp.levelTimeTotal);
-            while (s > 60.0f) s -= 60.0f;
+            while (s >= 60.0f) s -= 60.0f;
             // Hundredths: 75.374 gives floor(7537.4 - 7500) = 37.
             float s_hundTotal = FMath.Floor(ball.rollinProp.levelTimeTotal * 100.0f - FMath.Floor(ball.rollinProp.levelTimeTotal) * 100.0f);
             if (s < 0.0f)
@@ -1202,7 +1205,7 @@ namespace RollinCoaster
                 str = 
                     "Point #" + editor.currentProfileI.ToString("N0") + 
                     "(N/M/wheel)\nx: " + coaster.segments[editor.currentSegment].x[editor.currentProfileI].ToString("N2") +
-                    "\ny: " + coaster.segments[editor.currentSegment].x[editor.currentProfileI].ToString("N2") +
+                    "\ny: " + coaster.segments[editor.currentSegment].y[editor.currentProfileI].ToString("N2") +
                 "\nspace to reset, C to copy profile, V to paste profile\n";
                 fontBoostersSmall.DrawText(null, str, startX, startY, colColWhite);
                 startY += (int)((fSizeBS * 1.5f) * 7.0f);

@@ -219,8 +219,8 @@ namespace RollinCoaster
                     placeinTextCounter -= counter.dt * 2f;
                     if (placeinTextCounter < 0)
                         placeinTextCounter = 0f;
-                    // Alpha is negated, so it is at or below zero during the whole fly-in.
-                    System.Drawing.Color colorTmp = CommonTasks.ColorFromRGBA(1f, 1f, 1f, -placeinTextCounter);
+                    // Alpha rises from 0 to 1 as the text shrinks into place.
+                    System.Drawing.Color colorTmp = CommonTasks.ColorFromRGBA(1f, 1f, 1f, 1f - placeinTextCounter);
                     textNextLevel.SetSize(0.1f + placeinTextCounter * 0.3f);
                     textNextLevel.DrawText((1f - textNextLevel.sizeX) / 2f, 0.05f, colorTmp, 0.1f + placeinTextCounter, false,
                         camera, light, counter, device);
@@ -239,7 +239,7 @@ namespace RollinCoaster
                     placeinTextCounter -= counter.dt * 1.5f;
                     if (placeinTextCounter < 0)
                         placeinTextCounter = 0f;
-                    System.Drawing.Color colorTmp = CommonTasks.ColorFromRGBA(1f, 1f, 1f, -placeinTextCounter);
+                    System.Drawing.Color colorTmp = CommonTasks.ColorFromRGBA(1f, 1f, 1f, 1f - placeinTextCounter);
                     textRecordTime0.SetSize(0.08f + placeinTextCounter * 0.3f);
                     textRecordTime0.DrawText((1f - textRecordTime0.sizeX) / 2f, 0.1f, colorTmp, 0.08f + placeinTextCounter, false,
                         camera, light, counter, device);

@@ -1042,6 +1042,8 @@ namespace RollinCoaster
 
 		public void InitMusic(int track)
 		{
+			// The previous track is released before the next one is opened.
+			if (ourAudio != null) ourAudio.Dispose();
 			switch (track)
 			{
 				case 1:

@@ -348,10 +348,10 @@ namespace RollinCoaster
 			int j=0;
 			for(int i=0;i<PlayerBall.ballTypes.Length;i++)
 			{
-				if(!PlayerBall.isHidden[j] | PlayerBall.goldNeeded[i] <= player.totalGold)
+				if(!PlayerBall.isHidden[i] | PlayerBall.goldNeeded[i] <= player.totalGold)
 				{
 					// A listed ball the player cannot yet afford stays visible but blocked.
-					if(PlayerBall.goldNeeded[j] <= player.totalGold)
+					if(PlayerBall.goldNeeded[i] <= player.totalGold)
 					{
 						isBlocked[j]=false;
 						entriesInd[j]=9+i;
@@ -1890,7 +1890,8 @@ namespace RollinCoaster
 					}
 				}
 
-				if(isKeyboardSetupWasPressed)
+				// In the controller setup the capture below runs after its Escape check instead.
+				if(isKeyboardSetupWasPressed & currentMenu!=MenuType.ControllerSetup)
 				{
 					// The keyboard slot is currentEntry-1, the same mapping as the binding labels.
 					bool isPressed=KeyboardHandler.ChangeKeyToPressed((KeyboardHandler.Keys) (currentEntry-1));
@@ -2209,9 +2210,8 @@ namespace RollinCoaster
 								catch(Exception ex)
 								{
 									MessageBox.Show("Error while trying to create joystick-device:"+ex.Message);
-									// Clearing the parameter only affects this method. The caller
-									// keeps its own reference.
-									joystick=null;
+									// The joystick object is kept, unused, so that the menu below
+									// can still show and save its bindings.
 									GameSetup.isUseJoystick=false;
 									GameSetup.isUseForceFeedback=false;
 									GameSetup.isUseMenuJoystick=false;
@@ -2234,7 +2234,6 @@ namespace RollinCoaster
 								catch(Exception ex)
 								{
 									MessageBox.Show("Error while trying to create joystick-device:"+ex.Message);
-									joystick=null;
 									GameSetup.isUseJoystick=false;
 									GameSetup.isUseForceFeedback=false;
 									GameSetup.isUseMenuJoystick=false;

@@ -359,6 +359,8 @@ namespace RollinCoaster {
             catch (Exception e)
             {
                 MessageBox.Show("Unable to save file: " + e.Source);
+                write.Close();
+                fileHandle.Close();
                 return;
             }
 

@@ -81,8 +81,10 @@ namespace RollinCoaster
             buttonsWasPressed = new bool[nButtons];
 
             // Resizes the binding map to the device's button count and keeps the bindings that
-            // still fit. New slots default to Accelerate, the enum's zero value.
-            if(nButtons != buttonActionMap.Length)
+            // still fit. New slots default to Accelerate, the enum's zero value. Without a map
+            // yet, the defaults are taken.
+            if(buttonActionMap == null) DefaultMouseSetup();
+            else if(nButtons != buttonActionMap.Length)
             {
                 Action[] oldMouseActionMap = new Action[nButtons];
                 for(int i = 0; i < nButtons; i++)
@@ -203,8 +205,8 @@ namespace RollinCoaster
             }
             catch (InputException e)
             {
-                // After a lost or unacquired device is reacquired, this poll continues with the
-                // previous mouseState and buttonsPressed.
+                // A lost or unacquired device is reacquired, and this poll reports no movement
+                // instead of the previous mouseState again.
                 if ((e is NotAcquiredException) || (e is InputLostException))
                 {
                     try
@@ -216,6 +218,7 @@ namespace RollinCoaster
                         return;
                     }
                 }
+                return;
             }
 
             dx = mouseState.X;
@@ -483,7 +486,8 @@ namespace RollinCoaster
                             if((deviceObject.Flags & (int)ObjectInstanceFlags.ForceFeedback) != 0)
                             {
                                 // The axis array grows by one slot for every force-feedback
-                                // object, but only the first two slots receive offsets. Later
+                                // object, but only the first two slots receive object ids (the
+                                // effects name their axes by id). Later
                                 // slots keep 0, and the effect still covers axis.Length axes.
                                 if(axis != null)
                                 {
@@ -496,7 +500,7 @@ namespace RollinCoaster
                                     axis = new int[1];
                                 }
 
-                                if(axis.Length <= 2) axis[axis.Length -1] = deviceObject.Offset;
+                                if(axis.Length <= 2) axis[axis.Length -1] = deviceObject.ObjectId;
                             }
                         }
                     }

@@ -322,6 +322,8 @@ namespace RollinCoaster {
 			}
 			catch(EndOfStreamException e) {
 				MessageBox.Show("Unable to read file: " + e.Source);
+				reader.Close();
+				fileStream.Close();
 				return null;
 			}
 
@@ -429,6 +431,8 @@ namespace RollinCoaster {
 			}
 			catch(Exception e) {
 				MessageBox.Show("Unable to save file: " + e.Source);
+				binWriter.Close();
+				fileStream.Close();
 			}
 		}
 

@@ -56,12 +56,12 @@ namespace RollinCoaster
             this.offsetX = offsetX;
             this.offsetY = offsetY;
 
-            // With pixel-based scaling, X is divided by the image aspect so the logo keeps its
+            // With pixel-based scaling, X is multiplied by the image aspect so the logo keeps its
             // proportions when drawn at height scaleY.
             if (isRelScreenCoords)
                 this.scaleX = scaleX;
             else
-                this.scaleX = scaleX / aspect;
+                this.scaleX = scaleX * aspect;
 
             this.scaleY = scaleY;
 

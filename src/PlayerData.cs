@@ -57,6 +57,8 @@ namespace RollinCoaster {
 				if (version != 1002) {
 					//Unknown version
 					isError = true;
+					r.Close();
+					fs.Close();
 					return;
 				}
 
@@ -86,9 +88,13 @@ namespace RollinCoaster {
 				speedMeanPlayer = r.ReadSingle();
 			} catch (EndOfStreamException) {
 				isError = true;
+				r.Close();
+				fs.Close();
 				return;
 			} catch (Exception) {
 				isError = true;
+				r.Close();
+				fs.Close();
 				return;
 			}
 
@@ -286,6 +292,8 @@ namespace RollinCoaster {
 				w.Write(speedMaxPlayer);
 				w.Write(speedMeanPlayer);
 			} catch (Exception) {
+				w.Close();
+				fs.Close();
 				return false;
 			}
 			w.Close();

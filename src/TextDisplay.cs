@@ -62,6 +62,7 @@ namespace RollinCoaster
 			float fontSize = GameSetup.windowSizeY / 400.0f * normalizedFontSize;
 			System.Drawing.Font drawingFont = new System.Drawing.Font("Arial", fontSize, fontStyle);
             font = new Font(device, drawingFont);
+            drawingFont.Dispose();      // the Direct3D font keeps its own copy of the description
             // Each call registers a new font, so DisposeFonts can release it at shutdown; calling
             // InitFont again on the same instance adds another entry.
             AddFont(font);

@@ -148,6 +148,11 @@ public class MenuTests
             game.Choose(1);             // keyboard: accelerate
             game.Tap(Key.W);
             game.WaitUntil(() => KeyboardHandler.keys[(int)KeyboardHandler.Keys.Acc] == Key.W, 5, "the new key");
+            Key brake = KeyboardHandler.keys[1];
+            game.Choose(2);             // Escape cancels the wait for a key
+            game.Tap(Key.Escape);
+            Assert.Equal(brake, KeyboardHandler.keys[1]);
+            Assert.Equal(GameMenu.MenuType.ControllerSetup, GameMenu.currentMenu);
             game.Choose(11);            // mouse: break
             game.MouseDown(5, 5);
             game.Frames(3);
