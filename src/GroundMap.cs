@@ -96,7 +96,7 @@ namespace RollinCoaster
 			catch (Exception ex)
 			{
 				MessageBox.Show("Error loading heightmap: " + filename + "\n" + ex.Message);
-				new Exception("Error loading heightmap");
+				throw new Exception("Error loading heightmap");
             }
             
 			// Only every deSampleFactor-th pixel is sampled, and the integer division drops any
@@ -118,6 +118,7 @@ namespace RollinCoaster
 					heightmap[ix, iz] = (ushort)((float)ushort.MaxValue * currentHeight);
 				}
 			}
+			bmp.Dispose();
 			offsetX = 0.0f;
 			offsetZ = 0.0f;
 			this.sizeX = sizeX;
@@ -200,9 +201,10 @@ namespace RollinCoaster
 				} // End for j
 			}	// End for i
 
-			for (int ix = 0; ix < numColsFine; ix++)
+			// Only the filtered cells are written back; the border keeps its heights.
+			for (int ix = filterRad; ix < numColsFine-filterRad; ix++)
 			{
-				for (int iz = 0; iz < numRowsFine; iz++)
+				for (int iz = filterRad; iz < numRowsFine-filterRad; iz++)
 					heightmap[ix, iz] = (ushort)heightmapSmoothed[ix, iz];
 			}
 		}	// End MapSmooth
@@ -226,7 +228,7 @@ namespace RollinCoaster
 			catch (Exception ex)
 			{
 				MessageBox.Show("Error loading heightmap: " + filename + "\n" + ex.Message);
-				new Exception("Error loading heightmap");
+				throw new Exception("Error loading heightmap");
 			}
 
 			for (int i = 0; i < numColsFine; i++)
@@ -260,6 +262,7 @@ namespace RollinCoaster
 					heightmap[i, j] = (ushort)currHeight;
 				}
 			}
+			bmp.Dispose();
 		}	// End AddRepeatedOverlay
 
 
@@ -288,7 +291,7 @@ namespace RollinCoaster
 			catch (Exception ex)
 			{
 				MessageBox.Show("Error loading world heightmap: " + worldFilename + "\n" + ex.Message);
-				new Exception("Error loading world heightmap");
+				throw new Exception("Error loading world heightmap");
 			}
 			float numCol = bmp.Width;
 			float numRow = bmp.Height;
@@ -309,9 +312,9 @@ namespace RollinCoaster
 				ix0 = (int)FMath.Floor(ix1);
 
 				ixOutOfBounds = false;
-				// Columns whose left pixel is outside 0..254 get no world-map contribution. Pixel
+				// Columns whose left pixel is outside 0..width-2 get no world-map contribution. Pixel
 				// ix0+1 is read for interpolation.
-				if (ix0 > 254)
+				if (ix0 > numCol - 2)
 				{
 					ixOutOfBounds = true;
 				}
@@ -331,7 +334,7 @@ namespace RollinCoaster
                     iz0 = (int)FMath.Floor(iz1);
 
                     izOutOfBounds = false;
-					if (iz0 > 254)
+					if (iz0 > numRow - 2)
 					{
 						izOutOfBounds = true;
 					}
@@ -399,6 +402,7 @@ namespace RollinCoaster
 					
 				}	// End for j
 			}	// End for i
+			bmp.Dispose();
 		}	// End AddWorldMap
 
 
@@ -599,8 +603,8 @@ namespace RollinCoaster
 				for (int j = 0; j < numRowsFine; j++)
 				{
 					// Depth is scaled relative to the deepest point. For example, a maxDepth of 40
-					// and a depth of 10 give grey level 63.
-					depthValues[i, j] = (depthValues[i, j] / maxDepth)*255.0f;
+					// and a depth of 10 give grey level 63. A map wholly above the water is black.
+					depthValues[i, j] = maxDepth > 0 ? (depthValues[i, j] / maxDepth)*255.0f : 0;
 					bmp.SetPixel(i, j, Color.FromArgb((int)depthValues[i, j], (int)depthValues[i, j], (int)depthValues[i, j]));
 				}
 
@@ -615,6 +619,7 @@ namespace RollinCoaster
 			{
 				MessageBox.Show("Error saving heightmap: " + outFileName + "\n" + ex.Message);
 			}	// end try
+			bmp.Dispose();
 
 			// Return max depth
 			return maxDepth;
@@ -838,14 +843,13 @@ namespace RollinCoaster
                             }
                         }
 
-                        // Do only once
+                        // Do only once for each tile: the flag is set once every tile was trimmed
                         if (counter > 0 && isAlreadyRemoved == false)
                         {
                             subGrid.fineIndicesCount[ix, iz] -= counter;			// last 6 indices could have been removed cus of off camera
                             // Each removed quad takes six indices and two triangles, so dividing
                             // the index count by 3 gives the triangles removed.
                             subGrid.fineTriangleCount[ix, iz] -= counter / 3;		// calc triangles used in subgrid
-                            isAlreadyRemoved = true;							// So that this won't get executed again
                         }
 
                         // Now lock and write vert and index buffer
@@ -858,6 +862,7 @@ namespace RollinCoaster
                     }
                 }
             }
+            if (isRemoveInside) isAlreadyRemoved = true;	// So that this won't get executed again
         }
         //recieves closed, efficient map
 		public void FillVertexBuffer(bool isRemoveThatIsInside, AxisAlignedBoundingBox AABBremove)
@@ -945,6 +950,9 @@ namespace RollinCoaster
                 vertTexCoordsCoarse[numColsCoarse - 1, kIndex] = vertTexCoordsFine[numColsFine - 1, j];
                 kIndex++;
             }
+            // The far corner is in neither loop.
+            vertPositionsCoarse[numColsCoarse - 1, numRowsCoarse - 1] = vertPositionsFine[numColsFine - 1, numRowsFine - 1];
+            vertTexCoordsCoarse[numColsCoarse - 1, numRowsCoarse - 1] = vertTexCoordsFine[numColsFine - 1, numRowsFine - 1];
 
 
             //generate normals
@@ -1024,6 +1032,7 @@ namespace RollinCoaster
                 vertNormalsCoarse[numColsCoarse - 1, kIndex] = vertNormalsFine[numColsFine - 1, j];
                 kIndex++;
             }
+            vertNormalsCoarse[numColsCoarse - 1, numRowsCoarse - 1] = vertNormalsFine[numColsFine - 1, numRowsFine - 1];
 
 
             //create subgrids

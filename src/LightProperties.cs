@@ -202,7 +202,7 @@ namespace RollinCoaster
 			// Clamped copies feed the diffuse, ambient, fog and haze ramps so that a high sun
 			// cannot push them past their daytime values.
 			float decreasedDayPercentRed = Math.Min(1, dayPercentRed);
-			float decreasedDayPercentBlue = Math.Max(0, dayPercentBlue);
+			float decreasedDayPercentBlue = Math.Min(1, Math.Max(0, dayPercentBlue));
 
 			float dRed = dayPercentRed * .2f + .8f;
 			float dGreen = dayPercentGreen * .33f + .66f;

@@ -164,8 +164,7 @@ namespace RollinCoaster
             effect.SetValue("eyePos", FMath.Vector3To4Pos(camera.pos));
             effect.SetValue("accel", FMath.Vector3To4Pos(acceleration));
             effect.SetValue("timeSecs", counter.timeSecs);
-            // Viewport height is fixed at 700 here and does not follow the window size.
-            effect.SetValue("viewportHeight", 700.0f);
+            effect.SetValue("viewportHeight", GameSetup.windowSizeY);
             effect.SetValue("viewRange", snowRange);
             effect.SetValue("heightRange", heightRange);
 

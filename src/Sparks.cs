@@ -298,7 +298,7 @@ namespace RollinCoaster
                 while (isAlive[particlePointer] == true)
                 {
 					particlePointer++;
-					if( particlePointer >= maxNumParticles - 1 )
+					if( particlePointer >= maxNumParticles )
                     {
 						numberTries ++;
 						if(numberTries > 1)
@@ -317,7 +317,7 @@ namespace RollinCoaster
                 // When full, the next slot in order is overwritten. This slot held the oldest
                 // spark in fill order.
                 this.particlePointer++;
-                if (this.particlePointer >= maxNumParticles - 1)
+                if (this.particlePointer >= maxNumParticles)
                     this.particlePointer = 0;
             }
 

@@ -202,9 +202,9 @@ namespace RollinCoaster
 
             // Only the sign of this expression is checked; the formula below repeats it inside the
             // square root.
-            float d = vel * vel - acc * dist;
+            float d = vel * vel - 2 * acc * dist;
             if (d > 0.0f)
-                lifeTime = (-vel - FMath.Sqrt(vel * vel - acc * dist)) / acc;
+                lifeTime = (-vel - FMath.Sqrt(vel * vel - 2 * acc * dist)) / acc;
             return lifeTime;
         }
 
