@@ -50,6 +50,13 @@ public class PlayTests
             Counter counter = game.Field<Counter>("counter");
             game.WaitUntil(() => GameRun.Field<TextObject>(counter, "textRpm1").textString != "0", 5, "the RPM on the HUD");
             Assert.Equal(ball.rollinProp.energy.ToString("N0"), GameRun.Field<TextObject>(counter, "textEnergy1").textString);
+            // the distant map leaves out the level's own part in each tile under it
+            GroundMap distant = game.Field<GroundMap>("distGroundMap");
+            int trimmed = 0;
+            for (int ix = 0; ix < distant.subGrid.subGridCols; ix++)
+                for (int iz = 0; iz < distant.subGrid.subGridRows; iz++)
+                    if (distant.subGrid.fineIndicesCount[ix, iz] < (distant.fineSubCellCols[ix, iz] - 1) * (distant.fineSubCellRows[ix, iz] - 1) * 6) trimmed++;
+            Assert.True(trimmed > 1, trimmed + " tiles trimmed");
         });
         Assert.Contains(1001, new PlayerData(Path.Combine(GameRun.DataPath, "rider.plr")).levelsTried);
     }
