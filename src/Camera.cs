@@ -480,10 +480,10 @@ namespace RollinCoaster
 
             //set orthogonal basis using segment forward axis
 
-            right = segment.right[(Int32)(segment.nSurf / 2), 1];
+            right = segment.right[segment.nSurf / 2, 1];
             right.Normalize();
 
-            look = segment.forward[(Int32)(segment.nSurf / 2), 1];
+            look = segment.forward[segment.nSurf / 2, 1];
             look.Normalize();
 
             up = Vector3.Cross(look, right);
@@ -869,19 +869,14 @@ namespace RollinCoaster
         /// <summary>
         /// Position jumps straight to the target; only look and right are eased.
         /// </summary>
-        public void Fly2(Vector3 flyToPoint, Vector3 flyToLook, Vector3 flyToRight, float speed, float dt)
+        public void FlyLookOnly(Vector3 flyToPoint, Vector3 flyToLook, Vector3 flyToRight, float speed, float dt)
         {
             pos = flyToPoint;
 
-            Vector3 UnitVector = flyToPoint - pos;
+            Vector3 UnitVector = flyToLook - look;
             float Length = UnitVector.Length();
             UnitVector.Normalize();
             float step = Length * speed * dt;
-
-            UnitVector = flyToLook - look;
-            Length = UnitVector.Length();
-            UnitVector.Normalize();
-            step = Length * speed * dt;
             if (Length < 0.001f)
                 look = flyToLook;
             else
@@ -1003,8 +998,8 @@ namespace RollinCoaster
             Vector3 newRight;
             if (zoomInLvlStartCounter >= 2)
             {
-                newRight = coaster.segments[0].right[(Int32)(coaster.segments[0].nSurf / 2), 1];
-                newLook = coaster.segments[0].forward[(Int32)(coaster.segments[0].nSurf / 2), 1];
+                newRight = coaster.segments[0].right[coaster.segments[0].nSurf / 2, 1];
+                newLook = coaster.segments[0].forward[coaster.segments[0].nSurf / 2, 1];
             }
             else
             {

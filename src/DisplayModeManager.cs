@@ -25,7 +25,7 @@ namespace RollinCoaster
         /// <summary>
         /// Restores the browsed mode to the one in use, e.g. when the player cancels.
         /// </summary>
-        public static void SetCurrentToActice()
+        public static void SetCurrentToActive()
         {
             DisplayModeManager.currentModeIndex = DisplayModeManager.activeModeIndex;
         }
@@ -44,7 +44,7 @@ namespace RollinCoaster
 
             int[] iHeight = new int[adapterInfo.Count];
             int[] iWidth = new int[adapterInfo.Count];
-            int[] iBPS = new int[adapterInfo.Count];
+            int[] iHz = new int[adapterInfo.Count];
 
             DisplayModeManager.adapterDisplayNum = 0;
 
@@ -56,12 +56,12 @@ namespace RollinCoaster
                 adapterInfo.MoveNext();
                 mode = (DisplayMode)adapterInfo.Current;
 
-                // Only 32-bit X8R8G8B8 modes are kept; the arrays stay sized to all modes.
+                // Only 32-bit X8R8G8B8 modes are kept.
                 if (mode.Format == Format.X8R8G8B8)
                 {
                     iHeight[DisplayModeManager.adapterDisplayNum] = mode.Height;
                     iWidth[DisplayModeManager.adapterDisplayNum] = mode.Width;
-                    iBPS[DisplayModeManager.adapterDisplayNum] = mode.RefreshRate;
+                    iHz[DisplayModeManager.adapterDisplayNum] = mode.RefreshRate;
                     DisplayModeManager.adapterDisplayNum++;
                 }
             }
@@ -70,10 +70,10 @@ namespace RollinCoaster
             // 32-bit modes, a refresh rate of 0 (the adapter's default) included.
             System.Array.Resize(ref iHeight, DisplayModeManager.adapterDisplayNum);
             System.Array.Resize(ref iWidth, DisplayModeManager.adapterDisplayNum);
-            System.Array.Resize(ref iBPS, DisplayModeManager.adapterDisplayNum);
+            System.Array.Resize(ref iHz, DisplayModeManager.adapterDisplayNum);
             adapterDisplayHeight = iHeight;
             adapterDisplayWidth = iWidth;
-            adapterDisplayHz = iBPS;
+            adapterDisplayHz = iHz;
         }
 
         public static bool CheckFullScreenResolutionIndex(int x, int y, int hz, out int ind)

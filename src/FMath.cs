@@ -78,7 +78,7 @@ namespace RollinCoaster
 		}
 
 		public static Vector3 SignVec3(Vector3 vec){
-			return new Vector3((float)Math.Sign(vec.X), (float)Math.Sign(vec.Y), (float)Math.Sign(vec.Z));
+			return new Vector3(Math.Sign(vec.X), Math.Sign(vec.Y), Math.Sign(vec.Z));
 		}
 
 		public static Vector3 Unity(){

@@ -2096,7 +2096,7 @@ namespace RollinCoaster
 							GameSetup.fullScreenXWanted=GameSetup.fullScreenX;
 							GameSetup.fullScreenYWanted=GameSetup.fullScreenY;
 							GameSetup.fullScreenRefreshRateWanted=GameSetup.fullScreenRefreshRate;
-							DisplayModeManager.SetCurrentToActice();
+							DisplayModeManager.SetCurrentToActive();
 							SetupVideoMenu();
 						}
 						if(currentEntry==5) // Save and exit

@@ -238,7 +238,7 @@ namespace RollinCoaster{
 			if (isUseFlyPos[leg])
 				camera.Fly(pos, look, right, legSpeed[leg], counter.dt);
 			else
-				camera.Fly2(pos, look, right, legSpeed[leg], counter.dt);
+				camera.FlyLookOnly(pos, look, right, legSpeed[leg], counter.dt);
 
 			camera.BuildView();
 

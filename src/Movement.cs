@@ -378,14 +378,14 @@ namespace RollinCoaster
                 // response per unit of friction impulse.
                 float h = dt * (1f / I + 1f / (r2 * m));
                 // f is always zero here, so its term adds nothing.
-                Vector3 M = -((1f / r2) * Vector3.Cross(radius, (vsP) + dt / m * gravAlong) + w + f * dt);
+                Vector3 M = -((1f / r2) * Vector3.Cross(radius, vsP + dt / m * gravAlong) + w + f * dt);
                 Vector3 Fs = (1f / h) * M;
                 float fsM = Fs.Length() / rollinProp.radius;
                 fricDir = Vector3.Cross(Fs, radius);
                 fricDir.Normalize();
                 // The friction wanted for no slip is capped at the Coulomb limit. Below the cap
                 // the ball rolls, and at the cap it slides.
-                Ffric = System.Math.Min((float)fsM, FfricMax) * fricDir;
+                Ffric = System.Math.Min(fsM, FfricMax) * fricDir;
 
                 // The spark level is the fraction of the friction limit in use (1 while sliding),
                 // raised further with in-plane speed. At 200 units of speed the base value

@@ -326,7 +326,7 @@ namespace RollinCoaster
             if (nLeftTotal <= 0) return new PowerUp[0];
 
             float
-                chanceOfStarRelative = (float)(level.nStarsTotal) / (float)(nLeftTotal);
+                chanceOfStarRelative = level.nStarsTotal / (float)nLeftTotal;
 
 
             PowerUp[]
@@ -347,7 +347,7 @@ namespace RollinCoaster
             // This is the spacing in rows between items. For example, 600 rows and 20 items place
             // one item every 30 rows. A zero result is forced to 1 so the position still moves
             // forward.
-            zCoefFloat = (float)(nZ) / (float)nLeftTotal;
+            zCoefFloat = nZ / (float)nLeftTotal;
             if (zCoefFloat <= 0f) zCoefFloat = 1f;
             
             int
@@ -570,7 +570,7 @@ namespace RollinCoaster
             // nZ.
             int
                 start = 0,
-                zRange = (int)((float)(coaster.nZ) / (float)(GameSetup.numPowerUpsInSegment));
+                zRange = (int)(coaster.nZ / (float)GameSetup.numPowerUpsInSegment);
 
 
 

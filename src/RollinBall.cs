@@ -61,7 +61,7 @@ namespace RollinCoaster
       } // if isOffBound
 
       // find the plane the ball is resting on
-      float deltaX = GameSetup.worldXSize / (float)groundMap.numColsFine / 100;
+      float deltaX = GameSetup.worldXSize / groundMap.numColsFine / 100;
       Vector3 A = new Vector3(move.position.X - deltaX, 0f, move.position.Z + 2 * deltaX);
       Vector3 B = new Vector3(move.position.X - deltaX, 0f, move.position.Z - deltaX);
       Vector3 C = new Vector3(move.position.X + 2 * deltaX, 0f, move.position.Z - 2 * deltaX);
@@ -133,7 +133,7 @@ namespace RollinCoaster
       } // if isOffBound
 
       // find the plane the ball is resting on
-      float deltaX = GameSetup.worldXSize / (float)lava.numColsFine / 100;
+      float deltaX = GameSetup.worldXSize / lava.numColsFine / 100;
       Vector3 A = new Vector3(move.position.X - deltaX, 0f, move.position.Z + 2 * deltaX);
       Vector3 B = new Vector3(move.position.X - deltaX, 0f, move.position.Z - deltaX);
       Vector3 C = new Vector3(move.position.X + 2 * deltaX, 0f, move.position.Z - 2 * deltaX);
