@@ -466,8 +466,6 @@ namespace RollinCoaster
 			{
 				for (int i = 0; i < nSegments; i++)
 				{
-					// distFact is computed but never used afterwards.
-					float distFact = (float)((float)(nSegments - 1) - (float)i) / (float)(nSegments - 1);
 					centerPointRadius += (float)rand.NextDouble() * radiusIncreasePerSegment;
 
 					rad0 = RandomCoasterData.rad0 * (1 - (float)rand.NextDouble() * 0.5f);
@@ -642,7 +640,7 @@ namespace RollinCoaster
 					{
 						showSpecSection = true;
 						// Curves or straights
-						int curveStraightRnd = (int)(rand.Next(2));
+						int curveStraightRnd = rand.Next(2);
 						// After a wall turn, a straight of four segments is forced before random
 						// sections resume.
 						if (isStraightWithStart)
@@ -659,7 +657,7 @@ namespace RollinCoaster
 									isCurve = true;        // curved section
 									// A random curve lasts 3..8 segments, turning PI/8..PI/4 per
 									// segment in a random direction.
-									specialCounter = (int)(rand.Next(6)) + 3;
+									specialCounter = rand.Next(6) + 3;
 									radScale = (float)rand.NextDouble() * 20 + 5;
 									if (rand.NextDouble() < 0.5) yawPerQuarterTurn = 1;
 									else yawPerQuarterTurn = -1;
@@ -844,7 +842,7 @@ namespace RollinCoaster
 					// maxNz, with a floor of minNz. For example, nNz = 300 and maxNz = 200 give f
 					// of about 0.67, and nZ = 9 becomes 6. The floor can leave the total above
 					// maxNz.
-					float f = (float)RandomCoasterData.maxNz / (float)nNz;
+					float f = RandomCoasterData.maxNz / (float)nNz;
 					for (int i = 1; i < nSegments - 2; i++)
 					{
 						int nz2 = (int)(f * segments[i].nZ);
@@ -1783,11 +1781,11 @@ namespace RollinCoaster
 				{
 					// U goes 0, 0.25, 0.5, 0.75 and 1 around the five corners, so the texture
 					// wraps once around the tube.
-					vertTex[0, i] = new Vector2(0, (float)i / (float)(nZ - 1));
-					vertTex[1, i] = new Vector2(0.25f, (float)i / (float)(nZ - 1));
-					vertTex[2, i] = new Vector2(0.5f, (float)i / (float)(nZ - 1));
-					vertTex[3, i] = new Vector2(0.75f, (float)i / (float)(nZ - 1));
-					vertTex[4, i] = new Vector2(1, (float)i / (float)(nZ - 1));
+					vertTex[0, i] = new Vector2(0, i / (float)(nZ - 1));
+					vertTex[1, i] = new Vector2(0.25f, i / (float)(nZ - 1));
+					vertTex[2, i] = new Vector2(0.5f, i / (float)(nZ - 1));
+					vertTex[3, i] = new Vector2(0.75f, i / (float)(nZ - 1));
+					vertTex[4, i] = new Vector2(1, i / (float)(nZ - 1));
 				}
 
 				int k = 0;
@@ -2578,11 +2576,11 @@ namespace RollinCoaster
 				// The start position is a weighted point near the middle of the second column,
 				// biased slightly forward and across. It is lifted by two ball radii along the
 				// normal so the ball drops onto the track.
-				Vector3 pos = 0.8f * vertPos[(int)(nSurf / 2), 1] +
-					  0.1f * vertPos[(int)(nSurf / 2) + 1, 1] +
-					  0.1f * vertPos[(int)(nSurf / 2), 0];
+				Vector3 pos = 0.8f * vertPos[nSurf / 2, 1] +
+					  0.1f * vertPos[nSurf / 2 + 1, 1] +
+					  0.1f * vertPos[nSurf / 2, 0];
 
-				pos += rollinProp.radius * vertNorm[(int)(nSurf / 2), 1] * 2;
+				pos += rollinProp.radius * vertNorm[nSurf / 2, 1] * 2;
 
 				return pos;
 			}
@@ -2746,7 +2744,7 @@ namespace RollinCoaster
 				Vector3 u1 = new Vector3();
 
 				int i = ride.closestX;
-				int j0 = (int)(nSurf / 2);
+				int j0 = nSurf / 2;
 				int k = ride.closestZ;
 
 				// The indices are clamped so that the i+1 and k+1 neighbours stay inside the
@@ -2911,10 +2909,10 @@ namespace RollinCoaster
 			{
 				// Every nine profile points and every third column are sampled. With nX below 9
 				// the divider becomes 0 and the divisions below fail.
-				miniXDivider = (int)(nX / 9);
+				miniXDivider = nX / 9;
 				miniZDivider = 3;
-				miniNx = (int)FMath.Ceil((float)nX / (float)miniXDivider) + 1;
-				miniNz = (int)FMath.Ceil((float)nZ / (float)miniZDivider) + 1;
+				miniNx = (int)FMath.Ceil(nX / (float)miniXDivider) + 1;
+				miniNz = (int)FMath.Ceil(nZ / (float)miniZDivider) + 1;
 
 				miniVertexCount = miniNx * miniNz;
 				miniTriangleCount = (miniNx - 1) * (miniNz - 1) * 2;
@@ -2992,7 +2990,7 @@ namespace RollinCoaster
 					{
 						// t runs from 0 to 1 over the columns, so nZ must be at least 2, or this
 						// divides by zero.
-						float t = (float)j / (float)(nZ - 1);
+						float t = j / (float)(nZ - 1);
 						vertPos[i, j] = Vector3.CatmullRom(seg1.segmentPos[i], segmentPos[i], seg3.segmentPos[i], seg4.segmentPos[i], t);
 					}
 				}
@@ -3076,11 +3074,11 @@ namespace RollinCoaster
 							// In fitted mode the texture spans the surface once across, with U
 							// from 1 to 0 and V from 1 to 0 along the segment. The underside gets
 							// its own independent 0..1 range.
-							vertTex[i, j] = new Vector2((float)(nSurf - 1 - i) / (float)(nSurf - 1), (float)(nZ - 1 - j) / (float)(nZ - 1));
+							vertTex[i, j] = new Vector2((nSurf - 1 - i) / (float)(nSurf - 1), (nZ - 1 - j) / (float)(nZ - 1));
 						}
 						for (int i = nSurf; i < nX; i++)
 						{
-							vertTex[i, j] = new Vector2((float)(i-nSurf) / (float)(nX - nSurf - 1), (float)(j) / (float)(nZ - 1));
+							vertTex[i, j] = new Vector2((i - nSurf) / (float)(nX - nSurf - 1), j / (float)(nZ - 1));
 						}
 					}
 				}
@@ -3151,7 +3149,7 @@ namespace RollinCoaster
 				{
 					// The mixing edges are splined across four segments in the same way as the
 					// positions, so the edges change smoothly from segment to segment.
-					dt = ((float)j / (float)(nZ - 1));
+					dt = j / (float)(nZ - 1);
 
 					Vector4 tan0 = new Vector4(seg1.mixingA0, seg1.mixingA1, seg1.mixingB0, seg1.mixingB1);
 					Vector4 tan1 = new Vector4(mixingA0, mixingA1, mixingB0, mixingB1);
@@ -3171,10 +3169,10 @@ namespace RollinCoaster
 				{
 					// The mixing edges are fractions of the surface width and are turned into
 					// point indices here. For example, 0.2 with nSurf = 29 gives index 5.
-					int iA0 = (int)(numA0[j] * (float)nSurf);
-					int iA1 = (int)(numA1[j] * (float)nSurf);
-					int iB0 = (int)(numB0[j] * (float)nSurf);
-					int iB1 = (int)(numB1[j] * (float)nSurf);
+					int iA0 = (int)(numA0[j] * nSurf);
+					int iA1 = (int)(numA1[j] * nSurf);
+					int iB0 = (int)(numB0[j] * nSurf);
+					int iB1 = (int)(numB1[j] * nSurf);
 
 					// Beyond A0 and beyond B1 the mix is 1. It ramps down across A0..A1, is 0
 					// between A1 and B0, and ramps back up across B0..B1. The upper surface is
@@ -3185,7 +3183,7 @@ namespace RollinCoaster
 					}
 					for (int i = iA0; i < iA1; i++)
 					{
-						vertMixing[i, j] = 1 - (float)(i - iA0 + 1) / (float)(iA1 - iA0);
+						vertMixing[i, j] = 1 - (i - iA0 + 1) / (float)(iA1 - iA0);
 					}
 					for (int i = iA1; i < iB0; i++)
 					{
@@ -3193,7 +3191,7 @@ namespace RollinCoaster
 					}
 					for (int i = iB0; i < iB1; i++)
 					{
-						vertMixing[i, j] = (float)(i - iB0 + 1) / (float)(iB1 - iB0);
+						vertMixing[i, j] = (i - iB0 + 1) / (float)(iB1 - iB0);
 					}
 					for (int i = iB1; i < nSurf; i++)
 					{
