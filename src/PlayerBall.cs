@@ -313,7 +313,6 @@ namespace RollinCoaster
                                        groundPlane, isOnGround, distToGround,
                                        move.position);
             bool isAccForward = false;
-            bool isBreak = false;
             bool isGearLow = false;
             move.isSpeedBoosting = false;
 

@@ -351,7 +351,6 @@ namespace RollinCoaster
             if (zCoefFloat <= 0f) zCoefFloat = 1f;
             
             int
-                ix,
                 xAdd = coaster.segments[0].nSurf / 2;
             float
                 zAddFloat = 0f;
