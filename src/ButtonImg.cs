@@ -84,7 +84,7 @@ namespace RollinCoaster
             width = imageInfo.Width;
             // Width over height of the texture image, e.g. 256x64 gives 4.0, used to keep the
             // quad's on-screen proportions matching the image.
-            aspect = (float)width / (float)height;
+            aspect = width / (float)height;
             size = sizeY;
 
             isVisible = true;

@@ -367,7 +367,7 @@ namespace RollinCoaster
             }
             // Font sizes scale with window height. For example, a 1080-pixel window gives 54 px,
             // so the large, medium and small sizes become 43.2, 27 and 16.2 px.
-            float fontSizeInPixels = (float)GameSetup.windowSizeY / 20.0f;
+            float fontSizeInPixels = GameSetup.windowSizeY / 20.0f;
             // Fonts for boosters-texts
             System.Drawing.Font drawingFont = new System.Drawing.Font(
                                 "Arial",
@@ -736,7 +736,7 @@ namespace RollinCoaster
                     // gives an index from -n to 6n, so only about the first two sevenths of each
                     // cycle land on valid posts. For example, with n = 4 the index runs from -4 to
                     // 24, and only 0-3 affect any post.
-                    int counterOne = (int)(FMath.Remainder(timeSecs * 0.4f) * (float)numStartInfoTexts * 7.0f - numStartInfoTexts);
+                    int counterOne = (int)(FMath.Remainder(timeSecs * 0.4f) * numStartInfoTexts * 7.0f - numStartInfoTexts);
                     // Three neighbouring posts are bumped together, so a band of three posts moves
                     // down the list.
                     int counterTwo = counterOne + 1;
@@ -980,7 +980,7 @@ namespace RollinCoaster
                     fps = numFrames / timeElapsed;
                     spf = timeElapsed / numFrames*1000.0f;
                     isAveraged = true;
-                    float triang = (float)nTrianglesDrawn / (float)numFrames;
+                    float triang = nTrianglesDrawn / (float)numFrames;
                     // Converted to ms in place for the text; both are reset just below.
                     maxdt *= 1000.0f;
                     mindt *= 1000.0f;
@@ -1614,13 +1614,12 @@ namespace RollinCoaster
             displayEndCreditsCounter = -1.0f;
         }
 
-        public void DisplayProgress(float offsetX, ButtonImg progressbar, ButtonImg progressdot, Device device, Camera camera, LightProperties light, Texture emptyTex)
+        public void DisplayProgress(float progress, ButtonImg progressbar, ButtonImg progressdot, Device device, Camera camera, LightProperties light, Texture emptyTex)
         {
             progressbar.RenderButton(device, 0.01f, 0.99f - progressbar.sizeY, Color.Black, false, null, null, -1, this, camera, light);
-            float dtLocation = dt;
-            // A low-pass filter toward offsetX. For example, at dt = 0.02 the dot moves 2 % of the
+            // A low-pass filter toward progress. For example, at dt = 0.02 the dot moves 2 % of the
             // remaining distance each frame.
-            this.progressdotPos = this.progressdotPos * (1.0f - dtLocation) + offsetX * dtLocation;
+            this.progressdotPos = this.progressdotPos * (1.0f - dt) + progress * dt;
             // Maps 0-1 progress onto 0.01-0.99 of the screen, centres the dot on that point and
             // centres it vertically on the bar.
             progressdot.RenderButton(device, this.progressdotPos*0.98f+0.01f - progressdot.sizeX / 2.0f, 0.99f - progressbar.sizeY - (progressdot.sizeY - progressbar.sizeY) / 2.0f, Color.Black, false, emptyTex, emptyTex, -1, this, camera, light);

@@ -781,7 +781,6 @@ namespace RollinCoaster
 			float minusx=0;
 			float minusy=0;
 			float displayPosX=middleLeftBorder;
-			int nDisplayedItems=0;
 			float maxsizex=0;
 			// During the exit fade, alpha drops over one second. At timeBlanking 0.4, alpha is
 			// (1-0.4)*255 = 153.
@@ -982,8 +981,8 @@ namespace RollinCoaster
 					posXMouse=p.X;
 					posYMouse=p.Y;
 				}
-				float relposx=(float) posXMouse / (float) GameSetup.windowSizeX;
-				float relposy=(float) posYMouse / (float) GameSetup.windowSizeY;
+				float relposx=posXMouse / (float) GameSetup.windowSizeX;
+				float relposy=posYMouse / (float) GameSetup.windowSizeY;
 
 				// txt[0..numTextStringsToDisplay-1] are filled by UpdateMenu on the same frame,
 				// and txtArg scales each line.
@@ -1012,8 +1011,8 @@ namespace RollinCoaster
 					posXMouse=p.X;
 					posYMouse=p.Y;
 				}
-				float relposx=(float) posXMouse / (float) GameSetup.windowSizeX;
-				float relposy=(float) posYMouse / (float) GameSetup.windowSizeY;
+				float relposx=posXMouse / (float) GameSetup.windowSizeX;
+				float relposy=posYMouse / (float) GameSetup.windowSizeY;
 				txt[29].DrawText(relposx,relposy,txt[29].color,ButtonImg.largeSize*txtArg[29],false,camera,light,counter,device);
 			}
 			if(currentMenu == MenuType.PlayerSelect & isMouseOverEntry & currentEntry<=nPlayerFiles)
@@ -1033,8 +1032,8 @@ namespace RollinCoaster
 					posXMouse=p.X;
 					posYMouse=p.Y;
 				}
-				float relposx=(float) posXMouse / (float) GameSetup.windowSizeX;
-				float relposy=(float) posYMouse / (float) GameSetup.windowSizeY;
+				float relposx=posXMouse / (float) GameSetup.windowSizeX;
+				float relposy=posYMouse / (float) GameSetup.windowSizeY;
 
 				for(int i=0;i<numTextStringsToDisplay;i++)
 				{
@@ -1064,8 +1063,8 @@ namespace RollinCoaster
 					posXMouse=p.X;
 					posYMouse=p.Y;
 				}
-				float relposx=(float) posXMouse / (float) GameSetup.windowSizeX;
-				float relposy=(float) posYMouse / (float) GameSetup.windowSizeY;
+				float relposx=posXMouse / (float) GameSetup.windowSizeX;
+				float relposy=posYMouse / (float) GameSetup.windowSizeY;
 
 				for(int i=0;i<numTextStringsToDisplay;i++)
 				{

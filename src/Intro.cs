@@ -163,11 +163,11 @@ namespace RollinCoaster{
 				TextObject.AlphaValue = (int)((textDisplayTime-textTime*multiplier) / (textDisplayTime * part1) * 255.0f);
 
 
-			textObject[nText].SetSize((float)textSize[nText] / 200.0f);
+			textObject[nText].SetSize(textSize[nText] / 200.0f);
 			textObject[nText].DrawText(
 			(1.0f - textObject[nText].sizeX) / 2.0f,
 			(1.0f - textObject[nText].sizeY) / 2.0f,
-			TextObject.stdCol, ((float)textSize[nText] /200.0f), false, camera, light, counter, device);
+			TextObject.stdCol, textSize[nText] / 200.0f, false, camera, light, counter, device);
 		}
 
 		public static void UpdateIntro(KeyboardState state, JoystickHandler joystick, MouseKeyboardHandler mouse, Camera camera, Counter counter) {

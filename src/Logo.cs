@@ -51,7 +51,7 @@ namespace RollinCoaster
             width = imageInfo.Width;
             // If the image cannot be read, the default info is used and aspect may become NaN or
             // infinite.
-            aspect = (float)width / (float)height;
+            aspect = width / (float)height;
 
             this.offsetX = offsetX;
             this.offsetY = offsetY;

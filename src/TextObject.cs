@@ -507,8 +507,8 @@ namespace RollinCoaster {
         }
 
         public override void UpdateEffect(Camera camera, LightProperties light, Counter counter) {
-            effect.SetValue("tex0", (BaseTexture)textures[0]);
-            effect.SetValue("normalMap", (BaseTexture)textures[1]);
+            effect.SetValue("tex0", textures[0]);
+            effect.SetValue("normalMap", textures[1]);
             effect.SetValue("offsetX", offsetX);
             effect.SetValue("offsetY", offsetY);
             effect.SetValue("size", size);
@@ -526,8 +526,8 @@ namespace RollinCoaster {
         }
 
         public void UpdateEffect(bool isCurrent, float alpha, Camera camera, LightProperties light, Counter counter) {
-            effect.SetValue("tex0", (BaseTexture)textures[0]);
-            effect.SetValue("normalMap", (BaseTexture)textures[1]);
+            effect.SetValue("tex0", textures[0]);
+            effect.SetValue("normalMap", textures[1]);
             effect.SetValue("offsetX", offsetX);
             effect.SetValue("offsetY", offsetY);
             effect.SetValue("size", size);
