@@ -155,7 +155,7 @@ namespace RollinCoaster
 		
 			// The aspect ratio is taken after the clamp, so the camera lens matches the real
 			// client size.
-			GameSetup.aspect = (float)GameSetup.windowSizeX / (float)GameSetup.windowSizeY;
+			GameSetup.aspect = GameSetup.windowSizeX / (float)GameSetup.windowSizeY;
 		
 
 			ClientSize = new System.Drawing.Size(GameSetup.windowSizeX,GameSetup.windowSizeY);
@@ -497,7 +497,7 @@ namespace RollinCoaster
 				GameSetup.windowSizeX = presentParams.BackBufferWidth;
 				GameSetup.windowSizeY = presentParams.BackBufferHeight;
 
-				GameSetup.aspect = (float)GameSetup.windowSizeX / (float)GameSetup.windowSizeY;
+				GameSetup.aspect = GameSetup.windowSizeX / (float)GameSetup.windowSizeY;
 				
 				// remove border stuff
 				FormBorderStyle = FormBorderStyle.None;
@@ -617,7 +617,7 @@ namespace RollinCoaster
 
 			if (isWasResizing & !isResizing)
 			{
-				ResetDeviceScript((object)device,null);
+				ResetDeviceScript(device, null);
 			}
 
 			CheckForLostDevice();
@@ -727,7 +727,7 @@ namespace RollinCoaster
 				// and view are rebuilt with the new aspect.
 				GameSetup.windowSizeX = device.PresentationParameters.BackBufferWidth;
 				GameSetup.windowSizeY = device.PresentationParameters.BackBufferHeight;
-				GameSetup.aspect = (float)GameSetup.windowSizeX / (float)GameSetup.windowSizeY;
+				GameSetup.aspect = GameSetup.windowSizeX / (float)GameSetup.windowSizeY;
 
 				camera.SetLens();
 				camera.BuildView();
@@ -1649,7 +1649,7 @@ namespace RollinCoaster
 
 			// levelTimeHour is the level's start time in hours. For example, 18:30 gives 18.5.
 			// UpdateWorld only ever moves it forward.
-			levelTimeHour = (float)currentLevel.timeHour + (float)currentLevel.timeMinute/60;
+			levelTimeHour = currentLevel.timeHour + currentLevel.timeMinute / 60;
 
 			GameSetup.worldXSize = currentLevel.worldXSize;
 			GameSetup.worldZSize = currentLevel.worldZSize;
@@ -2165,9 +2165,9 @@ namespace RollinCoaster
 						counter.DisplayCountdown(device,camera,light);
 
 						// count lap progress
-						float timeLeft = (float)ball.ride.segmentNum/(float)(coaster.nSegments-2);
+						float lapProgress = ball.ride.segmentNum / (float)(coaster.nSegments-2);
 
-						counter.DisplayProgress(timeLeft,progressbar,progressdot,
+						counter.DisplayProgress(lapProgress,progressbar,progressdot,
 							                    device,camera,light,emptyTexture);
 					}
 					
@@ -2422,7 +2422,7 @@ namespace RollinCoaster
 
 			if (isMenuMode & !isInGameMenu)
 			{
-				counter.SetJulianTimeSoft((float)currentLevel.timeHour+(float)currentLevel.timeMinute/60,light,sun,stars);
+				counter.SetJulianTimeSoft(currentLevel.timeHour + currentLevel.timeMinute / 60,light,sun,stars);
 			}
 			else
 			{
@@ -2431,19 +2431,19 @@ namespace RollinCoaster
 				// moving past the lap count.
 				if (currentLevel.indexNum == 53970)
 				{
-					rideProgress = ((float)(currentLevel.lapCount*coaster.nSegments + ball.ride.segmentNum))/
+					rideProgress = (currentLevel.lapCount * coaster.nSegments + ball.ride.segmentNum) /
 						(float)(coaster.nSegments);
 				}
 				else
 				{
-					rideProgress = ((float)(currentLevel.lapCount*coaster.nSegments + ball.ride.segmentNum))/
+					rideProgress = (currentLevel.lapCount * coaster.nSegments + ball.ride.segmentNum) /
 						((float)(currentLevel.laps * coaster.nSegments));
 					if (rideProgress > 1) rideProgress = 1;
 				}
 
 				// The day advances by one hour over the whole ride. levelTimeHour only grows, so
 				// leaving and rejoining a segment never turns the clock back.
-				float hourSummarized = (float)currentLevel.timeHour + (float)currentLevel.timeMinute/60 + rideProgress*1f;
+				float hourSummarized = currentLevel.timeHour + currentLevel.timeMinute / 60 + rideProgress*1f;
 				if (hourSummarized > levelTimeHour) levelTimeHour = hourSummarized;
 				counter.SetJulianTimeSoft(levelTimeHour,light,sun,stars);
 				counter.AddMoreStats("TIME: "+levelTimeHour.ToString("N3"));
@@ -2812,7 +2812,7 @@ namespace RollinCoaster
 
 			if (!GameSetup.useIteration) iterations = 1;
 
-			float dtBall = counter.dt/(float)iterations;
+			float dtBall = counter.dt/iterations;
 
 			for (int i=0; i < iterations; i++)
 			{

@@ -88,7 +88,7 @@ namespace RollinCoaster {
         // refreshrate in fullscreen wanted
         public static int fullScreenRefreshRateWanted = fullScreenRefreshRate;
         // aspect ratio
-        public static float aspect = (float)windowSizeX / (float)windowSizeY;
+        public static float aspect = windowSizeX / (float)windowSizeY;
         // default normal velocity of player
         public static float speed = 200;
         // default rotation rate of left/right

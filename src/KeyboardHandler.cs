@@ -291,7 +291,7 @@ namespace RollinCoaster {
 			bool retValue = false;
 			if(state!=null) {
 				// Returns false when no state has been read yet.
-				for(int i = 0; i < (int)(255); i++) {
+				for(int i = 0; i < 255; i++) {
 					if( state[ (Microsoft.DirectX.DirectInput.Key)i ] ) {
 						retValue = true;
 						break;
@@ -309,7 +309,7 @@ namespace RollinCoaster {
 				// Decides whether letter names are kept in upper case.
 				bool upper =state[Microsoft.DirectX.DirectInput.Key.LeftShift] | state[Microsoft.DirectX.DirectInput.Key.RightShift];
 
-				for(int i = 0; i < (int)(255); i++) {
+				for(int i = 0; i < 255; i++) {
 					if( state[ (Microsoft.DirectX.DirectInput.Key)i ] ) {
 						retValue = true;
 						Microsoft.DirectX.DirectInput.Key now = (Microsoft.DirectX.DirectInput.Key)i;

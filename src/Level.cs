@@ -283,17 +283,17 @@ namespace RollinCoaster {
 					lvls[ii].isRandom = reader.ReadBoolean();
 					lvls[ii].coasterFilename = reader.ReadString();
 					lvls[ii].groundFilename = reader.ReadString();
-					lvls[ii].worldXSize = (float)reader.ReadSingle();
-					lvls[ii].worldZSize = (float)reader.ReadSingle();
-					lvls[ii].worldHeight = (float)reader.ReadSingle();
-					lvls[ii].timerStart = (float)reader.ReadSingle();
-					lvls[ii].timeToBeatGold = (float)reader.ReadSingle();
+					lvls[ii].worldXSize = reader.ReadSingle();
+					lvls[ii].worldZSize = reader.ReadSingle();
+					lvls[ii].worldHeight = reader.ReadSingle();
+					lvls[ii].timerStart = reader.ReadSingle();
+					lvls[ii].timeToBeatGold = reader.ReadSingle();
 					lvls[ii].scoreCompleted = reader.ReadInt32();
 					lvls[ii].unLocksGenericUnlock = reader.ReadInt32();
 					lvls[ii].buttonIndexNumber = reader.ReadInt32();
 					lvls[ii].coarseNumber = reader.ReadInt32();
 					lvls[ii].laps = reader.ReadInt32();
-					lvls[ii].awardTimeEachLap = (float)reader.ReadSingle();
+					lvls[ii].awardTimeEachLap = reader.ReadSingle();
 					lvls[ii].scoreGoldTime = reader.ReadInt32();
 					lvls[ii].starsToPick = reader.ReadInt32();
 					lvls[ii].nStarsTotal = reader.ReadInt32();
@@ -302,11 +302,11 @@ namespace RollinCoaster {
 					lvls[ii].isPowerUpType3 = reader.ReadBoolean();
 					lvls[ii].isPowerUpType4 = reader.ReadBoolean();
 					lvls[ii].isPowerUpType5 = reader.ReadBoolean();
-					lvls[ii].powerUpType1Chance = (float)reader.ReadSingle();
-					lvls[ii].powerUpType2Chance = (float)reader.ReadSingle();
-					lvls[ii].powerUpType3Chance = (float)reader.ReadSingle();
-					lvls[ii].powerUpType4Chance = (float)reader.ReadSingle();
-					lvls[ii].powerUpType5Chance = (float)reader.ReadSingle();
+					lvls[ii].powerUpType1Chance = reader.ReadSingle();
+					lvls[ii].powerUpType2Chance = reader.ReadSingle();
+					lvls[ii].powerUpType3Chance = reader.ReadSingle();
+					lvls[ii].powerUpType4Chance = reader.ReadSingle();
+					lvls[ii].powerUpType5Chance = reader.ReadSingle();
 					lvls[ii].nPowerUpsTotal = reader.ReadInt32();
 					lvls[ii].starsToPickGold = reader.ReadInt32();
 					lvls[ii].starsPickedGoldScore = reader.ReadInt32();
@@ -463,10 +463,10 @@ namespace RollinCoaster {
 					// Countdown levels get a time limit of 3 × nSegments − index, but never less
 					// than nSegments; the others get a gold time of 2 × nSegments − index with the
 					// same floor.
-					lvls[ii].timerStart = (float)Math.Max(RandomCoasterData.nSegments, RandomCoasterData.nSegments * 3 - ii);
+					lvls[ii].timerStart = Math.Max(RandomCoasterData.nSegments, RandomCoasterData.nSegments * 3 - ii);
 				}
 				else
-					lvls[ii].timeToBeatGold = (float)Math.Max(RandomCoasterData.nSegments, RandomCoasterData.nSegments * 2 - ii);
+					lvls[ii].timeToBeatGold = Math.Max(RandomCoasterData.nSegments, RandomCoasterData.nSegments * 2 - ii);
 				lvls[ii].isStartPoint = false;
 				lvls[ii].isAvailable = false;
 				lvls[ii].indexNum = rand.Next(1, 100000);

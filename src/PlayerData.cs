@@ -264,12 +264,12 @@ namespace RollinCoaster {
 			try {
 				// Must match the version checked in the reading constructor, and the order of
 				// writes must match the order of reads there.
-				w.Write((int) 1002); //Version
+				w.Write(1002); //Version
 
 				//player stuff
-				w.Write((string) name);
-				w.Write((int) totalGold);
-				w.Write((int) currentLevelIndex);
+				w.Write(name);
+				w.Write(totalGold);
+				w.Write(currentLevelIndex);
 				CommonTasks.WriteToBinary(levelsCompleted, w);
 				CommonTasks.WriteToBinary(levelsGoldStarAwarded, w);
 				CommonTasks.WriteToBinary(levelsGoldTimeAwarded, w);
@@ -277,7 +277,7 @@ namespace RollinCoaster {
 				CommonTasks.WriteToBinary(victories, w);
 				CommonTasks.WriteToBinary(isBallTypeUnlocked, w);
 				CommonTasks.WriteToBinary(unLocks, w);
-				w.Write((string) currentCoarse);
+				w.Write(currentCoarse);
 				CommonTasks.WriteToBinary(levelsTimed, w);
 				CommonTasks.WriteToBinary(levelsRecordTime, w);
 				CommonTasks.WriteToBinary(levelsStated, w);
