@@ -92,10 +92,10 @@ namespace RollinCoaster {
 			int i, j;
 			for (i=0; i<numGrids; i++) {
 				// i/(numGrids-1) runs from 0 to exactly 1, so the last row lands on the far edge.
-				u=(float)i/(float)(numGrids-1)*size.X;
+				u=i/(float)(numGrids-1)*size.X;
 				for (j=0; j<numGrids; j++) {
 					grid[i, j]=new Vector3(position.X+u, position.Y, position.Z+
-					           (float)j/(float)(numGrids-1)*size.Y);
+					           j/(float)(numGrids-1)*size.Y);
 					AABB.CheckForMaxMin(grid[i, j]);
 				}
 			}
@@ -113,7 +113,7 @@ namespace RollinCoaster {
 					verts[ind].normal=new Vector3(0, 1, 0);
 					// Base texture coordinates span 0..tileFactor across the whole plane; wave
 					// tiling uses wavesTileFactor in the shader instead.
-					verts[ind].tex0=new Vector2((float)i/(float)(numGrids-1)*tileFactor, (float)j/(float)(numGrids-1)*tileFactor);
+					verts[ind].tex0=new Vector2(i/(float)(numGrids-1)*tileFactor, j/(float)(numGrids-1)*tileFactor);
 					ind++;
 				}
 			vertexBuffer.Unlock();

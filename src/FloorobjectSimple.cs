@@ -40,10 +40,10 @@ namespace RollinCoaster {
 			float u;
 			int i, j;
 			for (i=0; i<numGrids; i++) {
-				u=(float)i/(float)(numGrids-1)*size.X;
+				u=i/(float)(numGrids-1)*size.X;
 				for (j=0; j<numGrids; j++) {
 					grid[i, j]=new Vector2(position.X+u, position.Z+
-					           (float)j/(float)(numGrids-1)*size.Y);
+					           j/(float)(numGrids-1)*size.Y);
 					// Grid stores only x and z, so the box uses position.Y as the common height.
 					AABB.CheckForMaxMin(new Vector3(grid[i, j].X, position.Y, grid[i, j].Y));
 				}

@@ -112,10 +112,10 @@ namespace RollinCoaster
 				for (int iz = 0; iz < numRowsFine; iz++)
 				{
 					heightVal = bmp.GetPixel(ix * deSampleFactor, iz * deSampleFactor);
-					currentHeight = (float)heightVal.R / 255.0f;
+					currentHeight = heightVal.R / 255.0f;
 					// Only the red channel is read, so the images are expected to be grey. A value
 					// of 0..255 is stretched to 0..65535; for example, R=128 gives 32896.
-					heightmap[ix, iz] = (ushort)((float)ushort.MaxValue * currentHeight);
+					heightmap[ix, iz] = (ushort)(ushort.MaxValue * currentHeight);
 				}
 			}
 			bmp.Dispose();
@@ -128,8 +128,8 @@ namespace RollinCoaster
 
             // There is one fewer spacing than there are points. For example, 256 columns over
             // sizeX 512 gives dx = 512/255 ≈ 2.008, so column 255 sits exactly at sizeX.
-            dx = sizeX / (float)(numColsFine - 1);
-            dz = sizeZ / (float)(numRowsFine - 1);
+            dx = sizeX / (numColsFine - 1);
+            dz = sizeZ / (numRowsFine - 1);
 
 			// Allocate memory for textures
 			surfaceTex = new Texture[numSurfaceTex];
@@ -179,7 +179,7 @@ namespace RollinCoaster
             
 			// The box filter covers (2·filterRad+1)² samples. For example, width 5 gives a radius
 			// of 2 and 25 samples per cell.
-			int filterRad = (int)Math.Floor((float)width/2.0f);
+			int filterRad = (int)Math.Floor(width / 2.0f);
 			// Only cells at least filterRad away from every edge get a full box. The loop never
 			// reads outside the array.
 			for (int ix = filterRad; ix < numColsFine-filterRad; ix++)
@@ -236,28 +236,28 @@ namespace RollinCoaster
 				// texIndex runs from 0 to tileFactor across the grid. Its fractional part picks
 				// the position inside one tile, so with tileFactor 4, column i at 30% of the map
 				// reads 20% into a tile.
-				float texIndex = (float)i/(float)(numColsFine-1) * tileFactor;
+				float texIndex = i / (float)(numColsFine-1) * tileFactor;
 				int i2 = (int)((texIndex - FMath.Floor(texIndex)) * (bmp.Width-1));
 
 				for (int j = 0; j < numRowsFine; j++)
 				{
-					float texIndex2 = (float)j/(float)(numRowsFine-1) * tileFactor;
+					float texIndex2 = j / (float)(numRowsFine-1) * tileFactor;
 					int j2 = (int)((texIndex2 - FMath.Floor(texIndex2)) * (bmp.Height-1));
 
                     Color col = bmp.GetPixel(i2, j2);
                     // The product of the three channels, divided by 256³, lies in [0,1). A mid
                     // grey of 128 in every channel gives 0.125, so darker colours drop off
                     // quickly.
-                    float colAvg = (float)col.R * (float)col.G * (float)col.B / (256.0f * 256.0f * 256.0f);
+                    float colAvg = (float)col.R * col.G * col.B / (256.0f * 256.0f * 256.0f);
 					
 					// worldHeightFraction is the share kept from the current heights. For example,
 					// 0.8 keeps 80% of the existing height and adds 20% of the overlay scaled to
 					// the full ushort range.
-					float currHeight = (float)heightmap[i, j] * worldHeightFraction + colAvg * (float)ushort.MaxValue * (1-worldHeightFraction);
+					float currHeight = heightmap[i, j] * worldHeightFraction + colAvg * ushort.MaxValue * (1-worldHeightFraction);
 
 					// The clamp keeps the value from wrapping when it is cast back to ushort.
-					if (currHeight > (float)ushort.MaxValue)
-						currHeight = (float)ushort.MaxValue;
+					if (currHeight > ushort.MaxValue)
+						currHeight = ushort.MaxValue;
 
 					heightmap[i, j] = (ushort)currHeight;
 				}
@@ -305,7 +305,7 @@ namespace RollinCoaster
 				// This maps column i into a window of width 255/worldMapSizeFactor centred on
 				// worldX. For example, factor 4 and worldX 128 give ix from 96.125 at i=0 to
 				// 159.875 at the last column.
-				ix = (float)i/(float)(numColsFine-1)/worldMapSizeFactor * 255.0f + worldX - (255.0f/worldMapSizeFactor) / 2.0f; 
+				ix = i / (float)(numColsFine-1)/worldMapSizeFactor * 255.0f + worldX - (255.0f/worldMapSizeFactor) / 2.0f; 
 				// Converts the 0..255 coordinate to a pixel coordinate in the world image. ix0 is
 				// the pixel to its left and ixFrac is the distance past that pixel.
 				ix1 = (ix / 255.0f) * (numCol-1.0f);
@@ -329,7 +329,7 @@ namespace RollinCoaster
 
 				for (int j = 0; j < numRowsFine; j++)
 				{
-                    iz = (float)j / (float)(numRowsFine - 1) / worldMapSizeFactor * 255.0f + worldZ - (255.0f / worldMapSizeFactor) / 2.0f;
+                    iz = j / (float)(numRowsFine - 1) / worldMapSizeFactor * 255.0f + worldZ - (255.0f / worldMapSizeFactor) / 2.0f;
                     iz1 = (iz / 255.0f) * (numRow - 1.0f);
                     iz0 = (int)FMath.Floor(iz1);
 
@@ -358,25 +358,25 @@ namespace RollinCoaster
 					{
 						// These are the four neighbouring pixels. The value is interpolated along
 						// X on both rows first, then along Z between the two results.
-						Color tempColor1 = bmp.GetPixel(ix0i, iz0i);
-						Color tempColor2 = bmp.GetPixel(ix0i, iz1i);
+						Color colorX0Z0 = bmp.GetPixel(ix0i, iz0i);
+						Color colorX0Z1 = bmp.GetPixel(ix0i, iz1i);
 
-						Color tempColor3 = bmp.GetPixel(ix1i, iz0i);
-						Color tempColor4 = bmp.GetPixel(ix1i, iz1i);
+						Color colorX1Z0 = bmp.GetPixel(ix1i, iz0i);
+						Color colorX1Z1 = bmp.GetPixel(ix1i, iz1i);
 
-						float tempFloat11 = (float)tempColor3.R - (float)tempColor1.R;
-						float slopeIx0 = tempFloat11 / rx;
-						float tempFloat12 = slopeIx0 * ixFrac + tempColor1.R;
+						float diffZ0 = (float)colorX1Z0.R - colorX0Z0.R;
+						float slopeIx0 = diffZ0 / rx;
+						float redZ0 = slopeIx0 * ixFrac + colorX0Z0.R;
 
-						float tempFloat21 = (float)tempColor4.R - (float)tempColor2.R;
-						float slopeIx1 = tempFloat21 / rx;
-						float tempFloat22 = slopeIx1 * ixFrac + tempColor2.R;
+						float diffZ1 = (float)colorX1Z1.R - colorX0Z1.R;
+						float slopeIx1 = diffZ1 / rx;
+						float redZ1 = slopeIx1 * ixFrac + colorX0Z1.R;
 
-						float tempFloat31 = tempFloat22 - tempFloat12;
-						float slopeIz = tempFloat31 / rz;
-						float tempFloat32 = slopeIz * izFrac + tempFloat12;
+						float diffZ = redZ1 - redZ0;
+						float slopeIz = diffZ / rz;
+						float red = slopeIz * izFrac + redZ0;
 
-						colAvg = tempFloat32 / 255.0f;
+						colAvg = red / 255.0f;
 
 					} // End else ixitem in bounds
 
@@ -384,16 +384,16 @@ namespace RollinCoaster
 					// weighted by 1-worldMapFactor (0.04), and the world map supplies 96%. The
 					// shift can make the sum negative, so it is clamped at zero below.
 					if (isMakeMean)
-						currHeight = (float)(heightmap[i, j]-ushort.MaxValue/2.0f) * (1 - worldMapFactor) + colAvg * (float)ushort.MaxValue * worldMapFactor;
+						currHeight = (heightmap[i, j]-ushort.MaxValue/2.0f) * (1 - worldMapFactor) + colAvg * ushort.MaxValue * worldMapFactor;
 					else
 					{
-						currHeight = colAvg * (float)ushort.MaxValue + (float)heightmap[i, j] * (1 - worldMapFactor);
+						currHeight = colAvg * ushort.MaxValue + heightmap[i, j] * (1 - worldMapFactor);
 						currHeight = colAvg * ushort.MaxValue;
 					}
 
 					// The result is clamped to 0..65535 before the cast to ushort.
-					if (currHeight > (float)ushort.MaxValue)
-						currHeight = (float)ushort.MaxValue;
+					if (currHeight > ushort.MaxValue)
+						currHeight = ushort.MaxValue;
 					if (currHeight < 0.0f)
 						currHeight = 0.0f;
 
@@ -476,8 +476,8 @@ namespace RollinCoaster
 
 
             //calculate grid resolutions
-            numColsCoarse = (int)FMath.Ceil((float)numColsFine / (float)coarseDivider) + 1;
-            numRowsCoarse = (int)FMath.Ceil((float)numRowsFine / (float)coarseDivider) + 1;
+            numColsCoarse = (int)FMath.Ceil(numColsFine / (float)coarseDivider) + 1;
+            numRowsCoarse = (int)FMath.Ceil(numRowsFine / (float)coarseDivider) + 1;
 
             for (int ix = 0; ix < subGrid.subGridCols; ix++)
             {
@@ -702,7 +702,7 @@ namespace RollinCoaster
                     // Map2Level places X and Z; Y is then replaced by the heightmap value so every
                     // vertex uses model height.
                     vertPositionsFine[i, j].Y = Heightmap(i, j); //override in Y with model Y coordinate
-                    vertTexCoordsFine[i, j] = new Vector2((float)i / (float)(numColsFine - 1), (float)j / (float)(numRowsFine - 1));
+                    vertTexCoordsFine[i, j] = new Vector2(i / (float)(numColsFine - 1), j / (float)(numRowsFine - 1));
                 }
             }
             //fill vertices normals
@@ -891,7 +891,7 @@ namespace RollinCoaster
                     // The world position is grid index times spacing plus offset. This makes point
                     // (numColsFine-1) land at offsetX+sizeX.
                     vertPositionsFine[i, j] = new Vector3(i * dx + offsetX, Heightmap(i, j), j * dz + offsetZ);
-                    vertTexCoordsFine[i, j] = new Vector2((float)i / (float)(numColsFine - 1), (float)j / (float)(numRowsFine - 1));
+                    vertTexCoordsFine[i, j] = new Vector2(i / (float)(numColsFine - 1), j / (float)(numRowsFine - 1));
                 }
             }
 
@@ -1498,16 +1498,16 @@ namespace RollinCoaster
             // So it gets y value of the 3 surrounding points
             // Values passed in must be 0->255
             // Convert to 0->1
-            float xx = xMap / (float)255;
-            float zz = zMap / (float)255;
+            float xx = xMap / 255;
+            float zz = zMap / 255;
 
             // Convert to 0->heightmapsizes
-            float temp1 = xx * ((float)numColsFine - 1);
-            float temp2 = zz * ((float)numRowsFine - 1);
+            float gridX = xx * ((float)numColsFine - 1);
+            float gridZ = zz * ((float)numRowsFine - 1);
 
             // Get integer indices
-            ix0 = (int)temp1;
-            iz0 = (int)temp2;
+            ix0 = (int)gridX;
+            iz0 = (int)gridZ;
 
             // Error checking
             if (ix0 < 0)
@@ -1532,8 +1532,8 @@ namespace RollinCoaster
             }
 
             // Compute fraction
-            fracX = temp1 - ix0;
-            fracZ = temp2 - iz0;
+            fracX = gridX - ix0;
+            fracZ = gridZ - iz0;
 
             return outOfBounds;
         }	// End FindIndexMapCoords
@@ -1549,15 +1549,15 @@ namespace RollinCoaster
             // Convert world coordinates to heightmap 0-1 values
             // Then convert that 0-1 value back into indices (0->heightmapsizes)
             // Then take ints so we can get 4 points (2 triangles) surrounding it
-            float temp3 = x / sizeX;
+            float relX = x / sizeX;
             // The world position is divided by the full map size with no offsetX or offsetZ
             // subtracted, so the map is taken to start at world origin. For example, x = sizeX
             // lands on index numColsFine-1 and is clamped into the last cell with frac 1.
-            float temp4 = z / sizeZ;
-            float temp1 = temp3 * ((float)numColsFine - 1);
-            float temp2 = temp4 * ((float)numRowsFine - 1);
-            ix0 = (int)temp1;
-            iz0 = (int)temp2;
+            float relZ = z / sizeZ;
+            float gridX = relX * ((float)numColsFine - 1);
+            float gridZ = relZ * ((float)numRowsFine - 1);
+            ix0 = (int)gridX;
+            iz0 = (int)gridZ;
 
             // Error checking
             if (ix0 < 0)
@@ -1582,8 +1582,8 @@ namespace RollinCoaster
             }
 
             // Need float to determine which triangle to test if in
-            fracX = temp1 - ix0;
-            fracZ = temp2 - iz0;
+            fracX = gridX - ix0;
+            fracZ = gridZ - iz0;
 
             return outOfBounds;
         }	// End FindIndex
@@ -1668,12 +1668,12 @@ namespace RollinCoaster
             // Convert world coordinates to map 0-1 values
             // Then convert that 0-1 value back into indices (0->numFineCols, numFineRows)
             // Then take ints so we can get 4 points (2 triangles) surrounding it
-            float temp3 = x / sizeX;
-            float temp4 = z / sizeZ;
-            float temp1 = temp3 * ((float)numColsFine - 1);
-            float temp2 = temp4 * ((float)numRowsFine - 1);
-            int ix0 = (int)temp1;
-            int iz0 = (int)temp2;
+            float relX = x / sizeX;
+            float relZ = z / sizeZ;
+            float gridX = relX * ((float)numColsFine - 1);
+            float gridZ = relZ * ((float)numRowsFine - 1);
+            int ix0 = (int)gridX;
+            int iz0 = (int)gridZ;
 
             // Error checking
             if (ix0 < 0) ix0 = 0;
@@ -1685,8 +1685,8 @@ namespace RollinCoaster
             if (iz0 > numRowsFine - 2) iz0 = (numRowsFine - 2);
 
             // Need float to determine which triangle to test if in
-            float fracX = temp1 - ix0;
-            float fracZ = temp2 - iz0;
+            float fracX = gridX - ix0;
+            float fracZ = gridZ - iz0;
 
             int ix1, iz1;
             int ix3 = ix0 + 1;
@@ -1737,7 +1737,7 @@ namespace RollinCoaster
 
             // Using plane equation, solve for 'y' coordinate
             // Need this 'y' for elevating the camera so that it is not stuck in the ground
-            returnValue = -(plane.D + temp1 * plane.A + temp2 * plane.C) / plane.B;
+            returnValue = -(plane.D + gridX * plane.A + gridZ * plane.C) / plane.B;
 
             return returnValue;
 
@@ -1754,16 +1754,16 @@ namespace RollinCoaster
             // So it gets y value of the 3 surrounding points
             // Values passed in must be 0->255
             // Convert to 0->1
-            float xx = xMap / (float)255;
-            float zz = zMap / (float)255;
+            float xx = xMap / 255;
+            float zz = zMap / 255;
 
             // Convert to 0->heightmapsizes
-            float temp1 = xx * ((float)numColsFine - 1);
-            float temp2 = zz * ((float)numRowsFine - 1);
+            float gridX = xx * ((float)numColsFine - 1);
+            float gridZ = zz * ((float)numRowsFine - 1);
 
             // Get integer indices
-            int ix0 = (int)temp1;
-            int iz0 = (int)temp2;
+            int ix0 = (int)gridX;
+            int iz0 = (int)gridZ;
 
             // Error checking
             if (ix0 < 0)
@@ -1776,8 +1776,8 @@ namespace RollinCoaster
                 iz0 = (numRowsFine - 2);
 
             // Compute fraction
-            float fracX = temp1 - ix0;
-            float fracZ = temp2 - iz0;
+            float fracX = gridX - ix0;
+            float fracZ = gridZ - iz0;
 
             // The quad is split in 2 triangles      
             int ix1, iz1;
@@ -1829,7 +1829,7 @@ namespace RollinCoaster
 
             // Using plane equation, solve for 'y' coordinate
             // Need this 'y' for elevating the camera so that it is not stuck in the ground
-            returnValue = -(plane.D + temp1 * plane.A + temp2 * plane.C) / plane.B;
+            returnValue = -(plane.D + gridX * plane.A + gridZ * plane.C) / plane.B;
 
             return returnValue;
 

@@ -62,35 +62,35 @@ namespace RollinCoaster
 
         public void CalcSphere()
         {
-            float tmp1, tmp2, tmp4, tmp5, v;
+            float fraction, latitude, longitude, texV, v;
             int i, j;
 
             // Ring i sits at latitude PI*(i+1)/(stacks+2) - PI/2, which runs from -3PI/8 to 3PI/8
             // for 6 stacks. The poles are left out here and added as single cap vertices below.
             for (i = 0; i <= stacks; i++)	// alle Höhen
             {
-                tmp1 = (float)(i + 1) / (float)(stacks + 2);
-                tmp2 = FMath.PI * tmp1 - FMath.PI / 2;
+                fraction = (i + 1) / (float)(stacks + 2);
+                latitude = FMath.PI * fraction - FMath.PI / 2;
                 // The second texture coordinate is 1 for rings below the horizon. Above it, the
                 // coordinate rises linearly from 0 to 1 with latitude.
-                if (tmp2 >= 0)
-                    tmp5 = (tmp2) / (FMath.PI / 2);
+                if (latitude >= 0)
+                    texV = latitude / (FMath.PI / 2);
                 else
-                    tmp5 = 1;
+                    texV = 1;
                 for (j = 0; j < slices; j++)	// alle 360°
                 {
                     // Longitude runs from -PI in steps of 2PI/slices. No ring repeats its first
                     // vertex; the seam is closed through the index wrap instead.
-                    tmp1 = (float)j / (float)slices;
-                    tmp4 = 2 * FMath.PI * tmp1 - FMath.PI;
+                    fraction = j / (float)slices;
+                    longitude = 2 * FMath.PI * fraction - FMath.PI;
                     grid[i, j] = new Vector3(
-                        xzRadius * FMath.Cos(tmp2) * FMath.Cos(tmp4),
-                        yRadius * FMath.Sin(tmp2),
-                        xzRadius * FMath.Cos(tmp2) * FMath.Sin(tmp4));
+                        xzRadius * FMath.Cos(latitude) * FMath.Cos(longitude),
+                        yRadius * FMath.Sin(latitude),
+                        xzRadius * FMath.Cos(latitude) * FMath.Sin(longitude));
 
                     // This reduces to j/slices, giving values from 0 to 0.9 for 10 slices.
-                    v = ((tmp4 + FMath.PI) / 2) / FMath.PI;
-                    texCoord[i, j] = new Vector2(v, tmp5);
+                    v = ((longitude + FMath.PI) / 2) / FMath.PI;
+                    texCoord[i, j] = new Vector2(v, texV);
                 }
             }
 

@@ -162,7 +162,7 @@ namespace RollinCoaster
         /// </summary>
         public void SetBrightness(float sunPitch)
         {
-            brightness = (float)Math.Min(1.0f, Math.Max(0.0f, 1.0f - ((180.0f * sunPitch / FMath.PI + 30.0f) / 30.0f)));
+            brightness = Math.Min(1.0f, Math.Max(0.0f, 1.0f - ((180.0f * sunPitch / FMath.PI + 30.0f) / 30.0f)));
         }
     }
 }
