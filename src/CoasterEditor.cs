@@ -1605,7 +1605,6 @@ namespace RollinCoaster
 						FMath.Sin( currentEditorYaw ) * FMath.Cos( currentPitch ) );
 			vecRot.Normalize();
 			Vector3 newVec = currentDist * vecRot;
-			float tempDist = newVec.Length();
 			currentPos = basePos + newVec;
 		}
 
@@ -1766,11 +1765,11 @@ namespace RollinCoaster
 			// The new segment keeps turning by the same yaw step as the previous pair, so the
 			// track continues its curve. Example: yaws 0.2 and 0.3 add 0.1 to currentYaw, and the
 			// editor yaw turns the other way by 0.1. Both are wrapped into [0, 2π].
-			float tempDiff = coaster.segments[ currentSegment - 1 ].yawAngle - coaster.segments[ currentSegment - 2 ].yawAngle;
-			currentYaw += coaster.segments[ currentSegment - 1 ].yawAngle - coaster.segments[ currentSegment - 2 ].yawAngle;
+			float yawStep = coaster.segments[ currentSegment - 1 ].yawAngle - coaster.segments[ currentSegment - 2 ].yawAngle;
+			currentYaw += yawStep;
 			if ( currentYaw > FMath.PI * 2.0f ) currentYaw -= FMath.PI * 2.0f;
 			if ( currentYaw < 0 ) currentYaw += FMath.PI * 2.0f;
-			currentEditorYaw -= tempDiff;
+			currentEditorYaw -= yawStep;
 			if ( currentEditorYaw > FMath.PI * 2.0f ) currentEditorYaw -= FMath.PI * 2.0f;
 			if ( currentEditorYaw < 0 ) currentEditorYaw += FMath.PI * 2.0f;
 			ApplyYawPitchDist();
