@@ -76,13 +76,13 @@ namespace RollinCoaster
       // see if the plane being slightly lower or higher will cause intersection
       // this is to make sure that the plane we calc does not sink under rollin ball
       Vector3 normal = CommonTasks.PlaneNormal(plane);
-      IntersectInformation tempInfo1, tempInfo2;
+      IntersectInformation infoUp, infoDown;
 
       // intersect with way of reach the (graphical) side of the plane
-      bool isUp = Microsoft.DirectX.Direct3D.Geometry.IntersectTri(A, C, B, move.position, -normal, out tempInfo1);
+      bool isUp = Microsoft.DirectX.Direct3D.Geometry.IntersectTri(A, C, B, move.position, -normal, out infoUp);
 
       // intersect with way of reach the other (graphical) side of the plane
-      bool isDown = Microsoft.DirectX.Direct3D.Geometry.IntersectTri(A, C, B, move.position, normal, out tempInfo2);
+      bool isDown = Microsoft.DirectX.Direct3D.Geometry.IntersectTri(A, C, B, move.position, normal, out infoDown);
 
       // if notch above, the plane is "below the ground, 
       // if not notch below, the plane may be too high
@@ -96,8 +96,8 @@ namespace RollinCoaster
       else
       {
         // find distance to ground 
-        if (isUp) distToGround = tempInfo1.Dist;
-        else distToGround = -tempInfo2.Dist;
+        if (isUp) distToGround = infoUp.Dist;
+        else distToGround = -infoDown.Dist;
 
 
         // only "on the surface" if the distance is less than the radius of the ball
@@ -147,13 +147,13 @@ namespace RollinCoaster
       // see if the plane being slightly lower or higher will cause intersection
       // this is to make sure that the plane we calc does not sink under rollin ball
       Vector3 normal = CommonTasks.PlaneNormal(plane);
-      IntersectInformation tempInfo1, tempInfo2;
+      IntersectInformation infoUp, infoDown;
 
       // intersect with way of reach the (graphical) side of the plane
-      bool isUp = Microsoft.DirectX.Direct3D.Geometry.IntersectTri(A, C, B, move.position, -normal, out tempInfo1);
+      bool isUp = Microsoft.DirectX.Direct3D.Geometry.IntersectTri(A, C, B, move.position, -normal, out infoUp);
 
       // intersect with way of reach the other (graphical) side of the plane
-      bool isDown = Microsoft.DirectX.Direct3D.Geometry.IntersectTri(A, C, B, move.position, normal, out tempInfo2);
+      bool isDown = Microsoft.DirectX.Direct3D.Geometry.IntersectTri(A, C, B, move.position, normal, out infoDown);
 
       // find distance to ground 
       distToLava = move.position.Y - lava.Height(level, move.position.X, move.position.Z);
@@ -169,8 +169,8 @@ namespace RollinCoaster
       else
       {
         // find distance to ground 
-        if (isUp) distToLava = tempInfo1.Dist;
-        else distToLava = -tempInfo2.Dist;
+        if (isUp) distToLava = infoUp.Dist;
+        else distToLava = -infoDown.Dist;
 
 
         // only "on the surface" if the distance is less than the radius of the ball
