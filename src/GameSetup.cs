@@ -221,9 +221,8 @@ namespace RollinCoaster {
             // For example, 255 * 40 / 255 * 3 = 120, and 127.5 gives 60. The result is also stored
             // in currentLevelMapHeight, so calling this changes global state as well as returning
             // a value.
-            float tmpValue = mapSize* worldMapHeight / 255f * worldMapSizeFactor;
-            currentLevelMapHeight = tmpValue;
-            return tmpValue;
+            currentLevelMapHeight = mapSize* worldMapHeight / 255f * worldMapSizeFactor;
+            return currentLevelMapHeight;
         }
 
         // start position of player
@@ -395,17 +394,16 @@ namespace RollinCoaster {
             // read all important data from file
             try 
             {
-                bool temp;
                 // The value is read even when it is ignored, so that the reader stays aligned with
                 // the rest of the file.
                 if (!isNoLoadWindowed)
                     isWindowed = read.ReadBoolean();
                 else
-                    temp = read.ReadBoolean();
+                    read.ReadBoolean();
                 // isWantFullscreen is derived from isWindowed, not read from the file. The second
-                // stored flag is consumed into temp2.
+                // stored flag is skipped.
                 isWantFullscreen = !isWindowed;
-                bool temp2 = read.ReadBoolean();
+                read.ReadBoolean();
                 isVideoSync = read.ReadBoolean();
                 isUseHardwareProcessing = read.ReadBoolean();
                 isUseMini = read.ReadBoolean();
@@ -419,14 +417,14 @@ namespace RollinCoaster {
                 }
                 else
                 {
-                  int tempX = read.ReadInt32();
-                  int tempY = read.ReadInt32();
+                  read.ReadInt32();
+                  read.ReadInt32();
                 }
                 fullScreenRefreshRate = read.ReadInt32();
                 // ignore the previously active values
-                int tempji = read.ReadInt32();
-                tempji = read.ReadInt32();
-                tempji = read.ReadInt32();
+                read.ReadInt32();
+                read.ReadInt32();
+                read.ReadInt32();
                 isMusic = read.ReadBoolean();
                 isUseJoystick = read.ReadBoolean();
                 isUseKeyboard = read.ReadBoolean();

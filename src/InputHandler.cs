@@ -296,23 +296,23 @@ namespace RollinCoaster
             {
                 if (buttons[i])
                 {
-                    Action tempAction = buttonActionMap[i];
+                    Action oldAction = buttonActionMap[i];
 
                     bool found = false;
-                    int tempMap = 0;
+                    int oldButton = 0;
 
                     for (int j = 0; j < nButtons; j++)
                     {
                         if (buttonActionMap[j] == action)
                         {
                             found = true;
-                            tempMap = j;
+                            oldButton = j;
                         }
                     }
 
                     if (found)
                     {
-                        buttonActionMap[tempMap] = tempAction;
+                        buttonActionMap[oldButton] = oldAction;
                     }
 
                     buttonActionMap[i] = action;
@@ -752,23 +752,23 @@ namespace RollinCoaster
             {
                 if(buttons[i])
                 {
-                    Action tempAction = buttonActionMap[i];
+                    Action oldAction = buttonActionMap[i];
 
                     bool   found      = false;
-                    int    tempMap    = 0;
+                    int    oldButton  = 0;
 
                     for(int j = 0; j < numButtons; j++)
                     {
                         if(buttonActionMap[j] == action)
                         {
                             found   = true;
-                            tempMap = j;
+                            oldButton = j;
                         }
                     }
 
                     if(found)
                     {
-                        buttonActionMap[tempMap] = tempAction;
+                        buttonActionMap[oldButton] = oldAction;
                     }
 
                     buttonActionMap[i] = action;
