@@ -1043,15 +1043,15 @@ namespace RollinCoaster
             // end condition
             if (zoomInLvlStartCounter >= 2)
             {
-                // Despite the names, these measure look and right orientation error; together with
-                // the position gap, all three must be under 0.01 to finish.
-                Vector3 posDiff = newLook - look;
-                Vector3 lookDiff = newRight - right;
-                float posDiffLen = posDiff.Length();
+                // The look and right orientation errors and the position gap must all be under
+                // 0.01 to finish.
+                Vector3 lookDiff = newLook - look;
+                Vector3 rightDiff = newRight - right;
                 float lookDiffLen = lookDiff.Length();
+                float rightDiffLen = rightDiff.Length();
                 Vector3 sphereOfInfluenceVector = sphereOfInfluencePos - pos;
                 float sphereOfInfluenceVectorLen = sphereOfInfluenceVector.Length();
-                if (posDiffLen < 0.01f & lookDiffLen < 0.01f & sphereOfInfluenceVectorLen < 0.01f)
+                if (lookDiffLen < 0.01f & rightDiffLen < 0.01f & sphereOfInfluenceVectorLen < 0.01f)
                     isDone = true;
             }
 
