@@ -1328,18 +1328,17 @@ namespace RollinCoaster
                 if (losingCountdown < 3.0f)
                 {
                     // The red text fades in as the restart countdown goes from 3 s to 0.
-                    int isWarningAlph = (int)((1.0f - losingCountdown/3.0f) * 255.0f);
-                    System.Drawing.Color losingColor = CommonTasks.ColorFromRGBA(255, 0, 0, isWarningAlph);
-                    // The name reads as a gear value but this is the vertical position of the
-                    // line, moved down below the "RESTART" line.
-                    float gear = 0.35f;
+                    int warningAlpha = (int)((1.0f - losingCountdown/3.0f) * 255.0f);
+                    System.Drawing.Color losingColor = CommonTasks.ColorFromRGBA(255, 0, 0, warningAlpha);
+                    // The line's vertical position, moved down below the "RESTART" line.
+                    float lineY = 0.35f;
                     textInfo2.SetSize(0.1f);
-                    textInfo2.DrawText((1.0f - textInfo2.sizeX) / 2.0f, gear, losingColor, 0.1f, false, camera, light, this, device);
-                    gear += textInfo2.sizeY * 1.02f;
+                    textInfo2.DrawText((1.0f - textInfo2.sizeX) / 2.0f, lineY, losingColor, 0.1f, false, camera, light, this, device);
+                    lineY += textInfo2.sizeY * 1.02f;
 
                     float size = 0.2f;
                     textCountDown.SetSize(size);
-                    textCountDown.DrawText((1.0f - textCountDown.sizeX) / 2.0f, gear, losingColor, size, false, camera, light, this, device);
+                    textCountDown.DrawText((1.0f - textCountDown.sizeX) / 2.0f, lineY, losingColor, size, false, camera, light, this, device);
                 }
             }
         }
