@@ -310,8 +310,6 @@ namespace RollinCoaster
         /// </summary>
         public void UpdateEffectSmallCoaster(Camera camera,LightProperties light, Counter counter, ColorValue colv)
 		{
-			Matrix mat = Matrix.Identity;
-
 			effect.SetValue("viewProj", camera.viewProj);
 			effect.SetValue("eyePos", FMath.Vector3To4Pos(camera.pos));
 			
@@ -1727,21 +1725,18 @@ namespace RollinCoaster
                 vertPlane = new Plane[nX-1,nZ-1,2];
 
 				// The left railing (0) follows the last surface point, and the right (1) follows
-				// the first. The right railing's off2 offset is computed but not applied.
+				// the first.
 				int n;	// selects correct y,z-values, default for right side
-				float off2;
 
 				for (int i = 0; i < nZ; i++)
 				{
 					if (leftRightIndexNum == 0)
 					{
 						n = segment.nSurf - 1;
-						off2 = offset;
 					}
 					else
 					{
 						n = 0;
-						off2 = offset - width;
 					}
 
 					// The rectangular cross-section is built as five corners, with the fifth
@@ -1874,7 +1869,6 @@ namespace RollinCoaster
 
 				material = new Material();
 				ColorValue cv = new ColorValue(1f, 1f, 1f, 1f);
-				ColorValue cv2 = new ColorValue(1f, 1f, 1f, 1f);
 				material.AmbientColor = cv;
 				material.DiffuseColor = cv;
 				material.SpecularColor = cv;
@@ -2410,7 +2404,6 @@ namespace RollinCoaster
 
 				material = new Material();
 				ColorValue cv = new ColorValue(1f, 1f, 1f, 1f);
-				ColorValue cv2 = new ColorValue(0.5f, 0.5f, 0.5f, 1f);
 				ColorValue cv3 = new ColorValue(0.8f, 0.8f, 0.8f, 1f);
 
 				material.AmbientColor = new ColorValue(0.5f, 0.5f, 0.5f);

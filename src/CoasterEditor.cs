@@ -1538,7 +1538,6 @@ namespace RollinCoaster
 				int jZ = ( coaster.segments[ lastSegmentNum ].nZ - 1 );
 				Vector3 forward = coaster.segments[ lastSegmentNum ].forward[ iSurf, jZ ];
 				forward.Normalize();
-				Vector3 upVec = FMath.Up();
 
 				// change angles
 				float yAngleFactor = 0.0002f;
