@@ -513,10 +513,8 @@ namespace RollinCoaster
             eventArg += dt * 0.5f;
             if (eventArg > 1.0f) eventArg = 1.0f;
 
-            Vector3 oldRight = right;
             Vector3 oldUp = up;
             Vector3 oldLook = look;
-            Vector3 oldPos = pos;
 
             //set orthogonal basis using ball velocity axis
 
@@ -688,10 +686,8 @@ namespace RollinCoaster
 
         public void FollowPlayerBall(PlayerBall ball, LavaMap lava, Level level, float dt, Counter counter, LightProperties light)
         {
-            Vector3 oldRight  = right;
             Vector3 oldUp     = up;
             Vector3 oldLook   = look;
-            Vector3 oldPos    = pos;
 
             //set orthogonal basis using ball velocity axis
 

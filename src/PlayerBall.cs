@@ -301,7 +301,7 @@ namespace RollinCoaster
 
             Plane lavaPlane;
             float distToLava;
-            bool isOnLava = CheckLava(lava, level, counter, out lavaPlane, out distToLava);
+            CheckLava(lava, level, counter, out lavaPlane, out distToLava);
             // The lava distance is stored on ride for use elsewhere, even though the lava plane is
             // not used here.
             ride.distToLava = distToLava;
