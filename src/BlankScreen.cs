@@ -50,9 +50,6 @@ namespace RollinCoaster
             indicesCount = 6;
             triangleCount = 2;
 
-            Microsoft.DirectX.Direct3D.ColorValue fogColorTemp =
-                new Microsoft.DirectX.Direct3D.ColorValue(1.0f, 1.0f, 1.0f, 1.0f);
-
             // Base and blank colours start as the fog colour, so a blank with no colour given
             // fades into the fog.
             blankBaseColor = GameSetup.fogColor;

@@ -1126,8 +1126,6 @@ namespace RollinCoaster
 
         public void DisplayEditorMode(CoasterEditor editor, Coaster coaster)
         {
-            ColorValue colv = new ColorValue(200, 200, 255, 255);
-            System.Drawing.Color colColAltWhite = System.Drawing.Color.FromArgb(colv.ToArgb());
             ColorValue colvNew = new ColorValue(255, 255, 255, 255);
             System.Drawing.Color colColWhite = System.Drawing.Color.FromArgb(colvNew.ToArgb());
             if(!CoasterEditor.isDisplayText)

@@ -189,7 +189,6 @@ namespace RollinCoaster
             float maxSize = 1f;
             float size = maxSize * (1 - itemZoomCounter) + minSize * itemZoomCounter;
             System.Drawing.Color color = CommonTasks.ColorFromRGBA(255, 0, 0, 255);
-            System.Drawing.Color colortransparent = CommonTasks.ColorFromRGBA(1f, 0, 0, itemZoomCounter);
 
             if (screenType == ScreenType.Score)
             {
@@ -430,7 +429,6 @@ namespace RollinCoaster
                 startCameraAngle = FMath.AtanFull(camera.look.X, camera.look.Z);
             }
 
-            float distLength = camera.dist.Length();
             // The camera orbits the ball at 0.1 rad/s from its starting heading. Its horizontal
             // radius grows by 10% per second and its height by 50% per second relative to
             // camera.dist. Example: after 10 s the radius is twice dist.Z and the height six times
@@ -441,7 +439,6 @@ namespace RollinCoaster
                 ball.move.position.Z + (1f + flyDir0Time / 10f) * camera.dist.Z * FMath.Sin(
                 flyDir0Time * 0.1f + startCameraAngle));
 
-            Vector3 flyToLook1 = ball.move.position + flyDir0 * 10f;
             if (flyDir0Time < timeTransition)
             {
                 flyToPos = flyToPos1;

@@ -778,8 +778,6 @@ namespace RollinCoaster
 			}
 
 			// Draw buttons
-			float minusx=0;
-			float minusy=0;
 			float displayPosX=middleLeftBorder;
 			float maxsizex=0;
 			// During the exit fade, alpha drops over one second. At timeBlanking 0.4, alpha is
@@ -929,10 +927,6 @@ namespace RollinCoaster
 				dx[i]=(int) (buttons[entriesInd[i]].sizeX*GameSetup.windowSizeX);
 				dy[i]=(int) (buttons[entriesInd[i]].sizeY*GameSetup.windowSizeY);
 
-				if(currentMenu == MenuType.VideoSetup)
-				{
-					if(i==1) {minusx=displayPosX;minusy=currYOffset;}
-				}
 				if(currentMenu == MenuType.ControllerSetup)
 				{
 					if(i > 0 & i < 24)
@@ -1833,7 +1827,7 @@ namespace RollinCoaster
 										player.CheckCurrent(levels);
 										currentLevel=Level.CurrentLevel(levels,player);
 										currentCoarse=Level.CurrentCoarse(levels,player);
-										bool savedOK=player.SaveToFile();
+										player.SaveToFile();
 										scoreObj=new Score();
 										isEnterNameWasPressed=false;
 										// Marks Return as still held so the same press does not
