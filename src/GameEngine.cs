@@ -1403,7 +1403,7 @@ namespace RollinCoaster
 			{
 				coastersSmall[i] = new Coaster();
 				// load a coaster definition from file
-				bool isOk = (coastersSmall[i]).LoadFromFile(GameSetup.executablePath+"/"+GameSetup.coasterPath+"/"+levels[i].coasterFilename);
+				coastersSmall[i].LoadFromFile(GameSetup.executablePath+"/"+GameSetup.coasterPath+"/"+levels[i].coasterFilename);
 				coastersSmall[i].InitCoasterGraphics();
 
 				Application.DoEvents();
@@ -3454,7 +3454,7 @@ namespace RollinCoaster
 			string speedMaxStr;
 			string speedMeanStr;
 
-			bool hasSet = player.CheckLevelRPMForRecord(currentLevel,
+			player.CheckLevelRPMForRecord(currentLevel,
 				currentLevel.rpmMaxTmp,
 				(float)currentLevel.rpmMeanTmp,
 				currentLevel.speedMaxTmp,
