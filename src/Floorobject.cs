@@ -52,7 +52,6 @@ namespace RollinCoaster {
 			elements=UserVertexFormats.PNTvertex.elements;
 			material=new Material();
 			ColorValue s=new ColorValue(1f, 1f, 1f, 0.9f);
-			ColorValue bl=new ColorValue(0.7f, 0.8f, 0.9f, 0.9f);
 			material.AmbientColor=new ColorValue(0.05f, 0.08f, 0.12f, 0.7f);
 			material.DiffuseColor=new ColorValue(135, 200, 237, 255);
 			material.SpecularColor=new ColorValue(0.3f, 0.3f, 0.3f, 0.7f);
@@ -181,7 +180,6 @@ namespace RollinCoaster {
 				UpdateEffectOnce(camera, light);
 				isOnceUpdated=true;
 			}
-			Matrix m=Matrix.Identity;
 			effect.SetValue("WVP", camera.viewProj);
 			effect.SetValue("lightVec", FMath.Vector3To4Vec(light.lightVec));
 			effect.SetValue("eyePos", FMath.Vector3To4Pos(camera.pos));

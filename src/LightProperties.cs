@@ -199,9 +199,8 @@ namespace RollinCoaster
 			float dayPercentGreen = dayPercentRed;
 			float dayPercentBlue = ( 1 - dayPercentRed);
 
-			// Clamped copies feed the diffuse, ambient, fog and haze ramps so that a high sun
+			// A clamped copy feeds the diffuse, ambient, fog and haze ramps so that a high sun
 			// cannot push them past their daytime values.
-			float decreasedDayPercentRed = Math.Min(1, dayPercentRed);
 			float decreasedDayPercentBlue = Math.Min(1, Math.Max(0, dayPercentBlue));
 
 			float dRed = dayPercentRed * .2f + .8f;
@@ -489,19 +488,19 @@ namespace RollinCoaster
 
         public void MoveFog(float dt, KeyboardState state)
         {
-            float speed = 100f;
-            float speed2 = 100f;
+            float startSpeed = 100f;
+            float rangeSpeed = 100f;
 
             if (state != null)
             {
                 if (state[Key.O])
                 {
-                    fogStart += dt * speed;
+                    fogStart += dt * startSpeed;
                 }
 
                 if (state[Key.L])
                 {
-                    fogStart -= dt * speed;
+                    fogStart -= dt * startSpeed;
                     if (fogStart < 0)
                     {
                         fogStart = 0;
@@ -509,12 +508,12 @@ namespace RollinCoaster
                 }
                 if (state[Key.I])
                 {
-                    fogRange += dt * speed2;
+                    fogRange += dt * rangeSpeed;
                 }
 
                 if (state[Key.K])
                 {
-                    fogRange -= dt * speed2;
+                    fogRange -= dt * rangeSpeed;
                     if (fogRange < 0)
                     {
                         fogRange = 0;
