@@ -30,7 +30,7 @@ namespace RollinCoaster
 			return arg;
 		}
 		public static float Ceil(float arg){
-			return (float)Math.Ceiling((double)arg);
+			return (float)Math.Ceiling(arg);
 		}
 		public static float PI = 3.1415927f;
 		
@@ -112,33 +112,33 @@ namespace RollinCoaster
 		}
 		
 		public static float Floor(float arg){
-			return (float)Math.Floor((double)arg);
+			return (float)Math.Floor(arg);
 		}
 		
 		public static float Cos(float angle){
-			return (float)Math.Cos((double)angle);
+			return (float)Math.Cos(angle);
 		}
 		public static float Sin(float angle){
-			return (float)Math.Sin((double)angle);
+			return (float)Math.Sin(angle);
 		}
 		public static float Acos(float arg){
-			return (float)Math.Acos((double)arg);
+			return (float)Math.Acos(arg);
 		}
 		public static float Asin(float arg){
-			return (float)Math.Asin((double)arg);
+			return (float)Math.Asin(arg);
 		}
 		public static float Atan(float arg){
-			return (float)Math.Atan((double)arg);
+			return (float)Math.Atan(arg);
 		}
 		public static float Sqrt(float arg){
-			return (float)Math.Sqrt((double)arg);
+			return (float)Math.Sqrt(arg);
 		}
 		public static float Sq(float arg){
 			return arg*arg;
 		}
 	
 		public static float Pow(float argx, float argy){
-			return (float)Math.Pow((double)argx,(double)argy);
+			return (float)Math.Pow(argx,argy);
 		}
 
 		public static Vector3 CalcNormal(Vector3 point0, Vector3 point1, Vector3 point2)
