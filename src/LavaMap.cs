@@ -70,7 +70,7 @@ namespace RollinCoaster
 			bool isBigChange = false;
 			// Particle counts are only rebuilt once the fraction has drifted more than 0.01 since
 			// the last rebuild, not every frame. oldLavaFraction moves only here.
-			if ((float)Math.Abs(this.lavaFraction - this.oldLavaFraction) > 0.01f) {
+			if (Math.Abs(this.lavaFraction - this.oldLavaFraction) > 0.01f) {
 				this.oldLavaFraction = this.lavaFraction;
 				isBigChange = true;
 			}

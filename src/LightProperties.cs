@@ -230,12 +230,12 @@ namespace RollinCoaster
 				tmpPitch = frac * 10 * FMath.PI/180;
 			}
 
-			sunVec = new Vector3(	(float)(FMath.Cos( sunPitchAngle ) * FMath.Cos(sunYawAngle)),
-									(float)FMath.Sin( sunPitchAngle ),
-									(float)(FMath.Cos( sunPitchAngle ) * FMath.Sin(sunYawAngle)));
-			sunLightVec = new Vector3(	(float)(FMath.Cos( tmpPitch ) * FMath.Cos(sunYawAngle)),
-										(float)FMath.Sin( tmpPitch ),
-										(float)(FMath.Cos( tmpPitch ) * FMath.Sin(sunYawAngle)));
+			sunVec = new Vector3(	FMath.Cos( sunPitchAngle ) * FMath.Cos(sunYawAngle),
+									FMath.Sin( sunPitchAngle ),
+									FMath.Cos( sunPitchAngle ) * FMath.Sin(sunYawAngle));
+			sunLightVec = new Vector3(	FMath.Cos( tmpPitch ) * FMath.Cos(sunYawAngle),
+										FMath.Sin( tmpPitch ),
+										FMath.Cos( tmpPitch ) * FMath.Sin(sunYawAngle));
 			// lightVec starts as the lighting direction and may later be replaced by straight up
 			// at deep night or underwater.
 			lightVec = new Vector3(	sunLightVec.X, sunLightVec.Y, sunLightVec.Z );
