@@ -1338,9 +1338,9 @@ namespace RollinCoaster
 				lake.colorDepthMax = 1f;
 				lake.textureFilename = "";
 				lake.wavesTileFactor = 50f;
-				float speedy = 0.005f;
-				lake.scrollSpeed1 = new Vector2(1,0)*speedy;
-				lake.scrollSpeed2 = new Vector2(0,1)*speedy;
+				float scrollSpeed = 0.005f;
+				lake.scrollSpeed1 = new Vector2(1,0)*scrollSpeed;
+				lake.scrollSpeed2 = new Vector2(0,1)*scrollSpeed;
 				lake.CalcGrid();
 				lake.CreateVertexBuffer(device);
 				lake.FillVertexBuffer();
@@ -1787,9 +1787,9 @@ namespace RollinCoaster
 				lake.colorDepthMax = 1f;
 				lake.textureFilename = "";
 				lake.wavesTileFactor = 100f;
-				float speedy = 0.01f;
-				lake.scrollSpeed1 = new Vector2(1,0)*speedy;
-				lake.scrollSpeed2 = new Vector2(0.9f,0.43f)*speedy;
+				float scrollSpeed = 0.01f;
+				lake.scrollSpeed1 = new Vector2(1,0)*scrollSpeed;
+				lake.scrollSpeed2 = new Vector2(0.9f,0.43f)*scrollSpeed;
 				lake.CalcGrid();
 				lake.CreateVertexBuffer(device);
 				lake.FillVertexBuffer();
@@ -2456,14 +2456,14 @@ namespace RollinCoaster
 				lookAtPoint = currentLevel.Map2Level(lookAtPoint);
 
 			Vector3 position = camera.pos - lookAtPoint;
-			float occ = position.Length();
+			float distToVolcano = position.Length();
 			position.Normalize();
-			float lightfact = Vector3.Dot(camera.right,position);
+			float lavaBalance = Vector3.Dot(camera.right,position);
 
-			// Menu and level both update the lava every frame. occ and lightfact are the camera's
-			// distance and side-facing toward the island centre.
+			// Menu and level both update the lava every frame. distToVolcano and lavaBalance are
+			// the camera's distance and side-facing toward the island centre.
 			lava.UpdateLava(groundMap,distGroundMap,stones,smoke,lavaFlame,isLevelMode,counter,rand,
-				occ,lightfact,
+				distToVolcano,lavaBalance,
 					currentLevel);
 	
 			if (isVictory | isLostLevel)
@@ -3193,10 +3193,10 @@ namespace RollinCoaster
 			{
 				// Sliding volume is friction as a share of its maximum, times 15, weighted by how
 				// little the ball is rolling. It must go above 5 to play.
-				float isliding = ball.move.Ffric.Length()/ball.move.FfricMax*15;
+				float slidingVolume = ball.move.Ffric.Length()/ball.move.FfricMax*15;
 
-				isliding = isliding*mixingEffectFact;
-				if (isliding > 5)
+				slidingVolume = slidingVolume*mixingEffectFact;
+				if (slidingVolume > 5)
 				{
 					int freqSlide = 44100;
 
@@ -3206,7 +3206,7 @@ namespace RollinCoaster
 					
 					SoundHandler.SetFreq(SoundHandler.SoundType.sliding, freqSlide);
 				
-					SoundHandler.FadeUp(SoundHandler.SoundType.sliding,(int)isliding,counter.dt);
+					SoundHandler.FadeUp(SoundHandler.SoundType.sliding,(int)slidingVolume,counter.dt);
 					if (!SoundHandler.IsPlaying(SoundHandler.SoundType.sliding))
 					{
 						SoundHandler.PlayLoopingSound(SoundHandler.SoundType.sliding);
