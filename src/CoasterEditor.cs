@@ -1726,28 +1726,19 @@ namespace RollinCoaster
 					newRailings[ i, j ] = coaster.railingsT[ i, j ];
 				}
 			}
-			// The new row continues the right railing of row nSegments-3, with its texture and
-			// effect, and has none where that row has none.
-			if ( newRailings[ coaster.nSegments - 3, 0 ] != null )
+			// The new row continues each railing of row nSegments-3 (right, then left), with its
+			// texture and effect, and has none where that row has none.
+			for ( int j = 0; j <= 1; j++ )
 			{
-				newRailings[ coaster.nSegments - 2, 0 ] = new Coaster.CoasterRailing( coaster.segments[ coaster.nSegments - 2 ], 0 );
-				newRailings[ coaster.nSegments - 2, 0 ].texture = newRailings[ coaster.nSegments - 3, 0 ].texture;
-				newRailings[ coaster.nSegments - 2, 0 ].textureFilename = newRailings[ coaster.nSegments - 3, 0 ].textureFilename;
-				newRailings[ coaster.nSegments - 2, 0 ].effect = newRailings[ coaster.nSegments - 3, 0 ].effect;
-				newRailings[ coaster.nSegments - 2, 0 ].effectFilename = newRailings[ coaster.nSegments - 3, 0 ].effectFilename;
-				newRailings[ coaster.nSegments - 2, 0 ].CreateVertexBuffer( dev );
-			}
-
-
-			// Same as above for the left railing.
-			if ( newRailings[ coaster.nSegments - 3, 1 ] != null )
-			{
-				newRailings[ coaster.nSegments - 2, 1 ] = new Coaster.CoasterRailing( coaster.segments[ coaster.nSegments - 2 ], 1 );
-				newRailings[ coaster.nSegments - 2, 1 ].texture = newRailings[ coaster.nSegments - 3, 1 ].texture;
-				newRailings[ coaster.nSegments - 2, 1 ].textureFilename = newRailings[ coaster.nSegments - 3, 1 ].textureFilename;
-				newRailings[ coaster.nSegments - 2, 1 ].effect = newRailings[ coaster.nSegments - 3, 1 ].effect;
-				newRailings[ coaster.nSegments - 2, 1 ].effectFilename = newRailings[ coaster.nSegments - 3, 1 ].effectFilename;
-				newRailings[ coaster.nSegments - 2, 1 ].CreateVertexBuffer( dev );
+				if ( newRailings[ coaster.nSegments - 3, j ] != null )
+				{
+					newRailings[ coaster.nSegments - 2, j ] = new Coaster.CoasterRailing( coaster.segments[ coaster.nSegments - 2 ], j );
+					newRailings[ coaster.nSegments - 2, j ].texture = newRailings[ coaster.nSegments - 3, j ].texture;
+					newRailings[ coaster.nSegments - 2, j ].textureFilename = newRailings[ coaster.nSegments - 3, j ].textureFilename;
+					newRailings[ coaster.nSegments - 2, j ].effect = newRailings[ coaster.nSegments - 3, j ].effect;
+					newRailings[ coaster.nSegments - 2, j ].effectFilename = newRailings[ coaster.nSegments - 3, j ].effectFilename;
+					newRailings[ coaster.nSegments - 2, j ].CreateVertexBuffer( dev );
+				}
 			}
 
 			coaster.railingsT = newRailings;
