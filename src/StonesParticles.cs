@@ -200,11 +200,9 @@ namespace RollinCoaster
 
             float lifeTime = 10.0f;
 
-            // Only the sign of this expression is checked; the formula below repeats it inside the
-            // square root.
             float d = vel * vel - 2 * acc * dist;
             if (d > 0.0f)
-                lifeTime = (-vel - FMath.Sqrt(vel * vel - 2 * acc * dist)) / acc;
+                lifeTime = (-vel - FMath.Sqrt(d)) / acc;
             return lifeTime;
         }
 
