@@ -245,8 +245,8 @@ namespace RollinCoaster
 
             this.effect.SetValue("worldViewProj", worldMatrix * camera.viewProj);
             this.effect.SetValue("world", worldMatrix);
-            Matrix worldInverseTranpose = Matrix.Invert(Matrix.TransposeMatrix(worldMatrix));
-            this.effect.SetValue("worldInverseTranspose", worldInverseTranpose);
+            Matrix worldInverseTranspose = Matrix.Invert(Matrix.TransposeMatrix(worldMatrix));
+            this.effect.SetValue("worldInverseTranspose", worldInverseTranspose);
             this.effect.SetValue("eyePos", FMath.Vector3To4Pos(camera.pos));
 
             this.effect.SetValue("aLight", light.ambient);
