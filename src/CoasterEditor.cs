@@ -132,7 +132,7 @@ namespace RollinCoaster
 				basePos = coaster.segments[currentSegment - 1].pos;
 				currentRad = coaster.segments[currentSegment].rad;
 				currentRadAngle = coaster.segments[currentSegment].radAngle;
-				ApplyYawPitchDist();
+				currentPos = coaster.segments[currentSegment].pos;
 			}
 
 			isCalcCoaster = true;
