@@ -285,6 +285,10 @@ class GameRun
             Field<ComboBox>(fileDialog, "fileNameComboBox").Text = path;
             Field<Button>(fileDialog, "openSaveButton").PerformClick();
         }));
+        // The focus comes back to the game window some time after the dialog has closed. A key the
+        // player presses goes to the window that has the focus, and a dialog opened before then
+        // would take no focus from the game window, which lets go of its keys only when it loses it.
+        WaitUntil(() => engine.Focused, 10, "the focus back in the game window");
     }
 
     public void MouseMove(int x, int y) { Post(0x200, 0, y << 16 | x); }
